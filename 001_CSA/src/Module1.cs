@@ -17,7 +17,7 @@ internal unsafe partial class Module1
     // Managed references held inside native structures are stored as GCHandles
     internal static void __RootAlloc(byte* root)
     {
-        *(IntPtr*)root = GCHandle.ToIntPtr(GCHandle.Alloc(null));
+        *(int*)root = GCHandle.ToIntPtr(GCHandle.Alloc(null)).ToInt32();
     }
 
     /// <summary>
@@ -26,9 +26,9 @@ internal unsafe partial class Module1
     /// </summary>
     internal static void __RootFree(byte* root)
     {
-        GCHandle handle = GCHandle.FromIntPtr(*(IntPtr*)root);
+        GCHandle handle = GCHandle.FromIntPtr((IntPtr)(*(int*)root));
         handle.Free();
-        *(IntPtr*)root = IntPtr.Zero;
+        *(int*)root = 0;
     }
 
     /// <summary>
@@ -37,7 +37,7 @@ internal unsafe partial class Module1
     /// </summary>
     internal static void __RootSet(byte* root, object value)
     {
-        GCHandle handle = GCHandle.FromIntPtr(*(IntPtr*)root);
+        GCHandle handle = GCHandle.FromIntPtr((IntPtr)(*(int*)root));
         handle.Target = value;
     }
 
@@ -47,7 +47,7 @@ internal unsafe partial class Module1
     /// </summary>
     internal static T __RootGet<T>(byte* root) where T : class
     {
-        GCHandle handle = GCHandle.FromIntPtr(*(IntPtr*)root);
+        GCHandle handle = GCHandle.FromIntPtr((IntPtr)(*(int*)root));
         return (T)handle.Target;
     }
 

@@ -239,7 +239,7 @@ internal unsafe partial class Module1
                     // If the copied cluster name fills the whole buffer there is no room for the
                     // separator, so 258 is returned.
                     int sizeInBuf = (int)strlen(pBuffer);
-                    if (sizeInBuf >= nBufSize)
+                    if (sizeInBuf + 1 >= nBufSize)
                         return 258;
 
                     // An empty cluster name produces the bare tag name without a leading dot; for

@@ -127,11 +127,11 @@ internal unsafe partial class Module1
                     return 0;
                 if (ClusterState.Enabled == ic.State)
                 {
-                    // The loop returns 2 as soon as any connector session is active; 1 is returned
-                    // only when none is.
+                    // The loop returns 2 as soon as any connector session is not active; 1 is
+                    // returned only when all are.
                     foreach (string connector in ic.ConnectorSessions)
                     {
-                        if (ic.GetConnectorSession(connector).State == SessionStates.Active)
+                        if (ic.GetConnectorSession(connector).State != SessionStates.Active)
                             return 2;
                     }
                     return 1;
@@ -335,7 +335,7 @@ internal unsafe partial class Module1
                 newBuff.hSubscription = -1;
                 newBuff.eventType = SubsEvent.S_LICENSING;
                 newBuff.fnCallBack = 0;
-                newBuff.pInst = 0;
+                newBuff.pInst = null;
 
                 __SubsMap(__inst).Add(iRef, newBuff);
                 tag.OnPropertyChanged += new EventHandler<PropertyChangedEventArgs>(newBuff.SubsEventFired<PropertyChangedEventArgs>);

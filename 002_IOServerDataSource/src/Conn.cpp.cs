@@ -12,7 +12,7 @@ internal partial class ConnectorModule
     /// Byte offset of the alarm device's GC handle slot inside the alarm connector wrapper; Start
     /// and Stop must use the same offset or they will read a different slot.
     /// </summary>
-    private const int AlarmDeviceSlotOffset = 66;
+    private static readonly int AlarmDeviceSlotOffset = 66 * IntPtr.Size / 4;
 
     /// <summary>
     /// Native callback; returns 1 only when the session for this cookie exists, is connected and

@@ -1,3 +1,4 @@
+using System;
 using Torleren.PelnoVik.IOServerDataSource;
 
 internal partial class ConnectorModule
@@ -5,9 +6,9 @@ internal partial class ConnectorModule
     /// <summary>
     /// Offsets of the GC handle slots inside IOServerCallback, one slot per callback kind.
     /// </summary>
-    private const int ValueUpdateDeviceSlotOffset = 4;
-    private const int ReadWriteDeviceSlotOffset = 8;
-    private const int StatusDeviceSlotOffset = 12;
+    private static readonly int ValueUpdateDeviceSlotOffset = 4 * IntPtr.Size / 4;
+    private static readonly int ReadWriteDeviceSlotOffset = 8 * IntPtr.Size / 4;
+    private static readonly int StatusDeviceSlotOffset = 12 * IntPtr.Size / 4;
 
     /// <summary>
     /// Args are read at fixed byte offsets: a bool flag at 0 and a short status at 1, packed with
@@ -22,7 +23,7 @@ internal partial class ConnectorModule
     internal static unsafe void FireReadCompletedCallback(IOServerCallback* callback, IAsynchReadWriteCallback._ON_READ_COMPLETED_ARGS* args)
     {
         byte* raw = (byte*)args;
-        GetIODevice((IODeviceHandleSlot*)((byte*)callback + ReadWriteDeviceSlotOffset)).FireOnReadCompleted(*(long*)raw, *(int*)(raw + 8), *(uint*)(raw + 12), *(PSIQuality*)(raw + 16), *(long*)(raw + 20));
+        GetIODevice((IODeviceHandleSlot*)((byte*)callback + ReadWriteDeviceSlotOffset)).FireOnReadCompleted(*(long*)raw, *(IntPtr*)(raw + 8), *(uint*)(raw + 8 + IntPtr.Size), *(PSIQuality*)(raw + 12 + IntPtr.Size), *(long*)(raw + 16 + IntPtr.Size));
     }
 
     internal static unsafe void FireWriteCompletedCallback(IOServerCallback* callback, IAsynchReadWriteCallback._ON_WRITE_COMPLETED_ARGS* args)
@@ -38,6 +39,6 @@ internal partial class ConnectorModule
     internal static unsafe void FireValueUpdatedCallback(IOServerCallback* callback, IPublisherSubscriberCallback._ON_VALUE_UPDATE_ARGS* args)
     {
         byte* raw = (byte*)args;
-        GetIODevice((IODeviceHandleSlot*)((byte*)callback + ValueUpdateDeviceSlotOffset)).FireOnValueUpdated(*(long*)raw, *(int*)(raw + 8), (ushort)(*(int*)(raw + 12)), *(raw + 16) != 0, *(PSIQuality*)(raw + 17), *(long*)(raw + 21), *(raw + 29) != 0);
+        GetIODevice((IODeviceHandleSlot*)((byte*)callback + ValueUpdateDeviceSlotOffset)).FireOnValueUpdated(*(long*)raw, *(IntPtr*)(raw + 8), (ushort)(*(int*)(raw + 8 + IntPtr.Size)), *(raw + 12 + IntPtr.Size) != 0, *(PSIQuality*)(raw + 13 + IntPtr.Size), *(long*)(raw + 17 + IntPtr.Size), *(raw + 25 + IntPtr.Size) != 0);
     }
 }

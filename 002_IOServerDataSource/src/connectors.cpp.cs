@@ -19,19 +19,19 @@ internal partial class ConnectorModule
     /// Byte offsets into ConnectorWrapper; they must match the native layout exactly or the handles
     /// read will be wrong.
     /// </summary>
-    private const int ReaderLockOffset = 8;
-    private const int SessionTableOffset = 16;
-    private const int ConnectorOffset = 20;
-    private const int CommandQueueOffset = 26;
-    private const int IOServerDevicesOffset = 66;
-    private const int IOServerOffset = 70;
+    private static readonly int ReaderLockOffset = 8 * IntPtr.Size / 4;
+    private static readonly int SessionTableOffset = 16 * IntPtr.Size / 4;
+    private static readonly int ConnectorOffset = 20 * IntPtr.Size / 4;
+    private static readonly int CommandQueueOffset = 26 * IntPtr.Size / 4;
+    private static readonly int IOServerDevicesOffset = 66 * IntPtr.Size / 4;
+    private static readonly int IOServerOffset = 70 * IntPtr.Size / 4;
 
     /// <summary>
-    /// IODevCommand is 56 bytes; the data pointer is at 36 and its byte count at 40.
+    /// IODevCommand is 56 bytes; the data pointer is at 36 and its byte count at 40 (on 32-bit).
     /// </summary>
-    private const int DevCommandSize = 56;
-    private const int CommandDataOffset = 36;
-    private const int CommandDataSizeOffset = 40;
+    private static readonly int DevCommandSize = 48 + 2 * IntPtr.Size;
+    private static readonly int CommandDataOffset = 32 + IntPtr.Size;
+    private static readonly int CommandDataSizeOffset = 32 + 2 * IntPtr.Size;
 
     /// <summary>
     /// Milliseconds; if the lock is not taken in time AcquireReaderLock throws, and callers log
@@ -64,11 +64,11 @@ internal partial class ConnectorModule
 
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern void KerBeginISR();
+    public static void KerBeginISR() => NativeRuntime.KerBeginISR();
 
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe void QueWrite(short qHandle, void* pData);
+    public static unsafe void QueWrite(short qHandle, void* pData) => NativeRuntime.QueWrite(qHandle, pData);
 
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
@@ -80,15 +80,15 @@ internal partial class ConnectorModule
 
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern void ExitCritical(short sr);
+    public static void ExitCritical(short sr) => NativeRuntime.ExitCritical(sr);
 
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe void PlatformTranMessagePost(int cookie, short type, void* data, int length);
+    public static unsafe void PlatformTranMessagePost(int cookie, short type, void* data, int length) => NativeRuntime.PlatformTranMessagePost(cookie, type, data, length);
 
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern short EnterCritical();
+    public static short EnterCritical() => NativeRuntime.EnterCritical();
 
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
@@ -112,7 +112,7 @@ internal partial class ConnectorModule
 
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern void PlatformTranClientRemoved(int cookie);
+    public static void PlatformTranClientRemoved(int cookie) => NativeRuntime.PlatformTranClientRemoved(cookie);
 
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
@@ -132,7 +132,7 @@ internal partial class ConnectorModule
 
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern void KerEndISR();
+    public static void KerEndISR() => NativeRuntime.KerEndISR();
 
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
@@ -148,7 +148,7 @@ internal partial class ConnectorModule
 
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe void* memcpy(void* destination, void* source, uint count);
+    public static unsafe void* memcpy(void* destination, void* source, uint count) => NativeRuntime.memcpy(destination, source, count);
 
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
@@ -156,11 +156,11 @@ internal partial class ConnectorModule
 
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe AlarmIODevice* GetAlarmIODevice();
+    public static unsafe AlarmIODevice* GetAlarmIODevice() => NativeRuntime.GetAlarmIODevice();
 
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern void ReleaseAlarmIODevice();
+    public static void ReleaseAlarmIODevice() => NativeRuntime.ReleaseAlarmIODevice();
 
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
@@ -172,7 +172,7 @@ internal partial class ConnectorModule
 
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe char* GetWideCString(std.NativeString* text);
+    public static unsafe char* GetWideCString(std.NativeString* text) => NativeRuntime.GetWideCString(text);
 
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
@@ -180,7 +180,7 @@ internal partial class ConnectorModule
 
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern void ReleaseIOServer();
+    public static void ReleaseIOServer() => NativeRuntime.ReleaseIOServer();
 
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
@@ -192,19 +192,19 @@ internal partial class ConnectorModule
 
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe std.NativeString* GetStoreExtension(IOServer* server);
+    public static unsafe std.NativeString* GetStoreExtension(IOServer* server) => NativeRuntime.GetStoreExtension(server);
 
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe std.NativeString* GetStoreFileName(IOServer* server);
+    public static unsafe std.NativeString* GetStoreFileName(IOServer* server) => NativeRuntime.GetStoreFileName(server);
 
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe std.NativeString* GetStoreRoot(IOServer* server);
+    public static unsafe std.NativeString* GetStoreRoot(IOServer* server) => NativeRuntime.GetStoreRoot(server);
 
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe std.NativeString* GetStoreFolder(IOServer* server);
+    public static unsafe std.NativeString* GetStoreFolder(IOServer* server) => NativeRuntime.GetStoreFolder(server);
 
     /// <summary>
     /// Wrapped in ISR and critical section markers so the native command queue is written
@@ -371,13 +371,13 @@ internal partial class ConnectorModule
         *(short*)(raw + 10) = 0;
         *(int*)(raw + 12) = (int)commandType;
         *(IIODevice**)(raw + 16) = pIODevice;
-        *(long*)(raw + 20) = 0L;
-        *(long*)(raw + 28) = -1L;
+        *(long*)(raw + 16 + IntPtr.Size) = 0L;
+        *(long*)(raw + 24 + IntPtr.Size) = -1L;
         *(void**)(raw + CommandDataOffset) = null;
         *(int*)(raw + CommandDataSizeOffset) = 0;
-        *(int*)(raw + 44) = 0;
-        *(int*)(raw + 48) = 0;
-        *(int*)(raw + 52) = 0;
+        *(int*)(raw + CommandDataSizeOffset + 4) = 0;
+        *(int*)(raw + CommandDataSizeOffset + 8) = 0;
+        *(int*)(raw + CommandDataSizeOffset + 12) = 0;
         return pIOCommand;
     }
 
@@ -388,7 +388,7 @@ internal partial class ConnectorModule
     internal static unsafe IODevCommand* CloneDevCommand(ConnectorWrapper* toConnect, IODevCommand* pIOCommand)
     {
         IODevCommand* copy = (IODevCommand*)Marshal.AllocHGlobal(DevCommandSize).ToPointer();
-        memcpy(copy, pIOCommand, DevCommandSize);
+        memcpy(copy, pIOCommand, (uint)DevCommandSize);
         uint dataSize = *(uint*)((byte*)copy + CommandDataSizeOffset);
         if (dataSize != 0u)
         {

@@ -107,7 +107,7 @@ namespace Torleren.PelnoVik.IOServerDataSource
 		protected override void initSubscriptionParams(ref double subDeadband, ref IPSIValue subScaledValue, ref Quality subValueQuality, ref SubscriptionQuality subQuality, IList<PSIAttribute> attributes)
 		{
 			// The base values are set first; only the initial quality is overridden below.
-			base.initSubscriptionParams(out subDeadband, out subScaledValue, out subValueQuality, out subQuality, attributes);
+			base.initSubscriptionParams(ref subDeadband, ref subScaledValue, ref subValueQuality, ref subQuality, attributes);
 
 			IODatasource iosource = (IODatasource)(this.Owner);
 
