@@ -163,7 +163,7 @@ namespace Torleren.PelnoVik.TimeSynchronization.Configuration
       {
         try
         {
-          RegistryKey registryKey1 = Registry.LocalMachine.OpenSubKey(ServiceRegistrySettings.RegServiceConfigPath);
+          using RegistryKey registryKey1 = Registry.LocalMachine.OpenSubKey(ServiceRegistrySettings.RegServiceConfigPath);
           if (registryKey1 != null)
           {
             object obj = registryKey1.GetValue(settingKeyName);
@@ -198,7 +198,7 @@ namespace Torleren.PelnoVik.TimeSynchronization.Configuration
         try
         {
           // If the Config key does not exist, nothing is written and no error is raised.
-          RegistryKey registryKey = Registry.LocalMachine.OpenSubKey(ServiceRegistrySettings.RegServiceConfigPath, true);
+          using RegistryKey registryKey = Registry.LocalMachine.OpenSubKey(ServiceRegistrySettings.RegServiceConfigPath, true);
           if (registryKey != null)
             registryKey.SetValue(settingKeyName, value, kind);
         }

@@ -508,8 +508,8 @@ namespace Torleren.PelnoVik.TimeSynchronization.Service
 			//
 			try
 			{
-				RegistryKey serviceRegKey = Registry.LocalMachine.OpenSubKey(RegPathService, true);
-				RegistryKey configRegKey = serviceRegKey.CreateSubKey(RegKeyConfig);
+				using RegistryKey serviceRegKey = Registry.LocalMachine.OpenSubKey(RegPathService, true);
+				using RegistryKey configRegKey = serviceRegKey.CreateSubKey(RegKeyConfig);
 
 				// Publish the configuration file via registry.
 				configRegKey.SetValue("ConfigFilePath", 
