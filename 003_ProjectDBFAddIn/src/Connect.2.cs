@@ -3,7 +3,6 @@ using Extensibility;
 using System.Windows.Forms;
 using Microsoft.Office.Interop.Excel;
 using System.Xml.XPath;
-using PDBF;
 
 
 namespace ProjectDBFAddIn {

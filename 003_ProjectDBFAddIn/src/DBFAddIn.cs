@@ -324,7 +324,7 @@ namespace ProjectDBFAddIn
             DBFReader reader = new DBFReader(masterDBFPath);
             // The SELECT column order must match MasterDBFColumn: Name is ordinal 0, Title 1, Path
             // 2. Reordering either the query or the enum makes the reader fetch the wrong column.
-            OleDbDataReader oleDbReader = reader.CommandExecute("SELECT NAME, TITLE, PATH FROM master.dbf");
+            DbDataReader oleDbReader = reader.CommandExecute("SELECT NAME, TITLE, PATH FROM master.dbf");
             if (oleDbReader != null)
             {
                 projects.Clear();
@@ -445,6 +445,7 @@ namespace ProjectDBFAddIn
 	{
 	    public static void SimpleMessage(string message)
 	    {
+	        System.Diagnostics.Trace.WriteLine(message);
 	    }
 		
 	    public static void SourceCodeRefMessage(string message)

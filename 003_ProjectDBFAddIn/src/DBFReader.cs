@@ -1,4 +1,8 @@
-using System.Data.OleDb;
+using System.Collections.Generic;
+using System.Data;
+using System.Data.Common;
+using System.IO;
+using System.Text.RegularExpressions;
 using System;
 
 namespace ProjectDBFAddIn
@@ -7,13 +11,11 @@ namespace ProjectDBFAddIn
     /// The class for reading fields from dbf.
     /// </summary>
     /// <remarks>
-    /// For reading dbf files class uses Oledb DataReader.
+    /// The query "SELECT fields FROM file" runs over the add-in's own DBF layer; as with the Jet
+    /// dBASE provider, values come trimmed and blank ones read as DBNull.
     /// </remarks>
     public class DBFReader : IDisposable
     {
-        // The connection to dbase.
-        private OleDbConnection connection;
-
         // The builder for connection string.
         private ConnectionStringBuilder connectionStringBuilder;
 
@@ -28,7 +30,6 @@ namespace ProjectDBFAddIn
         /// </param>
         public DBFReader(string dataSource)
         {
-            connection = new OleDbConnection();
             connectionStringBuilder = new ConnectionStringBuilder(dataSource);
         }
 
@@ -49,50 +50,47 @@ namespace ProjectDBFAddIn
         /// <returns>
         /// Result fields in dbf file.
         /// </returns>
-        public OleDbDataReader CommandExecute(string queryString)
+        public DbDataReader CommandExecute(string queryString)
         {
-            OleDbDataReader dataReader = null;
+            DbDataReader dataReader = null;
 
             try {
-                // The connection is opened on first use and kept open across calls until Close or
-                // Dispose.
-                if (connection.State == System.Data.ConnectionState.Closed) {
-                    try {
-                        // Each failure is logged and returns null, so callers must check the
-                        // result for null.
-                        connection.ConnectionString =
-                            connectionStringBuilder.ConnectionString;
-                    } catch (ArgumentException) {
-                        string message =
-                            "An Invalid connection string argument has been "
-                                + "supplied or required connection string "
-                                + "argument has not been supplied" ;
-                        LogMessenger.SourceCodeRefMessage(message);
-                        return null;
-                    }
-                    try {
-                        connection.Open();
-                    } catch (OleDbException) {
-                        string message =
-                            "A connection-level error occured while opening "
-                                + "the connection" ;
-                        LogMessenger.SourceCodeRefMessage(message);
-                        return null;
-                    }
-                }
-
-                OleDbCommand command =
-                    new OleDbCommand(queryString, connection);
-
-                try {
-                    // The returned reader is open and owned by the caller, and it uses the shared
-                    // connection.
-                    dataReader = command.ExecuteReader();
-                } catch (InvalidOperationException) {
+                Match query = Regex.Match(queryString, @"^\s*SELECT\s+(.+?)\s+FROM\s+(\S+)\s*$",
+                                          RegexOptions.IgnoreCase);
+                if (!query.Success) {
                     string message = "Can not execute the command";
                     LogMessenger.SourceCodeRefMessage(message);
                     return null;
                 }
+                // As on Windows, the file is found whatever the case of its name.
+                string tableName = query.Groups[2].Value;
+                string tablePath = Array.Find(Directory.GetFiles(connectionStringBuilder.DataSource),
+                    file => string.Equals(Path.GetFileName(file), tableName, StringComparison.OrdinalIgnoreCase));
+                DataTable result = new DataTable();
+                List<int> fields = new List<int>();
+                using (DBFTable table = new DBFTable(tablePath ?? Path.Combine(connectionStringBuilder.DataSource, tableName),
+                                                     DBFTable.OpeningMode.ModeReadOnly)) {
+                    foreach (string column in query.Groups[1].Value.Split(',')) {
+                        int field = table.Structure.FindIndex(
+                            structure => string.Equals(structure.Name, column.Trim(), StringComparison.OrdinalIgnoreCase));
+                        if (field < 0) {
+                            string message = string.Format("No field {0} in {1}", column.Trim(), tableName);
+                            LogMessenger.SourceCodeRefMessage(message);
+                            return null;
+                        }
+                        result.Columns.Add(column.Trim());
+                        fields.Add(field);
+                    }
+                    foreach (DBFRecord record in table.FetchRecords()) {
+                        object[] row = new object[fields.Count];
+                        for (int i = 0; i < fields.Count; i++) {
+                            string value = record.Fields[fields[i]].value.Trim();
+                            row[i] = value.Length == 0 ? (object)DBNull.Value : value;
+                        }
+                        result.Rows.Add(row);
+                    }
+                }
+                dataReader = result.CreateDataReader();
             } catch (Exception exp) {
                 // Any other exception is only logged. The method then returns dataReader, which is
                 // still null unless ExecuteReader succeeded.
@@ -105,11 +103,10 @@ namespace ProjectDBFAddIn
         }
 
         /// <summary>
-        /// To close the current connection.
+        /// Each query opens and closes its table, so no connection stays open.
         /// </summary>
         public void Close()
         {
-            connection.Close();
         }
 
         /// <summary>
@@ -132,10 +129,6 @@ namespace ProjectDBFAddIn
         {
             // The disposed flag turns repeated calls into no-ops, whether they come from Dispose
             // or the finalizer.
-            if (!disposed) {
-                connection.Dispose();
-            }
-
             disposed = true;
         }
     }

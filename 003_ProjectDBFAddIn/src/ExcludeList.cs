@@ -46,7 +46,7 @@ namespace ProjectDBFAddIn
                 }
                 else
                 {
-                    pathToTablesList = homeDirectory + "\\" + ("ExcludedProjectTables.xml");
+                    pathToTablesList = Path.Combine(homeDirectory, "ExcludedProjectTables.xml");
                 }
                 //пользователь перенес или удалил и список
                 if (File.Exists(pathToTablesList) == false)

@@ -183,7 +183,7 @@ namespace ProjectDBFAddIn.Resources {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to dBASE files (*.dbf)|*.dbf.
+        ///   Looks up a localized string similar to dBASE files (*.dbf).
         /// </summary>
         internal static string dbfFilesFilter {
             get {
@@ -426,7 +426,7 @@ namespace ProjectDBFAddIn.Resources {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to dBASE files (*.dbf)|*.dbf|All files (*.*)|*.*.
+        ///   Looks up a localized string similar to dBASE files (*.dbf)|*.dbf|All files (*.*)|*.*|master.dbf.
         /// </summary>
         internal static string pathToMasterDBFDialogFilter {
             get {
