@@ -30,6 +30,11 @@ namespace Torleren.PelnoVik.RuntimeManager
 		/// Explicit value 2 leaves 1 unused, so values do not follow declaration order.
 		/// </summary>
 		Abort = 2,
+		/// <summary>
+		/// A normal stop is an exit; a stop while the process is starting aborts its start.
+		/// </summary>
+		Normal = Exit,
+		Start = Abort,
 	}
 
 	public enum CommunicationMessageTypeEnum
@@ -53,6 +58,11 @@ namespace Torleren.PelnoVik.RuntimeManager
         VerboseErrMsg,
         RestartProcess,
         Exception,
-        ExceptionCompleted
+        ExceptionCompleted,
+        /// <summary>
+        /// Other names for Starting and VerboseErrMsg, the values the processes send.
+        /// </summary>
+        Start = Starting,
+        VerboseError = VerboseErrMsg
     }
 }

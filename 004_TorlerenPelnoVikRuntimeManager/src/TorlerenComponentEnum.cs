@@ -8,6 +8,10 @@ namespace Torleren.PelnoVik.RuntimeManager
     [Flags]
     public enum TorlerenComponentEnum
     {
+        /// <summary>
+        /// No component, for a string that names none.
+        /// </summary>
+        UnknownComponent = 0,
         Client = 0x1,
         Report = 0x2,
         Alarm = 0x4,
