@@ -1,5 +1,4 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
@@ -8,10 +7,9 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text.RegularExpressions;
 using System.Threading;
-using Microsoft.Win32;
+using ServiceControl;
 using Torleren.PelnoVik.TimeSynchronization.Configuration;
 using Torleren.PelnoVik.TimeSynchronization.Networking;
-using Torleren.PelnoVik.TimeSynchronization.Service;
 using Xunit;
 
 namespace TimeSync.Tests
@@ -60,12 +58,8 @@ namespace TimeSync.Tests
             Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + EventLogFolder);
             Environment.SetEnvironmentVariable("SYSTEMCLOCK_OFFSET_FILE", ClockFile);
 
-            // The Config key, made as the installer makes it (the installers that need the Windows service
-            // control manager left out).
-            Registry.LocalMachine.CreateSubKey(ServiceRegistrySettings.RegServicePath).Close();
-            TimeSyncServiceInstaller installer = new TimeSyncServiceInstaller();
-            installer.Installers.Clear();
-            installer.Install(new Hashtable());
+            // The service and its Config key, installed through the stand-in service control manager.
+            ServiceControlManager.Install(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "TimeSyncService.exe"));
 
             Port = FreePort();
             Configure(false);
