@@ -291,7 +291,7 @@ namespace ProjectDBFAddIn
                                         errRange.Select() ;
                                         errRange.Activate() ;
                                         WinForms.MessageBox.Show(
-                                            Resources.AddInResources.cellIsTooLongError,
+                                            String.Format(Resources.AddInResources.cellIsTooLongError, errRange.Row, errRange.Column),
                                             Resources.AddInResources.addInName,
                                             WinForms.MessageBoxButtons.OK,
                                             WinForms.MessageBoxIcon.Error);

@@ -107,6 +107,69 @@ namespace ProjectDBFAddIn
             dbfSaveAsButton.Enabled = saveAsReady;
         }
 
+		public void OnConnection(object application, ext_ConnectMode connectMode, object addInInst, ref Array custom)
+		{
+            excelApplication = new ExcelApplication((Excel.Application)application);
+            WbManager = new WorkbooksManager(excelApplication);
+
+            // workbook events
+            excelApplication.WorkbookActivate    += WorkbookActivate;
+            excelApplication.WorkbookBeforeSave  += BeforeSave;
+            excelApplication.WorkbookOpen        += OnOpen;
+            excelApplication.WorkbookBeforeClose += BeforeClose;
+
+            // add-in's toolbar; OnDisconnection finds it by its name
+            addInToolbar = excelApplication.CommandBars.Add(Resources.AddInResources.addInName,
+                                                            MsoBarPosition.msoBarTop, false, true);
+            addInToolbar.Visible = true;
+            addInToolbar.Enabled = true;
+            if (excelApplication.Version < 12)
+            {
+                RestorePosition(addInToolbar);
+            }
+
+            // the combos and buttons, captions shown beside them
+            pathToMasterDbf = AddComboBox(Resources.AddInResources.pathToMasterDBFComboCaption, PathToMasterDBFChange);
+            scadaProject    = AddComboBox(Resources.AddInResources.scadaProjectComboCaption, SCADAProjectChange);
+            scadaTable      = AddComboBox(Resources.AddInResources.scadaTableComboCaption, SCADATableChange);
+            openDBFButton   = AddButton(Resources.AddInResources.openDBFButtonCaption, OpenDBFClick);
+            dbfSaveButton   = AddButton(Resources.AddInResources.saveDBFButtonCaption, SaveDBFClick);
+            dbfSaveAsButton = AddButton(Resources.AddInResources.saveAsButtonCaption, SaveAsClick);
+
+            // save buttons wait for a workbook opened from DBF
+            dbfSaveButton.Enabled   = false;
+            dbfSaveAsButton.Enabled = false;
+
+            // saving mode: items in the order of AddInSettings.SaveSettings
+            saveSettings = addInToolbar.Controls.AddComboBox(true);
+            saveSettings.AddItem(Resources.AddInResources.saveOptionSaveAndReindex, 1);
+            saveSettings.AddItem(Resources.AddInResources.saveOptionSaveOnly, 2);
+            saveSettings.ListIndex = (int)AddInSettings.GetSaveDBFSettings();
+            saveSettings.Change += SaveSettingsChange;
+
+            // last master.dbf path and SCADA project
+            InitPathToMasterDbfCombo();
+            RestoreLastProject();
+		}
+
+        private ExcelCommandBarComboBox AddComboBox(string caption, _CommandBarComboBoxEvents_ChangeEventHandler change)
+        {
+            ExcelCommandBarComboBox comboBox = addInToolbar.Controls.AddComboBox(true);
+            comboBox.Caption = caption;
+            comboBox.Style = MsoComboStyle.msoComboLabel;
+            comboBox.Change += change;
+            return comboBox;
+        }
+
+        private ExcelCommandBarButton AddButton(string caption, _CommandBarButtonEvents_ClickEventHandler click)
+        {
+            ExcelCommandBarButton button = addInToolbar.Controls.AddButton(true);
+            button.Caption = caption;
+            button.Style = MsoButtonStyle.msoButtonCaption;
+            button.Click += click;
+            return button;
+        }
+
 		public void OnDisconnection(ext_DisconnectMode disconnectMode, ref Array custom)
 		{
             // On host shutdown OnBeginShutdown has already been called by the host, so it is only

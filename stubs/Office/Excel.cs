@@ -3,6 +3,8 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.IO;
+using System.Text;
 using Microsoft.Office.Core;
 
 namespace Microsoft.Office.Interop.Excel
@@ -75,10 +77,13 @@ namespace Microsoft.Office.Interop.Excel
         /// </summary>
         public Range ActiveCell { get; internal set; }
 
+        /// <summary>
+        /// Makes wb the active workbook; WorkbookActivate is raised unless none is left.
+        /// </summary>
         internal void Activate(Workbook wb)
         {
             ActiveWorkbook = wb;
-            if (WorkbookActivate != null)
+            if (wb != null && WorkbookActivate != null)
             {
                 WorkbookActivate(wb);
             }
@@ -131,6 +136,41 @@ namespace Microsoft.Office.Interop.Excel
         {
             Workbook wb = new Workbook(application, "Book" + (++created), application.SheetsInNewWorkbook);
             workbooks.Add(wb);
+            application.Activate(wb);
+            return wb;
+        }
+
+        /// <summary>
+        /// Opens a dBASE table as Excel does: a workbook named after the file whose sheet holds
+        /// the field names in row 1 and a record in each row below; it raises WorkbookOpen with
+        /// the dBASE file format and becomes the active one.
+        /// </summary>
+        public Workbook Open(string Filename)
+        {
+            byte[] file = File.ReadAllBytes(Filename);
+            Workbook wb = new Workbook(application, Path.GetFileName(Filename), 1);
+            wb.FileFormat = (file[0] & 7) == 4 ? XlFileFormat.xlDBF4 : XlFileFormat.xlDBF3;
+            Worksheet sheet = wb.Worksheets[0];
+            string name = Path.GetFileNameWithoutExtension(Filename);
+            sheet.Name = name.Substring(0, Math.Min(name.Length, 31));
+            List<int> widths = new List<int>();
+            for (int field = 32; file[field] != 0x0D; field += 32)
+            {
+                sheet.SetCell(1, widths.Count + 1, Encoding.ASCII.GetString(file, field, 11).TrimEnd('\0'));
+                widths.Add(file[field + 16]);
+            }
+            int records = BitConverter.ToInt32(file, 4), start = BitConverter.ToInt16(file, 8), size = BitConverter.ToInt16(file, 10);
+            for (int record = 0; record < records; record++)
+            {
+                int offset = start + record * size + 1;
+                for (int column = 0; column < widths.Count; offset += widths[column++])
+                {
+                    sheet.SetCell(record + 2, column + 1, Encoding.Default.GetString(file, offset, widths[column]).Trim());
+                }
+            }
+            wb.Saved = true;
+            workbooks.Add(wb);
+            application.RaiseWorkbookOpen(wb);
             application.Activate(wb);
             return wb;
         }

@@ -17,12 +17,11 @@ namespace Extensibility
 
     /// <summary>
     /// The host calls OnConnection, then OnStartupComplete; at its end OnBeginShutdown, then
-    /// OnDisconnection(ext_dm_HostShutdown). OnConnection(object Application, ext_ConnectMode
-    /// ConnectMode, object AddInInst, ref Array custom) joins this interface together with the
-    /// add-in's start and the host that calls it.
+    /// OnDisconnection(ext_dm_HostShutdown).
     /// </summary>
     public interface IDTExtensibility2
     {
+        void OnConnection(object Application, ext_ConnectMode ConnectMode, object AddInInst, ref Array custom);
         void OnDisconnection(ext_DisconnectMode RemoveMode, ref Array custom);
         void OnAddInsUpdate(ref Array custom);
         void OnStartupComplete(ref Array custom);
