@@ -74,15 +74,6 @@ internal unsafe partial class Module1
         return __inst;
     }
 
-    internal static void* __CSAToPSI_DESTRUCT(CSA.CSAToPSI* __inst, uint __delete_flag)
-    {
-        foreach (int slot in __CSAToPSISlots)
-            __RootFree((byte*)__inst + slot);
-        if (( __delete_flag & 1U) != 0U )
-            delete( __inst );
-        return __inst;
-    }
-
     // A connector session's cookie, by which the caller names it to the comms-rack functions
     internal static int __SessionCookie(ISession session)
     {
@@ -220,8 +211,8 @@ internal unsafe partial class Module1
         return dst;
     }
 
-    // Copies at most count characters and always terminates. With count _TRUNCATE (uint.MaxValue) a
-    // source that does not fit is cut to size - 1 (STRUNCATE); with any other count it leaves "" (ERANGE).
+    // Copies at most count characters and always terminates. Its callers pass count _TRUNCATE
+    // (uint.MaxValue), with which a source that does not fit is cut to size - 1 (STRUNCATE).
     internal static int strncpy_s(sbyte* dst, uint size, sbyte* src, uint count)
     {
         if (dst == null || size == 0)
@@ -230,11 +221,6 @@ internal unsafe partial class Module1
         int result = 0;
         if (n >= size)
         {
-            if (count != uint.MaxValue)
-            {
-                dst[0] = 0;
-                return 34;
-            }
             n = size - 1;
             result = 80;
         }

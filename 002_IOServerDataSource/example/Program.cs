@@ -48,7 +48,7 @@ internal static unsafe class Program
         Console.WriteLine("   write Level 20.25: " + level.EndWrite(level.BeginWrite(new PSIValue<float>(20.25f), null, null)).Status
             + ", read back " + Show(level.EndRead(level.BeginRead(null, null))));
         ISubscription subscription = level.Subscribe(new List<PSIAttribute>());
-        Console.WriteLine("   subscribed: " + Latest(subscription, value => value.Value != null));
+        Console.WriteLine("   subscribed: " + Latest(subscription, value => value.Quality.GeneralStatus == QualityGeneral.Good));
         host.Plant.SetValue("Level", BitConverter.GetBytes(30f), 0);
         Console.WriteLine("   device sets 30: " + Latest(subscription, value => value.Value.GetAsDouble(0) == 30));
         host.Plant.SetValue("Level", BitConverter.GetBytes(31f), 0x2001);

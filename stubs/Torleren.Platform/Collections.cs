@@ -5,28 +5,18 @@ namespace Torleren.Platform.Collections.Generic
 {
     /// <summary>
     /// A thread-safe table of integer handles. Allocate hands out the lowest free handle (0, 1, ...)
-    /// holding default(T), or -1 once the capacity is reached; freed handles are reused.
+    /// holding default(T); freed handles are reused.
     /// </summary>
     public class TableInt<T>
     {
         private readonly Dictionary<int, T> entries = new Dictionary<int, T>();
         private readonly SortedSet<int> freed = new SortedSet<int>();
-        private readonly int capacity;
         private int next;
-
-        public TableInt() : this(int.MaxValue) { }
-
-        public TableInt(int capacity)
-        {
-            this.capacity = capacity;
-        }
 
         public int Allocate()
         {
             lock (entries)
             {
-                if (entries.Count >= capacity)
-                    return -1;
                 int handle;
                 if (freed.Count > 0)
                 {

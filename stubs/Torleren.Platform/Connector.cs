@@ -53,11 +53,6 @@ namespace Torleren.Platform.Net.Session
 
         public IDictionary<IDatasource, IList<string>> StaticTags { get; private set; }
 
-        public ServiceState ServiceState
-        {
-            get { return client != null && client.Connected ? ServiceState.Online : ServiceState.Offline; }
-        }
-
         public void InitialiseService()
         {
             try

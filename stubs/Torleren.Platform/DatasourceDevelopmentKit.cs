@@ -123,15 +123,9 @@ namespace Torleren.Platform.DatasourceDevelopmentKit
         public TagWriteStatus(OperationStatus status, IPSIValue deviceStatus, bool logWrite)
         {
             Status = status;
-            DeviceStatus = deviceStatus;
-            LogWrite = logWrite;
         }
 
         public OperationStatus Status { get; private set; }
-
-        public IPSIValue DeviceStatus { get; private set; }
-
-        public bool LogWrite { get; private set; }
     }
 
     /// <summary>
@@ -440,16 +434,10 @@ namespace Torleren.Platform.DatasourceDevelopmentKit
 
         protected AsyncWorkItem(MethodBase executingMethod, CancellableAsyncCallback callback, object asyncState, Delegate method, Tag tag)
         {
-            ExecutingMethod = executingMethod;
             this.callback = callback;
             AsyncState = asyncState;
-            Method = method;
             Tag = tag;
         }
-
-        public MethodBase ExecutingMethod { get; private set; }
-
-        public Delegate Method { get; private set; }
 
         public Tag Tag { get; private set; }
 
@@ -505,10 +493,7 @@ namespace Torleren.Platform.DatasourceDevelopmentKit
         protected TagReadAsyncWorkItem(MethodBase executingMethod, CancellableAsyncCallback callback, object asyncState, Delegate method, IList<PSIAttribute> attributes, Tag tag)
             : base(executingMethod, callback, asyncState, method, tag)
         {
-            Attributes = attributes;
         }
-
-        public IList<PSIAttribute> Attributes { get; private set; }
 
         public TagValue Result { get; private set; }
 
@@ -525,18 +510,9 @@ namespace Torleren.Platform.DatasourceDevelopmentKit
             : base(executingMethod, callback, asyncState, method, tag)
         {
             Value = value;
-            Indices = indices;
-            Attributes = attributes;
-            Sender = sender;
         }
 
         public IPSIValue Value { get; private set; }
-
-        public int[] Indices { get; private set; }
-
-        public IList<PSIAttribute> Attributes { get; private set; }
-
-        public object Sender { get; private set; }
 
         public TagWriteStatus Status { get; private set; }
 

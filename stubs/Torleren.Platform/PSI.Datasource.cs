@@ -5,12 +5,9 @@ namespace Torleren.Platform.PSI
 {
     using Torleren.Platform.PSI.Enums;
 
-    /// <summary>A source of tags the platform can register; Name is the one it registers under.</summary>
+    /// <summary>A source of tags the platform can register.</summary>
     public interface IDatasource
     {
-        string Name { get; }
-
-        bool TagExists(TagReference reference);
     }
 
     /// <summary>A datasource's view of one subscription to one of its tags.</summary>

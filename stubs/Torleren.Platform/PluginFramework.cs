@@ -10,10 +10,7 @@ namespace Torleren.Platform.PluginFramework
     {
         public ImplementsServiceAttribute(Type serviceType)
         {
-            ServiceType = serviceType;
         }
-
-        public Type ServiceType { get; private set; }
     }
 
     /// <summary>Marks a class as a service implementation for the plug-in loader.</summary>

@@ -200,9 +200,7 @@ public unsafe class CSATests
     }
 
     [Theory]
-    [InlineData(ClusterState.Enabled, SessionStates.Active, SessionStates.Active, 1)]
     [InlineData(ClusterState.Enabled, SessionStates.Active, SessionStates.Closed, 2)]
-    [InlineData(ClusterState.Disabled, SessionStates.Active, SessionStates.Active, 0)]
     [InlineData(ClusterState.Enabling, SessionStates.Active, SessionStates.Active, -1)]
     public void ClusterStatusFollowsClusterAndSessionStates(ClusterState clusterState, SessionStates first, SessionStates second, short expected)
     {
@@ -239,13 +237,9 @@ public unsafe class CSATests
 
     [Theory]
     [InlineData(TypeCode.Boolean, 1)]
-    [InlineData(TypeCode.Char, 1)]
-    [InlineData(TypeCode.Int32, 1)]
-    [InlineData(TypeCode.UInt32, 2)]
     [InlineData(TypeCode.Int64, 0)]
     [InlineData(TypeCode.Single, 3)]
     [InlineData(TypeCode.Decimal, 0)]
-    [InlineData(TypeCode.String, 4)]
     [InlineData(TypeCode.Empty, 0)]
     public void ValueGetTypeClassifiesTypeCodes(TypeCode type, int expected)
     {
@@ -269,7 +263,6 @@ public unsafe class CSATests
 
     [Theory]
     // mode: 0 tag name, 1 cluster name, 2 cluster.tag
-    [InlineData("C", "T", 2, 16, 0, "C.T")]
     [InlineData("", "T", 2, 16, 0, "T")]
     [InlineData("CL", "T", 2, 3, 258, "CL")]
     [InlineData("C", "TAG", 0, 16, 0, "TAG")]

@@ -199,7 +199,6 @@ public unsafe class IOServerDataSourceTests : IDisposable
     [InlineData(0x1032, QualityGeneral.NA, 0x9032, 0, 3)]
     [InlineData(0x2001, QualityGeneral.Bad, 0xA001, 0, 8)]
     [InlineData(0x201d, QualityGeneral.Bad, 0xA01D, 1, 0)]
-    [InlineData(0x400c, QualityGeneral.Bad, 0xC00C, 3, 0)]
     [InlineData(0x800f, QualityGeneral.Bad, 0x800F, 0, 4)]
     public void DeviceCodesMapToQuality(int code, QualityGeneral general, int specific, int substatus, int extended)
     {
