@@ -35,7 +35,7 @@ typedef struct
 
 static Table tables[MAX_TABLES];
 static SAHooks hooks;
-static iconv_t toUtf8 = (iconv_t)-1, fromUtf8 = (iconv_t)-1;
+static iconv_t toUtf8, fromUtf8;
 static const char *openPath;
 static int keyWidth;
 static char empty[] = "";
@@ -58,11 +58,6 @@ short dbaInit(short handles, int ansiToOem)
     const char *codePage = ansiToOem ? OEM_CODE_PAGE : ANSI_CODE_PAGE;
     SASetupDefaultHooks(&hooks);
     hooks.FOpen = OpenHook;
-    if (toUtf8 != (iconv_t)-1)
-    {
-        iconv_close(toUtf8);
-        iconv_close(fromUtf8);
-    }
     toUtf8 = iconv_open("UTF-8", codePage);
     fromUtf8 = iconv_open(codePage, "UTF-8");
     return toUtf8 == (iconv_t)-1 || fromUtf8 == (iconv_t)-1;
@@ -70,10 +65,6 @@ short dbaInit(short handles, int ansiToOem)
 
 static DBFHandle OpenFile(const char *path, const char *access)
 {
-    if (hooks.FOpen == NULL)
-    {
-        dbaInit(1, 0);
-    }
     openPath = path;
     return DBFOpenLL(path, access, &hooks);
 }
@@ -246,7 +237,7 @@ short dbaGetFieldPtrs(short handle, char **fields, int count)
 short dbaZap(short handle)
 {
     Table *table = Get(handle);
-    unsigned char header[10], zero[4] = { 0, 0, 0, 0 }, end = 0x1A;
+    unsigned char zero[4] = { 0, 0, 0, 0 }, end = 0x1A;
     FILE *file;
     int headerLength, done;
     if (table == NULL)
@@ -257,8 +248,7 @@ short dbaZap(short handle)
     DBFClose(table->dbf);
     table->record = -1;
     file = fopen(table->path, "rb+");
-    done = file != NULL && fread(header, 1, sizeof header, file) == sizeof header &&
-           fseek(file, 4, SEEK_SET) == 0 && fwrite(zero, 1, 4, file) == 4 &&
+    done = file != NULL && fseek(file, 4, SEEK_SET) == 0 && fwrite(zero, 1, 4, file) == 4 &&
            fflush(file) == 0 && ftruncate(fileno(file), headerLength) == 0 &&
            fseek(file, headerLength, SEEK_SET) == 0 && fwrite(&end, 1, 1, file) == 1;
     if (file != NULL)

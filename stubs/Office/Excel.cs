@@ -184,11 +184,6 @@ namespace Microsoft.Office.Interop.Excel
             }
         }
 
-        public int Count
-        {
-            get { return workbooks.Count; }
-        }
-
         public IEnumerator<Workbook> GetEnumerator()
         {
             return workbooks.GetEnumerator();
@@ -344,26 +339,12 @@ namespace Microsoft.Office.Interop.Excel
         }
     }
 
-    public class ListObjects : IEnumerable<ListObject>
+    public class ListObjects
     {
-        private List<ListObject> listObjects = new List<ListObject>();
-
         public ListObject Add(XlListObjectSourceType SourceType, object Source, object LinkSource,
                               XlYesNoGuess XlListObjectHasHeaders, object Destination)
         {
-            ListObject listObject = new ListObject();
-            listObjects.Add(listObject);
-            return listObject;
-        }
-
-        public IEnumerator<ListObject> GetEnumerator()
-        {
-            return listObjects.GetEnumerator();
-        }
-
-        IEnumerator IEnumerable.GetEnumerator()
-        {
-            return listObjects.GetEnumerator();
+            return new ListObject();
         }
     }
 

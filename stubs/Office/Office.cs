@@ -52,7 +52,7 @@ namespace Microsoft.Office.Core
     }
 
     /// <summary>
-    /// The application's command bars, found by name or by 1-based position.
+    /// The application's command bars, found by name.
     /// </summary>
     public class CommandBars : IEnumerable<CommandBar>
     {
@@ -69,19 +69,7 @@ namespace Microsoft.Office.Core
 
         public CommandBar this[object Index]
         {
-            get
-            {
-                if (Index is string)
-                {
-                    return bars.Find(bar => bar.Name == (string)Index);
-                }
-                return bars[Convert.ToInt32(Index) - 1];
-            }
-        }
-
-        public int Count
-        {
-            get { return bars.Count; }
+            get { return bars.Find(bar => bar.Name == (string)Index); }
         }
 
         public IEnumerator<CommandBar> GetEnumerator()
@@ -100,7 +88,6 @@ namespace Microsoft.Office.Core
         private CommandBarControls controls = new CommandBarControls();
 
         public string Name { get; set; }
-        public MsoBarProtection Protection { get; set; }
         public bool Enabled { get; set; }
         public bool Visible { get; set; }
         public MsoBarPosition Position { get; set; }
@@ -139,11 +126,6 @@ namespace Microsoft.Office.Core
             return control;
         }
 
-        public int Count
-        {
-            get { return controls.Count; }
-        }
-
         public IEnumerator<CommandBarControl> GetEnumerator()
         {
             return controls.GetEnumerator();
@@ -160,8 +142,6 @@ namespace Microsoft.Office.Core
         public string Caption { get; set; }
         public string TooltipText { get; set; }
         public bool Enabled { get; set; } = true;
-        public int Priority { get; set; }
-        public bool Visible { get; set; } = true;
 
         /// <summary>
         /// Raised by SetFocus, for the host that shows the control.
@@ -184,7 +164,6 @@ namespace Microsoft.Office.Core
     public class CommandBarComboBox : CommandBarControl, _CommandBarComboBoxEvents_Event
     {
         private List<string> items = new List<string>();
-        private string text = "";
 
         public event _CommandBarComboBoxEvents_ChangeEventHandler Change;
 
@@ -205,25 +184,19 @@ namespace Microsoft.Office.Core
 
         public string Text
         {
-            get { return ListIndex > 0 ? items[ListIndex - 1] : text; }
-            set
-            {
-                text = value;
-                ListIndex = items.IndexOf(value) + 1;
-            }
+            get { return ListIndex > 0 ? items[ListIndex - 1] : ""; }
+            set { ListIndex = items.IndexOf(value) + 1; }
         }
 
         public void AddItem(string Text, object Index)
         {
-            int position = Index is int ? (int)Index - 1 : items.Count;
-            items.Insert(Math.Min(Math.Max(position, 0), items.Count), Text);
+            items.Insert((int)Index - 1, Text);
         }
 
         public void Clear()
         {
             items.Clear();
             ListIndex = 0;
-            text = "";
         }
 
         /// <summary>

@@ -1,9 +1,7 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
-using System.Windows.Forms;
 using Extensibility;
 using Microsoft.Office.Core;
 using ProjectDBFAddIn;
@@ -17,7 +15,6 @@ namespace ProjectDBFAddIn.Tests
     /// </summary>
     public class ConnectJobsTests : Fixture
     {
-        private static readonly (string, char, int)[] MasterFields = { ("NAME", 'C', 20), ("TITLE", 'C', 40), ("PATH", 'C', 120) };
         private readonly Excel.Application excel = new Excel.Application();
 
         private CommandBarComboBox PathCombo => (CommandBarComboBox)Control(0);
@@ -215,44 +212,6 @@ namespace ProjectDBFAddIn.Tests
         private object Value(int row, int column)
         {
             return ((object[,])Sheet().Cells[row, column].Value)[1, 1];
-        }
-
-        /// <summary>
-        /// Runs action, answering the dialogs it shows in turn: a file dialog with the path given,
-        /// a message box with the button named (OK when no answer is left); gives how many.
-        /// A file dialog is first moved to the path's folder: Mono's opens in the folder its config
-        /// last kept and warns when that one is gone. Each click runs after the tick, as the timer
-        /// does not tick while its handler runs, so a box the click shows is answered too.
-        /// </summary>
-        private static int Answer(Action action, params string[] answers)
-        {
-            Queue<string> queue = new Queue<string>(answers);
-            HashSet<Form> shown = new HashSet<Form>();
-            using (Timer timer = new Timer { Interval = 100 })
-            {
-                timer.Tick += (s, e) =>
-                {
-                    foreach (Form form in Application.OpenForms.Cast<Form>().Where(shown.Add).ToList())
-                    {
-                        string answer = queue.Count > 0 ? queue.Dequeue() : "OK";
-                        ComboBox fileName = form.Controls.OfType<ComboBox>().LastOrDefault(c => c.GetType() == typeof(ComboBox));
-                        Button button = fileName != null ? (Button)form.AcceptButton : form.Controls.OfType<Button>().Single(b => b.Text == answer);
-                        form.BeginInvoke((Action)(() =>
-                        {
-                            if (fileName != null)
-                            {
-                                fileName.Text = Path.GetDirectoryName(answer);
-                                button.PerformClick();
-                                fileName.Text = answer;
-                            }
-                            button.PerformClick();
-                        }));
-                    }
-                };
-                timer.Start();
-                action();
-            }
-            return shown.Count;
         }
     }
 }

@@ -19,6 +19,7 @@ namespace ProjectDBFAddIn.Tests
     {
         protected static readonly Encoding Ansi = Encoding.GetEncoding(1251);
         protected static readonly (string Name, char Type, int Width)[] Fields = { ("TAG", 'C', 8), ("VAL", 'N', 5), ("NOTE", 'C', 10) };
+        protected static readonly (string Name, char Type, int Width)[] MasterFields = { ("NAME", 'C', 20), ("TITLE", 'C', 40), ("PATH", 'C', 120) };
         protected readonly string dir = Path.Combine(Path.GetTempPath(), "pdbf" + Guid.NewGuid().ToString("N"));
 
         protected Fixture()
@@ -114,19 +115,35 @@ namespace ProjectDBFAddIn.Tests
         }
 
         /// <summary>
-        /// Runs action, closing each message box it shows; gives how many were shown.
+        /// Runs action, answering the dialogs it shows in turn: a file dialog with the path given,
+        /// a message box with the button named (OK when no answer is left); gives how many.
+        /// A file dialog is first moved to the path's folder: Mono's opens in the folder its config
+        /// last kept and warns when that one is gone. Each click runs after the tick, as the timer
+        /// does not tick while its handler runs, so a box the click shows is answered too.
         /// </summary>
-        protected static int Boxes(Action action)
+        protected static int Answer(Action action, params string[] answers)
         {
+            Queue<string> queue = new Queue<string>(answers);
             HashSet<Form> shown = new HashSet<Form>();
             using (Timer timer = new Timer { Interval = 100 })
             {
                 timer.Tick += (s, e) =>
                 {
-                    foreach (Form form in Application.OpenForms.Cast<Form>().ToList())
+                    foreach (Form form in Application.OpenForms.Cast<Form>().Where(shown.Add).ToList())
                     {
-                        shown.Add(form);
-                        form.Close();
+                        string answer = queue.Count > 0 ? queue.Dequeue() : "OK";
+                        ComboBox fileName = form.Controls.OfType<ComboBox>().LastOrDefault(c => c.GetType() == typeof(ComboBox));
+                        Button button = fileName != null ? (Button)form.AcceptButton : form.Controls.OfType<Button>().Single(b => b.Text == answer);
+                        form.BeginInvoke((Action)(() =>
+                        {
+                            if (fileName != null)
+                            {
+                                fileName.Text = Path.GetDirectoryName(answer);
+                                button.PerformClick();
+                                fileName.Text = answer;
+                            }
+                            button.PerformClick();
+                        }));
                     }
                 };
                 timer.Start();

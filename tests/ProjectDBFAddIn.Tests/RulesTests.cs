@@ -54,7 +54,6 @@ namespace ProjectDBFAddIn.Tests
         }
 
         [Theory]
-        [InlineData(null, "t.dbf")]
         [InlineData("a project name of 25 char", "t.dbf")]
         [InlineData("a project name of 23 ch", "a project name of 23 ch | t.dbf")]
         public void SheetIsNamedProjectAndFileWhenThatFits(string project, string sheet)

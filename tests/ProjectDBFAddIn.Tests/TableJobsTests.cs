@@ -9,13 +9,11 @@ namespace ProjectDBFAddIn.Tests
 {
     public class TableJobsTests : Fixture
     {
-        private static readonly (string, char, int)[] Master = { ("NAME", 'C', 20), ("TITLE", 'C', 40), ("PATH", 'C', 120) };
-
         [Fact]
         public void ProjectsAreListedFromMasterByTitleElseNameWithExistingPaths()
         {
             string alpha = Dir("alpha"), beta = Dir("beta");
-            SCADAProjects projects = new SCADAProjects(Table("master.dbf", Master,
+            SCADAProjects projects = new SCADAProjects(Table("master.dbf", MasterFields,
                 new[] { "A", "Alpha", alpha }, new[] { "B", "", beta }, new[] { "C", "Gone", Path.Combine(dir, "gone") }));
 
             projects.RetrieveProjectsList();
@@ -65,12 +63,12 @@ namespace ProjectDBFAddIn.Tests
             using (new FileStream(path, FileMode.Open, FileAccess.ReadWrite, FileShare.Read))
             {
                 AddInWorkbook wb = null;
-                Assert.Equal(1, Boxes(() => wb = Open(path)));
+                Assert.Equal(1, Answer(() => wb = Open(path)));
                 Assert.True(wb.ReadOnly);
                 Assert.Equal("t.dbf RO", Sheet(wb).Name);
 
                 Sheet(wb).Cells[2, 3].Value = "y";
-                Assert.Equal(1, Boxes(() => Assert.False(wb.Save(false))));
+                Assert.Equal(1, Answer(() => Assert.False(wb.Save(false))));
             }
             Assert.Equal("x", Cells(Open(path), 2, 3)[5]);
         }
@@ -109,7 +107,7 @@ namespace ProjectDBFAddIn.Tests
             AddInWorkbook wb = Open(path);
             Sheet(wb).Cells[row, column].Value = value;
 
-            Assert.Equal(1, Boxes(() => Assert.False(wb.Save(false))));
+            Assert.Equal(1, Answer(() => Assert.False(wb.Save(false))));
 
             wb.Dispose();
             Assert.Equal(before, File.ReadAllBytes(path));

@@ -1,14 +1,16 @@
-// Stand-in for the Excel program: a window that creates the COM add-ins of an assembly by their
+// Stand-in for the Excel program: a window that registers and creates the COM add-ins of an assembly by their
 // ProgId and connects them, shows their command bars as toolbars and the active worksheet as a
 // grid, and raises the application's workbook events from its File and Window menus.
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using Extensibility;
 using Microsoft.Office.Core;
+using Microsoft.Win32;
 using Excel = Microsoft.Office.Interop.Excel;
 
 namespace ExcelHost
@@ -28,6 +30,20 @@ namespace ExcelHost
         public static void Main(string[] args)
         {
             System.Windows.Forms.Application.Run(new HostForm(args[0]));
+        }
+
+        /// <summary>
+        /// Registers the add-in's class as `regasm /codebase` does before Excel can load it, so that
+        /// the add-in finds its install folder through its CLSID.
+        /// </summary>
+        private static void Register(Type type, string addInPath)
+        {
+            using (RegistryKey clsid = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Classes\CLSID\" + type.GUID.ToString("B").ToUpperInvariant()))
+            using (RegistryKey server = clsid.CreateSubKey("InprocServer32"))
+            {
+                clsid.SetValue("", type.FullName);
+                server.SetValue("CodeBase", new Uri(Path.GetFullPath(addInPath)).AbsoluteUri);
+            }
         }
 
         /// <summary>
@@ -51,6 +67,7 @@ namespace ExcelHost
             {
                 if (type.IsDefined(typeof(ProgIdAttribute), false) && typeof(IDTExtensibility2).IsAssignableFrom(type))
                 {
+                    Register(type, addInPath);
                     IDTExtensibility2 addIn = (IDTExtensibility2)Activator.CreateInstance(type);
                     addIn.OnConnection(application, ext_ConnectMode.ext_cm_Startup, addIn, ref custom);
                     addIns.Add(addIn);
@@ -153,7 +170,6 @@ namespace ExcelHost
             foreach (KeyValuePair<CommandBarControl, ToolStripItem> pair in controls)
             {
                 pair.Value.Enabled = pair.Key.Enabled;
-                pair.Value.Visible = pair.Key.Visible;
                 pair.Value.ToolTipText = pair.Key.TooltipText;
                 CommandBarComboBox combo = pair.Key as CommandBarComboBox;
                 if (combo != null)
