@@ -3,9 +3,8 @@
  * 005), for running under Mono on Linux.
  *
  * It holds the path of the product INI (Torleren.ini beside this library until one is set), tells
- * whether that file can be read, gives the product folders and reads [section] key values from the
- * INI. The bin folder is this library's folder; the log, data, config and user folders are the
- * INI's folder.
+ * whether that file can be read, gives the product's log and config folders (the INI's folder) and
+ * reads [section] key values from the INI.
  */
 #define _GNU_SOURCE
 #include <ctype.h>
@@ -72,16 +71,8 @@ int GetTorlerenIniFilePath(char *anIniFilePath, int aCapacity)
     return CopyOut(IniPath(), anIniFilePath, aCapacity);
 }
 
-int GetTorlerenBinFolder(char *aTorlerenBinFolder, int aCapacity)
-{
-    char folder[PATH_MAX];
-    return CopyOut(LibraryFolder(folder), aTorlerenBinFolder, aCapacity);
-}
-
 int GetTorlerenLogFolder(char *aLogsFolder, int aCapacity) { return IniFolder(aLogsFolder, aCapacity); }
-int GetDataFolder(char *aDataFolder, int aCapacity) { return IniFolder(aDataFolder, aCapacity); }
 int GetConfigFolder(char *aConfigFolder, int aCapacity) { return IniFolder(aConfigFolder, aCapacity); }
-int GetUserFolder(char *aUserFolder, int aCapacity) { return IniFolder(aUserFolder, aCapacity); }
 
 static char *Trim(char *s)
 {

@@ -20,7 +20,6 @@
  *     restart             send WM_RESTARTPROCESS
  *     message <text>      send a verbose message
  *     error <text>        send a verbose error message
- *     gas <percent>       send a verbose gas %
  * RsCite32.exe -m<mode> -I"<ini>" -H<pid>: only logs its arguments; it logs off, reboots or powers
  *   off nothing.
  * Each program appends what it does to ProductProcesses.log in its folder.
@@ -154,8 +153,6 @@ static int RunCommands(int *silent)
             Verbose(VERBOSE_MSG, 0, argument);
         else if (strcmp(line, "error") == 0)
             Verbose(VERBOSE_ERRMSG, 0, argument);
-        else if (strcmp(line, "gas") == 0)
-            Verbose(VERBOSE_GAS, atoi(argument), "");
     }
     fclose(file);
     return running;

@@ -12,49 +12,24 @@ namespace Torleren.PelnoVik.RuntimeConfiguration
     }
 
     /// <summary>
-    /// One runtime component of this machine, run on a zero-based CPU.
+    /// One runtime component of this machine, run on a zero-based CPU; a client has no cluster.
     /// </summary>
     public class TorlerenComponentWrapper
     {
+        private readonly string cluster;
+        private readonly string name;
         private readonly int cpu;
 
-        public TorlerenComponentWrapper(int cpu)
+        public TorlerenComponentWrapper(string cluster, string name, int cpu)
         {
+            this.cluster = cluster;
+            this.name = name;
             this.cpu = cpu;
         }
 
         public int GetCPU()
         {
             return cpu;
-        }
-    }
-
-    public class TorlerenClientWrapper : TorlerenComponentWrapper
-    {
-        private readonly string name;
-
-        public TorlerenClientWrapper(string name, int cpu) : base(cpu)
-        {
-            this.name = name;
-        }
-
-        public string GetName()
-        {
-            return name;
-        }
-    }
-
-    public class TorlerenServerWrapper : TorlerenComponentWrapper
-    {
-        private readonly string cluster;
-        private readonly string name;
-        private readonly ServerTypeWrapper type;
-
-        public TorlerenServerWrapper(string cluster, string name, ServerTypeWrapper type, int cpu) : base(cpu)
-        {
-            this.cluster = cluster;
-            this.name = name;
-            this.type = type;
         }
 
         public string GetCluster()
@@ -65,6 +40,23 @@ namespace Torleren.PelnoVik.RuntimeConfiguration
         public string GetName()
         {
             return name;
+        }
+    }
+
+    public class TorlerenClientWrapper : TorlerenComponentWrapper
+    {
+        public TorlerenClientWrapper(string name, int cpu) : base(string.Empty, name, cpu)
+        {
+        }
+    }
+
+    public class TorlerenServerWrapper : TorlerenComponentWrapper
+    {
+        private readonly ServerTypeWrapper type;
+
+        public TorlerenServerWrapper(string cluster, string name, ServerTypeWrapper type, int cpu) : base(cluster, name, cpu)
+        {
+            this.type = type;
         }
 
         /// <summary>
@@ -79,30 +71,16 @@ namespace Torleren.PelnoVik.RuntimeConfiguration
 
     public class TorlerenConnectorWrapper : TorlerenComponentWrapper
     {
-        private readonly string cluster;
-        private readonly string name;
         private readonly bool isInternal;
 
-        public TorlerenConnectorWrapper(string cluster, string name, bool isInternal, int cpu) : base(cpu)
+        public TorlerenConnectorWrapper(string cluster, string name, bool isInternal, int cpu) : base(cluster, name, cpu)
         {
-            this.cluster = cluster;
-            this.name = name;
             this.isInternal = isInternal;
         }
 
         public bool GetInternal()
         {
             return isInternal;
-        }
-
-        public string GetCluster()
-        {
-            return cluster;
-        }
-
-        public string GetName()
-        {
-            return name;
         }
     }
 }

@@ -9,21 +9,15 @@ namespace Torleren.PelnoVik.RuntimeConfiguration
     /// </summary>
     public static class TorlerenParameterWrapper
     {
-        private static bool initialised = false;
-
         /// <summary>
         /// Set once a SystemConfigurationWrapper has loaded the INI; reads before that throw
         /// NotInitialisedException.
         /// </summary>
-        internal static bool Initialised
-        {
-            get { return initialised; }
-            set { initialised = value; }
-        }
+        internal static bool Initialised = false;
 
         public static string GetEnvStr(string section, string key, string defaultValue)
         {
-            if (!initialised)
+            if (!Initialised)
             {
                 throw new NotInitialisedException();
             }
