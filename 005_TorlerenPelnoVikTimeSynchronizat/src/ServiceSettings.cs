@@ -22,11 +22,6 @@ namespace Torleren.PelnoVik.TimeSynchronization.Configuration
 
         public ServiceSettings(ServiceSettings fromSettings)
         {
-            if (fromSettings == null)
-            {
-                throw new ArgumentNullException("fromSettings");
-            }
-
             _registrySettings = new ServiceRegistrySettings(fromSettings._registrySettings);
             _fileSettings = new ServiceFileSettings(fromSettings._fileSettings);
         }

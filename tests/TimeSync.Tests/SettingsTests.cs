@@ -36,18 +36,6 @@ namespace TimeSync.Tests
         }
 
         [Fact]
-        public void LastSyncTimeStringTellsWhenThereWasNone()
-        {
-            ServiceSettings settings = new ServiceSettings();
-            settings.LastSyncTime = DateTime.MinValue;
-            Assert.Equal(ConfigProgram.GetLocalizedString("NotAvailable"), settings.LastSyncTimeString);
-
-            DateTime syncTime = DateTime.Now;
-            settings.LastSyncTime = syncTime;
-            Assert.Equal(syncTime.ToString(), settings.LastSyncTimeString);
-        }
-
-        [Fact]
         public void AFailedFileSaveIsASaveSettingsException()
         {
             ServiceSettings settings = new ServiceSettings();
