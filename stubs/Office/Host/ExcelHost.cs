@@ -55,7 +55,6 @@ namespace ExcelHost
             Width = 1200;
             Height = 700;
             grid.Dock = DockStyle.Fill;
-            grid.CellValueChanged += CellValueChanged;
             grid.CellEnter += CellEnter;
             Controls.Add(grid);
             StatusStrip sheetTabs = new StatusStrip();
@@ -139,6 +138,7 @@ namespace ExcelHost
         private void Act(Action action)
         {
             grid.EndEdit();
+            WriteGrid();
             try
             {
                 action();
@@ -222,11 +222,23 @@ namespace ExcelHost
             showing = false;
         }
 
-        private void CellValueChanged(object sender, DataGridViewCellEventArgs e)
+        /// <summary>
+        /// Writes the cells the user changed into the shown sheet. This is done before each action
+        /// rather than on CellValueChanged, which Mono's grid raises for the first cell typed into
+        /// its new row before that cell holds the value.
+        /// </summary>
+        private void WriteGrid()
         {
-            if (!showing && shownSheet != null)
+            for (int row = 0; shownSheet != null && row < grid.RowCount; row++)
             {
-                shownSheet.Cells[e.RowIndex + 1, e.ColumnIndex + 1].Value = grid[e.ColumnIndex, e.RowIndex].Value;
+                for (int column = 0; column < grid.ColumnCount; column++)
+                {
+                    Excel.Range cell = shownSheet.Cells[row + 1, column + 1];
+                    if (Convert.ToString(((object[,])cell.Value)[1, 1]) != Convert.ToString(grid[column, row].Value))
+                    {
+                        cell.Value = grid[column, row].Value;
+                    }
+                }
             }
         }
 
