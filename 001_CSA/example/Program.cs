@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using Torleren.Platform.Net.Session;
 using Torleren.Platform.PSI;
@@ -74,7 +75,9 @@ internal static unsafe class Program
             Module1.__LicensedTags_AddRequiredSize(host.Licensing, each, false);
             Console.Write(" " + each.Reference + " -> " + Module1.__LicensedTags_GetRequiredSize(host.Licensing));
         }
-        Console.WriteLine();
+        plain.SetProperties(new List<PropertyId> { (PropertyId)Module1.LicensedPropertyId }, new TypeDescriptor(TypeCode.Int32, 3));
+        Module1.__DispatchMessages();
+        Console.WriteLine(", " + plain.Reference + " made a licensed array of 3, pumped -> " + Module1.__LicensedTags_GetRequiredSize(host.Licensing));
 
         ClusterTag evented = c1.ResolveTag("E1", new TypeDescriptor(TypeCode.Int32));
         evented.Value = new TagValue(new PSIValue<int>(9), Quality.GoodGeneral, new Timestamp(0L));

@@ -335,7 +335,7 @@ internal unsafe partial class Module1
                 newBuff.hSubscription = -1;
                 newBuff.eventType = SubsEvent.S_LICENSING;
                 newBuff.fnCallBack = 0;
-                newBuff.pInst = null;
+                newBuff.pInst = __inst;
 
                 __SubsMap(__inst).Add(iRef, newBuff);
                 tag.OnPropertyChanged += new EventHandler<PropertyChangedEventArgs>(newBuff.SubsEventFired<PropertyChangedEventArgs>);

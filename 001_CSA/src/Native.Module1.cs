@@ -160,8 +160,9 @@ internal unsafe partial class Module1
         __RootFree((byte*)msg + 12);
     }
 
-    // The window procedure: hands every posted event and finished async operation to its native
-    // callback (unless it was cleared), then releases the message as its owner. Returns how many were handled.
+    // The window procedure: hands every posted licensing event to the LicensedTags block that hooked
+    // the tag (its pInst), every other event and finished async operation to its native callback
+    // (unless it was cleared), then releases the message as its owner. Returns how many were handled.
     internal static int __DispatchMessages()
     {
         int handled = 0;
@@ -169,7 +170,9 @@ internal unsafe partial class Module1
         while (hWindow != null && hWindow.TryDequeue(out p))
         {
             CSA.EventBuffer evt = __RootGet<CSA.EventBuffer>((byte*)p + 12);
-            if (evt.fnCallBack != 0)
+            if (evt.eventType == SubsEvent.S_LICENSING)
+                __LicensedTags_UpdateRequiredSize((CSA.LicensedTags*)evt.pInst, evt);
+            else if (evt.fnCallBack != 0)
                 Marshal.GetDelegateForFunctionPointer<CSACallBack>((IntPtr)evt.fnCallBack)(evt.pInst, evt.hSubscription);
             CleanMsg((CSA.CSAToPSI.TorlerenPSIMessage*)p);
             delete((void*)p);

@@ -149,8 +149,8 @@ namespace ProjectDBFAddIn
 	    }
 
         /// <summary>
-        /// Does nothing when no index sits beside the old table. The index path lowercases the
-        /// whole path, so "C:\Data\T.DBF" gives "c:\data\t.ndx".
+        /// Does nothing when no index sits beside the old table: its name with the extension
+        /// .ndx, so "C:\Data\T.DBF" gives "C:\Data\T.ndx".
         /// </summary>
         private void Reindex( string oldPath, string newPath )
         {
@@ -158,7 +158,7 @@ namespace ProjectDBFAddIn
             Close();
 
             //check looks like index is exists
-            if ( System.IO.File.Exists( oldPath.ToLower().Replace( ".dbf", ".ndx" ) ) )
+            if ( System.IO.File.Exists( System.IO.Path.ChangeExtension( oldPath, ".ndx" ) ) )
             {
                 ProjectDBFAddIn.InitDBFSingleton.Init();
 

@@ -37,7 +37,7 @@ namespace ProjectDBFAddIn
         {
             this.tables.Clear();
             //получить список dbf-файлов
-            string[] tableFiles = Directory.GetFiles(fullPath, "*.dbf");
+            string[] tableFiles = Array.FindAll(Directory.GetFiles(fullPath), f => f.EndsWith(".dbf", StringComparison.OrdinalIgnoreCase));
             if (tableFiles != null)
             {
                 //запихнуть в Dictionary

@@ -325,23 +325,25 @@ public unsafe class CSATests
     }
 
     [Fact]
-    public void LicensedSizeOnlyGrowsAndEvictedTagsKeepTheirShare()
+    public void PumpedPropertyChangesGrowTheLicensedSizeAndAnEvictedTagIsUnhookedKeepingItsShare()
     {
         string name;
         ClusterTag tag = NewCluster(out name).ResolveTag("U", new TypeDescriptor(TypeCode.Int32));
-        Dictionary<TagReference, CSA.EventBuffer> hooked = Module1.__SubsMap(host.Licensing);
+        Module1.__DispatchMessages();
         int start = Module1.__LicensedTags_GetRequiredSize(host.Licensing);
-        Module1.__LicensedTags_AddRequiredSize(host.Licensing, tag, true);
-        CSA.EventBuffer buffer = hooked[tag.Reference];
+        Module1.__LicensedTags_AddRequiredSize(host.Licensing, tag, false);
 
-        tag.SetProperties(new List<PropertyId> { (PropertyId)Module1.LicensedPropertyId }, new TypeDescriptor(TypeCode.Int32, 4));
-        Module1.__LicensedTags_UpdateRequiredSize(host.Licensing, buffer);
-        Assert.Equal(start + 4, Module1.__LicensedTags_GetRequiredSize(host.Licensing));
+        tag.SetProperties(new List<PropertyId> { (PropertyId)Module1.LicensedPropertyId }, new TypeDescriptor(TypeCode.Int32, 3));
+        Assert.Equal(start, Module1.__LicensedTags_GetRequiredSize(host.Licensing));
+        Assert.Equal(1, Module1.__DispatchMessages());
+        Assert.Equal(start + 3, Module1.__LicensedTags_GetRequiredSize(host.Licensing));
 
         tag.SetProperties(new List<PropertyId>(), new TypeDescriptor(TypeCode.Int32));
         tag.Evict();
-        Module1.__LicensedTags_UpdateRequiredSize(host.Licensing, buffer);
-        Assert.Equal(start + 4, Module1.__LicensedTags_GetRequiredSize(host.Licensing));
-        Assert.False(hooked.ContainsKey(tag.Reference));
+        Assert.Equal(2, Module1.__DispatchMessages());
+        Assert.Equal(start + 3, Module1.__LicensedTags_GetRequiredSize(host.Licensing));
+        Assert.False(Module1.__SubsMap(host.Licensing).ContainsKey(tag.Reference));
+        tag.SetProperties(tag.Properties, new TypeDescriptor(TypeCode.Int32, 9));
+        Assert.Equal(0, Module1.__DispatchMessages());
     }
 }

@@ -25,7 +25,7 @@ namespace ProjectDBFAddIn.Tests
         [Fact]
         public void TablesAreListedByFriendlyNameLessExcludedOnes()
         {
-            foreach (string name in new[] { "accums.dbf", "tsdig.dbf", "mine.dbf", "hidden.dbf" })
+            foreach (string name in new[] { "accums.dbf", "TSDIG.DBF", "mine.dbf", "HIDDEN.DBF" })
             {
                 Table(name, Fields);
             }
@@ -78,7 +78,7 @@ namespace ProjectDBFAddIn.Tests
         [InlineData(AddInSettings.SaveSettings.SaveOnly, false)]
         public void SaveWritesTheEditsAndReindexesWhenTheModeSaysSo(AddInSettings.SaveSettings mode, bool reindexed)
         {
-            string path = Table("t.dbf", Fields, new[] { "B", "1", "Привет" }, new[] { "A", "2", "y" });
+            string path = Table(Path.Combine(Dir("Mixed"), "t.dbf"), Fields, new[] { "B", "1", "Привет" }, new[] { "A", "2", "y" });
             Index(path, "TAG");
             AddInSettings.SetSaveDBFSettings(mode);
             AddInWorkbook wb = Open(path);
@@ -116,8 +116,9 @@ namespace ProjectDBFAddIn.Tests
         [Fact]
         public void SaveAsWritesANewFileAndMovesTheLock()
         {
-            string path = Table("t.dbf", Fields, new[] { "A", "1", "x" });
+            string path = Table(Path.Combine(Dir("Mixed"), "t.dbf"), Fields, new[] { "A", "1", "x" });
             string copy = Path.Combine(dir, "copy.dbf");
+            Index(path, "TAG");
             AddInWorkbook wb = Open(path);
             Sheet(wb).Cells[2, 3].Value = "new";
 
@@ -130,6 +131,7 @@ namespace ProjectDBFAddIn.Tests
             wb.Dispose();
             Assert.Equal("new", Cells(Open(copy), 2, 3)[5]);
             Assert.Equal("x", Cells(Open(path), 2, 3)[5]);
+            Assert.Equal(new[] { "A@1" }, IndexKeys(copy));
         }
 
         [Fact]
