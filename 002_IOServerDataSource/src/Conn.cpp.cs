@@ -46,8 +46,8 @@ internal partial class ConnectorModule
     }
 
     /// <summary>
-    /// Returns the StartConnector result, ConnectorNotStarted if it throws, or a socket-derived
-    /// code when a nested SocketException is found.
+    /// Returns the StartConnector result, ConnectorNotStarted if it or the device's registration
+    /// throws, or a socket-derived code when a nested SocketException is found.
     /// </summary>
     internal static unsafe short StartAlarmConnector(AlarmConnectorWrapper* toConnect)
     {
@@ -92,6 +92,7 @@ internal partial class ConnectorModule
         }
         catch (Exception)
         {
+            iRC = ConnectorNotStarted;
         }
         return iRC;
     }

@@ -246,6 +246,8 @@ public unsafe class IOServerDataSourceTests : IDisposable
         {
             File.Delete(store);
         }
+        host.Alarms.Name = null;
+        Assert.Equal(256, ConnectorModule.StartAlarmConnector(host.Alarm));
         host.Platform.Stop();
         Assert.Equal(1341, ConnectorModule.StartIOServerConnector(host.NewIOServerWrapper(new Connector("localhost", Host.RefusedPort()))));
         Assert.Equal(1341, ConnectorModule.StartAlarmConnector(host.Alarm));
