@@ -22,6 +22,7 @@ namespace ProjectDBFAddIn
             if (addInKey != null)
             {
                 int? translateOurselvesFlag = RegistryUtils.GetDwordValue(addInKey, "AnsiToOem");
+                addInKey.Close();
                 if (translateOurselvesFlag != null && ((int)translateOurselvesFlag > 0))
                 {
                     translateAnsiToOemIsNeeded = true;
@@ -48,6 +49,7 @@ namespace ProjectDBFAddIn
             if (addInKey != null)
             {
                 int? doReindex = RegistryUtils.GetDwordValue(addInKey, ReindexKey);
+                addInKey.Close();
                 if (doReindex != null)
                 {
                     if ((int)doReindex == 0 && ((int?)doReindex != null))

@@ -83,7 +83,9 @@ namespace ProjectDBFAddIn
         protected virtual void Dispose(bool disposing)
         {
             if (disposing) {
-                table.Dispose() ;
+                if (table != null) {
+                    table.Dispose() ;
+                }
                 if (fs != null) {
                     fs.Dispose() ;
                 }

@@ -816,10 +816,14 @@ namespace ProjectDBFAddIn
         // register new file in dictionary
         private void AddOpenedFile(string fileName, bool isReadOnly)
         {
-            // Re-registering a name replaces the old entry; any stream the old entry held is not
-            // closed here.
+            // Re-registering a name replaces the old entry; any stream the old entry held is
+            // closed first.
             if (files.ContainsKey(fileName))
             {
+                if (files[fileName].fs != null)
+                {
+                    files[fileName].fs.Close();
+                }
                 files.Remove(fileName);
             }
 

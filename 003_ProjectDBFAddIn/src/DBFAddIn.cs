@@ -178,8 +178,8 @@ namespace ProjectDBFAddIn
         }
         protected InitDBFSingleton()
         {
-            // It starts at zero so that an exception from the unmanaged call is only logged and
-            // treated as success; only a nonzero return code throws.
+            // An exception from the unmanaged call is logged and rethrown, and a nonzero return
+            // code throws, so in both cases the next Init tries again.
             short errorCode = 0;
             try
             {
@@ -189,6 +189,7 @@ namespace ProjectDBFAddIn
             {
                 string message = String.Format("Exception during call to unmanaged code: {0}", e.Message);
                 LogMessenger.SourceCodeRefMessage(message);
+                throw;
             }
             if (errorCode != 0)
             {

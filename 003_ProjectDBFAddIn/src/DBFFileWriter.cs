@@ -59,12 +59,13 @@ namespace ProjectDBFAddIn
             // Sits beside the target, for example "out.dbf" becomes "out.dbf.tmp".
             temporaryPath = newPath + ".tmp";
 
+            // Closes a handle left by an earlier transaction before the copy overwrites its file
+            // and dbaOpen overwrites hFile.
+            Close();
+
             // Copying keeps the source's field layout, and zapping then drops its records.
             // Overwrite replaces a stale temporary file.
             File.Copy( originalPath, temporaryPath, true );
-
-            // Closes a handle left by an earlier transaction before dbaOpen overwrites hFile.
-            Close();
 
             ProjectDBFAddIn.InitDBFSingleton.Init();
 

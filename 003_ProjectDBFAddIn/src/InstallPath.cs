@@ -23,11 +23,15 @@ namespace ProjectDBFAddIn
             if (key != null)
             {
                 result = FindThroughCLSID(key);
+                key.Close();
                 if (result == null)
                 {
                     key = RegistryUtils.RegistrySubkeyOpen(Registry.CurrentUser, path, false);
                     if (key != null)
+                    {
                         result = FindThroughCLSID(key);
+                        key.Close();
+                    }
                 }
             }
 

@@ -20,7 +20,13 @@ namespace ProjectDBFAddIn
                 {
                     return null;
                 }
-                resultRoot = RegistrySubkeyOpen(resultRoot, subkeyName, create);
+                RegistryKey subkey = RegistrySubkeyOpen(resultRoot, subkeyName, create);
+                // An intermediate key is closed once its subkey is open; the root is the caller's.
+                if (resultRoot != root && subkey != resultRoot)
+                {
+                    resultRoot.Close();
+                }
+                resultRoot = subkey;
             }
             return resultRoot;
         }

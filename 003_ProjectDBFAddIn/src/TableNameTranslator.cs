@@ -21,7 +21,7 @@ namespace ProjectDBFAddIn
                 return tableName;
             }
             //искать его в локализованных ресурсах
-            string resKey = sa[0].ToLower() + "_dbf";
+            string resKey = System.IO.Path.GetFileNameWithoutExtension(tableName).ToLower() + "_dbf";
             // A null from the resource manager means no resource for this table.
             string friendlyName = AddInResources.ResourceManager.GetString(resKey, AddInResources.Culture);
             if (friendlyName != null)

@@ -71,6 +71,8 @@ namespace ProjectDBFAddIn.Tests
                 Assert.Equal(1, Answer(() => Assert.False(wb.Save(false))));
             }
             Assert.Equal("x", Cells(Open(path), 2, 3)[5]);
+            File.WriteAllText(Path.Combine(dir, "bad.dbf"), "not a table");
+            Assert.Equal(1, Answer(() => Assert.Null(Open(Path.Combine(dir, "bad.dbf")))));
         }
 
         [Theory]
