@@ -42,14 +42,16 @@ namespace Torleren.PelnoVik.RuntimeManager
 		}
 
 		/// <summary>
-		/// Flushes and takes the trace listener off the shared list, then stops the warning thread.
-		/// Errors are ignored so this can run from the finalizer.
+		/// Flushes and takes its own trace listener off the shared list, then stops the warning
+		/// thread. Errors are ignored so this can run from the finalizer.
 		/// </summary>
 		public void Dispose()
 		{
 			try
 			{
-				if (textListener != null)
+				// Only the instance that added the listener has a file name; one that reused
+				// another's leaves it in place.
+				if (textListener != null && logFileNameFull != null)
 				{
 					System.Diagnostics.Trace.Listeners.Remove(textListener);
 					textListener.Flush();
@@ -121,7 +123,8 @@ namespace Torleren.PelnoVik.RuntimeManager
 
 		/// <summary>
 		/// Queues the message and starts a dialog thread only if none is running; a running thread
-		/// will show it as well.
+		/// will show it as well. Both are done under the queue's lock, so the dialog thread is the
+		/// only one that takes from the queue.
 		/// </summary>
 		public void NonModalWarning(string message)
 		{
@@ -130,19 +133,19 @@ namespace Torleren.PelnoVik.RuntimeManager
             lock (nonModalMessages)
             {
                 nonModalMessages.Enqueue(message);
-            }
 
-			if (nonModalThread == null || !nonModalThread.IsAlive)
-			{
-				try
+				if (nonModalThread == null || !nonModalThread.IsAlive)
 				{
-					nonModalThread = new System.Threading.Thread(new System.Threading.ThreadStart(warningDialog));
-					nonModalThread.Start();
+					try
+					{
+						nonModalThread = new System.Threading.Thread(new System.Threading.ThreadStart(warningDialog));
+						nonModalThread.Start();
+					}
+					catch (Exception)
+					{
+					}
 				}
-				catch (Exception)
-				{
-				}
-			}
+            }
 		}
 
 		public void ShowError(string message)

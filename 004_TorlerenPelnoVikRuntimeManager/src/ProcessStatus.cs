@@ -88,9 +88,11 @@ namespace Torleren.PelnoVik.RuntimeManager
 
 						// An error message kept by VerboseErrMsg survives state changes until a
 						// Stopping or VerboseOpen message clears keepMessage.
-						if(!keepMessage)
+						if(!keepMessage && message != string.Empty)
 						{
 							message			= string.Empty;
+
+							onMessageChanged(EventArgs.Empty);
 						}
 					}
 				}

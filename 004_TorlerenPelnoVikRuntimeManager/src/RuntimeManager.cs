@@ -158,7 +158,8 @@ namespace Torleren.PelnoVik.RuntimeManager
         [STAThread]
         public static void Main(string[] args)
         {            
-            // Startup exceptions are swallowed so the event log below is still disposed.
+            // Startup exceptions are logged and shown here, so the event log below is still
+            // disposed.
             try
             {
                 Instance.StartupNextInstance += new Microsoft.VisualBasic.ApplicationServices.StartupNextInstanceEventHandler(crmStartupNextInstance);
@@ -167,8 +168,10 @@ namespace Torleren.PelnoVik.RuntimeManager
                 Instance.MainForm.Load += new EventHandler(crmGuiLoad);                
                 Instance.Run(args);   
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                Instance.EventLog.Error(ex.Message);
+                Instance.EventLog.ShowError(ex.Message);
             }
 
             try

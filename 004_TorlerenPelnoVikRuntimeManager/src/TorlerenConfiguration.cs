@@ -543,9 +543,9 @@ namespace Torleren.PelnoVik.RuntimeManager
         private int processorAffinityToCpu(IntPtr affinity)
         {
             int cpu = 0;
-            int aff = affinity.ToInt32();
+            long aff = affinity.ToInt64();
 
-            // A zero mask yields CPU 0. ToInt32 can overflow on a 64-bit mask above 32 bits.
+            // A zero mask yields CPU 0.
             while (aff != 0 && (aff & 0x01) == 0)
             {
                 aff >>= 1;

@@ -45,6 +45,9 @@ namespace Torleren.PelnoVik.RuntimeManager
 
 		private Thread exitThread;
 
+		// Guards the manager's processor affinity while a child is started on its CPU
+		private static readonly object affinityLock = new object();
+
 		// constants
 		private readonly char textSeperator	= ',';
 		#endregion
@@ -211,8 +214,8 @@ namespace Torleren.PelnoVik.RuntimeManager
 				try
 				{
 					// Reads the Id even after detaching, so the last known ID survives an exit;
-					// procInfo is null after a failed attach, which lands in the catch and gives
-					// 0.
+					// procInfo has no process after a failed attach, which lands in the catch and
+					// gives 0.
 					return this.procInfo.Id;
 				}
 				catch (System.Exception)
@@ -514,7 +517,7 @@ namespace Torleren.PelnoVik.RuntimeManager
 			procInfo.EnableRaisingEvents		= true;
 
 			// Set processor affinity
-			lock(Process.GetCurrentProcess())
+			lock(affinityLock)
 			{
 				IntPtr currentAffinity	= Process.GetCurrentProcess().ProcessorAffinity;
 
@@ -531,13 +534,17 @@ namespace Torleren.PelnoVik.RuntimeManager
 					RuntimeManager.Instance.EventLog.NonModalWarning(strMessage);
 				}
 
-				// Attached only when Start reports that a new process was launched. ProcessRunning
-				// and ProcessID read false and 0 until then.
-				this.attached						= procInfo.Start();
-
-				// Restored even when setting the affinity failed. A failed Start throws past this
-				// line, which leaves the manager on the child's mask.
-				Process.GetCurrentProcess().ProcessorAffinity	= currentAffinity;
+				try
+				{
+					// Attached only when Start reports that a new process was launched.
+					// ProcessRunning and ProcessID read false and 0 until then.
+					this.attached					= procInfo.Start();
+				}
+				finally
+				{
+					// Restored even when setting the affinity or starting the process failed.
+					Process.GetCurrentProcess().ProcessorAffinity	= currentAffinity;
+				}
 			}
 		}
 
@@ -595,6 +602,7 @@ namespace Torleren.PelnoVik.RuntimeManager
 				// process. This covers a process that was started outside this manager.
 				if ((!this.ProcessRunning) || (this.ProcessID != e.Message.ProcessID))
 				{
+					procInfo.Exited -= processExited;
 					attachToProcess(e.Message.ProcessID);
 				}
 			}
@@ -737,7 +745,7 @@ namespace Torleren.PelnoVik.RuntimeManager
 
 		/// <summary>
 		/// A pid of 0 is ignored. A failed lookup, such as a process that has already exited,
-		/// leaves procInfo null and not attached.
+		/// leaves a new procInfo with no process associated, not attached.
 		/// </summary>
 		private void attachToProcess( int pid )
 		{
@@ -761,7 +769,7 @@ namespace Torleren.PelnoVik.RuntimeManager
 				}
 				catch (Exception)
 				{
-					procInfo						= null;
+					procInfo						= new Process();
 					attached						= false;
 				}
 			}

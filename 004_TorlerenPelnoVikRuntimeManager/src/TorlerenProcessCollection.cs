@@ -22,8 +22,8 @@ namespace Torleren.PelnoVik.RuntimeManager
         public TorlerenProcessCollection()
         {
             torlerenProcesses = new List<ITorlerenProcess>();
-            // The thread is made once here, and a Thread can only be started once, so after one
-            // full run StartAll does nothing for the life of this collection.
+            // A Thread can only be started once, so StartAll makes a new one for each run; this
+            // one is there for StopAll before any run.
             startInstances = new Thread(new ThreadStart(startAllInstances));
         }
         
@@ -33,6 +33,7 @@ namespace Torleren.PelnoVik.RuntimeManager
             // still going.
             if (!startInstances.IsAlive)
             {
+                startInstances = new Thread(new ThreadStart(startAllInstances));
                 startInstances.Start();
             }
         }
@@ -136,6 +137,10 @@ namespace Torleren.PelnoVik.RuntimeManager
                 {
                     RuntimeManager.Instance.EventLog.Error(UIResources.strNoProjectSelected);
                     RuntimeManager.Instance.EventLog.ShowError(UIResources.strNoProjectSelected);
+                }
+                catch (ThreadAbortException)
+                {
+                    // StopAll ended the run; there is nothing to report.
                 }
                 catch (Exception ex)
                 {

@@ -22,7 +22,7 @@ namespace Torleren.PelnoVik.RuntimeManager
         /// </summary>
         private struct CopyDataStruct
         {
-            public int dwData;
+            public IntPtr dwData;
             public int cbData;
             public IntPtr lpData;
         }
@@ -292,7 +292,7 @@ namespace Torleren.PelnoVik.RuntimeManager
                     IntPtr senderHandle = m.WParam;
                     CopyDataStruct cds = (CopyDataStruct)m.GetLParam(typeof(CopyDataStruct));
                     VerboseInfo verbose;
-                    int id = cds.dwData;
+                    int id = cds.dwData.ToInt32();
 
                     object processObj = RuntimeManager.Instance.TorlerenProcesses.FindMatchProcess(id);
 

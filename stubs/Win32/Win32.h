@@ -12,10 +12,11 @@
 #define FILE_MAP_WRITE 0x0002
 #define FILE_MAP_READ 0x0004
 
-/* Laid out as the Runtime Manager reads it (WindowMessageCommunication.CopyDataStruct). */
+/* Laid out as Windows lays it out (dwData is a ULONG_PTR), as the Runtime Manager reads it
+ * (WindowMessageCommunication.CopyDataStruct). */
 typedef struct
 {
-    uint32_t dwData;
+    uintptr_t dwData;
     uint32_t cbData;
     void *lpData;
 } COPYDATASTRUCT;

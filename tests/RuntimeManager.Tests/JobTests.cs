@@ -55,6 +55,13 @@ namespace Torleren.PelnoVik.RuntimeManager.Tests
                 Assert.Equal(new[] { "0", "", "Display", "Client", "Stopped", "" }, session.Rows().Single());
                 Assert.Empty(Session.Journal());
                 Assert.Equal(UIResources.strBtnStartAllText, session.ButtonAll);
+
+                // A process made for the id of one that has already ended can still be started.
+                Process ended = Process.Start("true");
+                ended.WaitForExit();
+                var process = session.Ui(() => new TorlerenProcess(new string[0], new[] { new TorlerenComponent("C:Other") }, 0, ended.Id));
+                session.Ui(process.Start);
+                Session.Until(() => Session.Journal(" started").Length == 1, "the start");
             }
         }
 
@@ -108,6 +115,10 @@ namespace Torleren.PelnoVik.RuntimeManager.Tests
                 Assert.Single(Session.Journal("WM_CTSTOP 2"));
                 Session.Until(() => session.ButtonAll == UIResources.strBtnStartAllText, "Start All");
                 Assert.False(session.Ended);
+
+                // The same processes start again once the first start run is over.
+                session.Ui(() => Manager.Instance.TorlerenProcesses.StartAll());
+                Session.Until(() => Session.Journal(" started").Length == 2, "the second start run");
             }
         }
 
