@@ -20,6 +20,7 @@ namespace Torleren.PelnoVik.TimeSynchronization.Configuration
         private SetTimeDelegate _setTimeDelegate = null;
         private bool _controlsInitialized = false;
         private const int _maxTimeSources = 4; 
+        private const int _serviceStartTimeoutMs = 30000;
 
         // Service Settings
         private ServiceSettings _serviceSettings = null;
@@ -466,10 +467,13 @@ namespace Torleren.PelnoVik.TimeSynchronization.Configuration
 
         private void StartServiceSynchronous(object sender, DoWorkEventArgs e)
         {
-            // This blocks in 100 ms steps with no timeout until the service reports Running.
+            // This blocks in 100 ms steps until the service reports Running, or gives up after
+            // _serviceStartTimeoutMs when the service does not start (its port is taken, say).
             _serviceProxy.Start();
 
-            while (_serviceProxy.StatusType != ServiceStatusType.Running)
+            System.Diagnostics.Stopwatch stopwatch = System.Diagnostics.Stopwatch.StartNew();
+            while ((_serviceProxy.StatusType != ServiceStatusType.Running) &&
+                (stopwatch.ElapsedMilliseconds < _serviceStartTimeoutMs))
             {
                 System.Threading.Thread.Sleep(100);
             }
@@ -785,7 +789,7 @@ namespace Torleren.PelnoVik.TimeSynchronization.Configuration
         /// Commit any changes we have made to the data
         /// </summary>
         /// <param name="closeForm">Should the form be closed</param>
-        private void CommitChanges(bool closeForm)
+        private bool CommitChanges(bool closeForm)
         {
             // The startup type is written to the service before validation, so it changes even
             // when the other settings fail to validate.
@@ -800,17 +804,22 @@ namespace Torleren.PelnoVik.TimeSynchronization.Configuration
                 {
                     Close();
                 }
+
+                return true;
             }
+
+            return false;
         }
 
-        private void ApplySettings()
+        private bool ApplySettings()
         {
-            CommitChanges(false);
+            bool committed = CommitChanges(false);
             // This runs whether or not the commit succeeded. The UpdateUI below enables Apply
             // again if the form still differs from the saved settings.
             btnApply.Enabled = false;
 
             UpdateUI();
+            return committed;
         }
 
         #endregion
@@ -945,9 +954,9 @@ namespace Torleren.PelnoVik.TimeSynchronization.Configuration
                 switch (result)
                 {
                     case DialogResult.Yes:
-                        if (ValidateFormData())
+                        // No sync is started when the settings could not be saved.
+                        if (ValidateFormData() && ApplySettings())
                         {
-                            ApplySettings();
                             _serviceProxy.SyncNow();
                         }
                         break;

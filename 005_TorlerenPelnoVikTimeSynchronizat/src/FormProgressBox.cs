@@ -101,7 +101,7 @@ namespace Torleren.PelnoVik.TimeSynchronization.Configuration
             btnCancel.Visible = showCancelButton;
 
             // Scale the form to the controls that are visible
-            if (!btnCancel.Visible)
+            if (!showCancelButton)
             {
                 // Without the button, the client area ends where the button would start, removing
                 // its blank row.
@@ -125,8 +125,8 @@ namespace Torleren.PelnoVik.TimeSynchronization.Configuration
             // CancellationPending to honour Cancel.
             _worker.DoWork += workFn; 
             _worker.ProgressChanged += Work_ProgressChanged; // Setup to receive our service progress updates
-			// The dialog closes however the work ends, including on an exception or cancellation.
-			// e.Error and e.Cancelled are not read here.
+			// The dialog closes however the work ends, including on cancellation or an exception,
+			// whose message is shown first. e.Cancelled is not read here.
 			_worker.RunWorkerCompleted += Work_Completed;
 
 			_args = args;
@@ -158,7 +158,7 @@ namespace Torleren.PelnoVik.TimeSynchronization.Configuration
                 {
                     // True only after the user clicked Cancel, since only the click handler
                     // disables the button. It does not tell whether the work actually stopped.
-                    result = btnCancel.Visible && !btnCancel.Enabled;
+                    result = !btnCancel.Enabled;
                 }
 
                 return result;
@@ -200,6 +200,11 @@ namespace Torleren.PelnoVik.TimeSynchronization.Configuration
         /// </summary>
         private void Work_Completed(object sender, RunWorkerCompletedEventArgs e)
         {
+            if (e.Error != null)
+            {
+                UserInterface.ShowMessage(ConfigProgram.GetLocalizedString("Error"), e.Error.Message, MessageBoxIcon.Error);
+            }
+
             Close();
         }
 

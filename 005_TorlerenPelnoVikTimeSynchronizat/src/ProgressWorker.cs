@@ -173,15 +173,19 @@ namespace Torleren.PelnoVik.TimeSynchronization.Configuration
             if (sequences.Length > 0) // Something is on the stack
             {
                 result = sequences[sequences.Length - 1].Progress; // Int progress direct from sequence
+                float enclosingSteps = 1;
 
                 // Look down the stack and add contribution to progress by lower sequences.
                 for (int i = sequences.Length - 2; i >= 0; --i) // Go backwards from 2nd last
                 {
-                    // Each inner sequence counts as one step of the sequence enclosing it.
+                    // Each inner sequence counts as one step of the sequence enclosing it, so its
+                    // share is divided by the steps of every sequence around it.
                     // Example: an outer sequence of 4 steps with 1 done gives 25, an inner one at
-                    // 50% adds 50 / 4 = 12.5, for 37.5. The enclosing sequence needs TotalSteps
-                    // above zero here.
-                    result += ((float)sequences[i].Progress / sequences[i + 1].TotalSteps); // If Duracell runs 40% complete and each bunny move makes 1/100 of final progress bar, then final progress bar += 40/100 = 0.4%.
+                    // 50% adds 50 / 4 = 12.5, for 37.5; a third one inside a middle sequence of 2
+                    // steps adds its progress / 8. The enclosing sequences need TotalSteps above
+                    // zero here.
+                    enclosingSteps *= sequences[i + 1].TotalSteps;
+                    result += ((float)sequences[i].Progress / enclosingSteps); // If Duracell runs 40% complete and each bunny move makes 1/100 of final progress bar, then final progress bar += 40/100 = 0.4%.
                 }
             }
 

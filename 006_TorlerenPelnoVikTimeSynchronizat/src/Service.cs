@@ -202,11 +202,15 @@ namespace Torleren.PelnoVik.TimeSynchronization.Service
                         _timeServer = null;
                     }
 
-					if (_timeSynchronizer != null)
+					// Taken as a command takes it, so no command uses the synchronizer while it is stopped.
+					lock (_commandLock)
 					{
-						_timeSynchronizer.Stop();
-						_timeSynchronizer.Dispose();
-                        _timeSynchronizer = null;
+						if (_timeSynchronizer != null)
+						{
+							_timeSynchronizer.Stop();
+							_timeSynchronizer.Dispose();
+							_timeSynchronizer = null;
+						}
 					}
 					
 					// IMPORTANT: Free all dependent components from the global container (the parent).
@@ -563,7 +567,7 @@ namespace Torleren.PelnoVik.TimeSynchronization.Service
 			//
 			try
 			{
-				RegistryKey serviceRegKey = Registry.LocalMachine.OpenSubKey(RegPathService, true);
+				using RegistryKey serviceRegKey = Registry.LocalMachine.OpenSubKey(RegPathService, true);
 				serviceRegKey.DeleteSubKey(RegKeyConfig);
 				
 				EventLog.DeleteEventSource(TimeSyncService.SERVICE_NAME);

@@ -221,54 +221,62 @@ namespace Torleren.PelnoVik.TimeSynchronization.Service
 
 			if (Monitor.TryEnter(_readConfigLock) == true)
             {
-                _performingSync = true;
-                locked = true;
-                C.ServiceSettings newServiceSettings = new C.ServiceSettings();
-
-                if (TryLoadSettings(ref newServiceSettings) == true)
+                try
                 {
-					// When the 'time client' is enabled it changes to a synchronization service.
-					if (newServiceSettings.TimeClientEnabled == true)
-					{
-						// Test to see IF the settings have changed? Or we must RE-Sync just because the client wants a re-syn.
-						// Because the settings have changed, clear the sync events list so that they
-						// are refreshed. Restart performing the synchronization event.
-						if (_serviceSettings.Equals(newServiceSettings) == false)
-						{
-							// The settings have been changed.
-							// Retrieve the 'pollTime' and concert to a ms value for the spacing between polls.
-							_serviceSettings = (C.ServiceSettings) newServiceSettings.Clone();
-							int pollTimeMilliseconds = N.CommonTimeMethods.HoursToMilliseconds(_serviceSettings.PollTime);
-						
-							// The service and timers are enabled, call the 'syncTime_Event' every 'pollTimeMilliseconds'.
-							_syncTimer.Change(pollTimeMilliseconds, pollTimeMilliseconds);
+                    _performingSync = true;
+                    locked = true;
+                    C.ServiceSettings newServiceSettings = new C.ServiceSettings();
 
-							// Synchronize with the time logger.
-							PerformSynchronization(_serviceSettings.TimeSources);
-						}
-						// If the setting have NOT changed, but the client wants us to re-sync.
-						else if (syncIfNotChanged == true)
+                    if (TryLoadSettings(ref newServiceSettings) == true)
+                    {
+						// When the 'time client' is enabled it changes to a synchronization service.
+						if (newServiceSettings.TimeClientEnabled == true)
 						{
-							// Synchronize with the time logger.
-							PerformSynchronization(_serviceSettings.TimeSources);
+							// Test to see IF the settings have changed? Or we must RE-Sync just because the client wants a re-syn.
+							// Because the settings have changed, clear the sync events list so that they
+							// are refreshed. Restart performing the synchronization event.
+							if (_serviceSettings.Equals(newServiceSettings) == false)
+							{
+								// The settings have been changed.
+								// Retrieve the 'pollTime' and concert to a ms value for the spacing between polls.
+								_serviceSettings = (C.ServiceSettings) newServiceSettings.Clone();
+								int pollTimeMilliseconds = N.CommonTimeMethods.HoursToMilliseconds(_serviceSettings.PollTime);
+						
+								// The service and timers are enabled, call the 'syncTime_Event' every 'pollTimeMilliseconds'.
+								_syncTimer.Change(pollTimeMilliseconds, pollTimeMilliseconds);
+
+								// Synchronize with the time logger.
+								PerformSynchronization(_serviceSettings.TimeSources);
+							}
+							// If the setting have NOT changed, but the client wants us to re-sync.
+							else if (syncIfNotChanged == true)
+							{
+								// Synchronize with the time logger.
+								PerformSynchronization(_serviceSettings.TimeSources);
+							}
+						}
+						// The service timers are NOT enabled. Careful! we could be stopping a valid sync session!
+						else
+						{
+							// Stop the pending Timer event.
+							_syncTimer.Change(Timeout.Infinite, Timeout.Infinite);
+							// Kept as stopped, so that enabling the same settings again restarts the timer.
+							_serviceSettings.TimeClientEnabled = false;
 						}
 					}
-					// The service timers are NOT enabled. Careful! we could be stopping a valid sync session!
+					//The configuration file did NOT exist.
 					else
 					{
 						// Stop the pending Timer event.
 						_syncTimer.Change(Timeout.Infinite, Timeout.Infinite);
+						_serviceSettings.TimeClientEnabled = false;
 					}
-				}
-				//The configuration file did NOT exist.
-				else
-				{
-					// Stop the pending Timer event.
-					_syncTimer.Change(Timeout.Infinite, Timeout.Infinite);
-				}
-
-                _performingSync = false;
-                Monitor.Exit(_readConfigLock);
+                }
+                finally
+                {
+                    _performingSync = false;
+                    Monitor.Exit(_readConfigLock);
+                }
 			}
 
 			return locked;

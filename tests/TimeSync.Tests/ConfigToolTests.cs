@@ -1,6 +1,10 @@
 using System;
+using System.ComponentModel;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
 using System.Windows.Forms;
 using Microsoft.Win32;
 using ServiceControl;
@@ -159,6 +163,50 @@ namespace TimeSync.Tests
                 ServiceSettings saved = ConfigTool.SavedSettings();
                 Assert.Equal(port, saved.ServicePort);
                 Assert.False(saved.LogInformationEvents);
+
+                // On a port that is taken the service cannot start again, and the tool stops waiting for it.
+                TcpListener taken = new TcpListener(IPAddress.Any, TimeSyncFixture.FreePort());
+                taken.Start();
+                tool.Set("txtPort", ((IPEndPoint)taken.LocalEndpoint).Port.ToString());
+                tool.Click("btnApply");
+                Thread.Sleep(TimeSpan.FromSeconds(25));
+                tool.Click("btnOK");
+                tool.WaitForEnd();
+                taken.Stop();
+                Assert.Equal(ServiceControlManager.Stopped, ServiceControlManager.GetStatus(ConfigTool.ServiceName));
+            }
+        }
+
+        [Fact]
+        public void AProgressBoxShowsNestedProgressAndItsCancelButtonAndReportsACancel()
+        {
+            _fixture.Configure(false);
+            using (ConfigTool tool = new ConfigTool())
+            {
+                // Outer sequence 1 of 4 done, middle 0 of 2, inner 1 of 2: 25 + 50 / 8.
+                DoWorkEventHandler work = (sender, e) =>
+                {
+                    ProgressWorker worker = (ProgressWorker)sender;
+                    worker.StartSequence(4);
+                    worker.StepCompleted();
+                    worker.StartSequence(2);
+                    worker.StartSequence(2);
+                    worker.StepCompleted();
+                    while (!worker.CancellationPending)
+                    {
+                        Thread.Sleep(100);
+                    }
+                };
+                Type boxType = typeof(ProgressWorker).Assembly.GetType("Torleren.PelnoVik.TimeSynchronization.Configuration.FormProgressBox");
+                Form box = tool.Ui(() => (Form)Activator.CreateInstance(boxType, work, null, "", ProgressBarStyle.Continuous, 1.0, true));
+                tool.Window.BeginInvoke(new Action(() => box.ShowDialog()));
+                Button cancel = (Button)box.Controls.Find("btnCancel", false)[0];
+                ProgressBar bar = (ProgressBar)box.Controls.Find("progressBar", false)[0];
+                TimeSyncFixture.WaitFor(() => tool.Ui(() => bar.Value == 31), "31 %");
+                Assert.Equal(new object[] { "Cancel", true }, tool.Ui(() => new object[] { cancel.Text, box.ClientSize.Height > cancel.Top }));
+                box.BeginInvoke(new Action(cancel.PerformClick));
+                TimeSyncFixture.WaitFor(() => !tool.Ui(() => box.Visible), "the box to close");
+                Assert.True(tool.Ui(() => (bool)boxType.GetProperty("Cancelled").GetValue(box)));
             }
         }
 

@@ -97,6 +97,23 @@ namespace TimeSync.Tests
                 _fixture.Configure(true, "localhost", _fixture.SourceAddress);
                 service.CheckConfiguration();
                 AssertClockBehindSource(TimeSpan.Zero);
+
+                // Disabling the client and enabling it again with the same settings syncs again.
+                _fixture.Configure(false, "localhost", _fixture.SourceAddress);
+                service.Command(ServiceCommand.ConfigChanged);
+                _fixture.ResetClock();
+                _fixture.Configure(true, "localhost", _fixture.SourceAddress);
+                service.Command(ServiceCommand.ConfigChanged);
+                AssertClockBehindSource(TimeSpan.Zero);
+
+                // A check that fails midway (a poll time too long for the timer) leaves later commands working.
+                ServiceSettings settings = ConfigTool.SavedSettings();
+                settings.PollTime = 1000;
+                settings.SaveFileSettings(_fixture.ConfigFile);
+                Assert.ThrowsAny<Exception>(() => service.CheckConfiguration());
+                _fixture.ResetClock();
+                service.Command(ServiceCommand.SyncNow);
+                AssertClockBehindSource(TimeSpan.Zero);
             }
         }
 
