@@ -24,7 +24,7 @@ internal unsafe class Host
     public readonly List<string> Calls = new List<string>();
     public readonly List<TranEncapsulationMessage> RackReceived = new List<TranEncapsulationMessage>();
     public readonly nint CallBack;
-    private readonly Module1.CSACallBack callBack;
+    private readonly CSAModule.CSACallBack callBack;
 
     public static Host Instance
     {
@@ -33,15 +33,15 @@ internal unsafe class Host
 
     private Host()
     {
-        FirstInit = Module1.CSAInit();
-        T = (CSA.CSAToPSI*)Module1.__ICSAGateway;
-        Module1.__RootSet((byte*)T + 64, Clusters);
+        FirstInit = CSAModule.CSAInit();
+        T = (CSA.CSAToPSI*)CSAModule.__ICSAGateway;
+        CSAModule.__RootSet((byte*)T + 64, Clusters);
 
-        Licensing = (CSA.LicensedTags*)Module1.@new(16u);
-        Module1.__RootAlloc((byte*)Licensing + 4);
-        Module1.__RootSet((byte*)Licensing + 4, new Dictionary<TagReference, CSA.EventBuffer>());
-        Module1.__RootAlloc((byte*)Licensing + 8);
-        Module1.__RootSet((byte*)Licensing + 8, new Dictionary<TagReference, int>());
+        Licensing = (CSA.LicensedTags*)CSAModule.@new(16u);
+        CSAModule.__RootAlloc((byte*)Licensing + 4);
+        CSAModule.__RootSet((byte*)Licensing + 4, new Dictionary<TagReference, CSA.EventBuffer>());
+        CSAModule.__RootAlloc((byte*)Licensing + 8);
+        CSAModule.__RootSet((byte*)Licensing + 8, new Dictionary<TagReference, int>());
         *(int*)((byte*)Licensing + 12) = 0;
 
         callBack = (pInst, handle) => Calls.Add((long)pInst + ":" + handle);
@@ -66,7 +66,7 @@ internal unsafe class Host
     /// <summary>A tag handle, as the runtime's resolve call gives it.</summary>
     public int Resolve(ITag tag)
     {
-        TableInt<ITag> tags = Module1.__TagTable(T);
+        TableInt<ITag> tags = CSAModule.__TagTable(T);
         int hTag = tags.Allocate();
         tags[hTag] = tag;
         return hTag;
@@ -76,7 +76,7 @@ internal unsafe class Host
     public int Subscribe(ClusterTag tag, void* pInst)
     {
         CSA.CSASubscription subs = new CSA.CSASubscription { subscription = tag.Subscribe(), eventsHooked = new LinkedList<CSA.EventBuffer>() };
-        TableInt<CSA.CSASubscription> table = Module1.__SubsTable(T);
+        TableInt<CSA.CSASubscription> table = CSAModule.__SubsTable(T);
         int hSubs = table.Allocate();
         table[hSubs] = subs;
 
@@ -90,9 +90,9 @@ internal unsafe class Host
     public void ReadAsync(ClusterTag tag, int hVal, void* pInst)
     {
         CSA.AsyncBuffer buffer = new CSA.AsyncBuffer { fnCallBack = CallBack, pInst = pInst, tagValue = hVal, tagRef = tag };
-        Module1.__ValueTable(T)[hVal] = tag.Value;
+        CSAModule.__ValueTable(T)[hVal] = tag.Value;
         buffer.result = new CompletedAsyncResult(buffer);
-        Module1.__RunAsync(buffer.result);
+        CSAModule.__RunAsync(buffer.result);
     }
 
     /// <summary>A native copy of the text (null stays null).</summary>

@@ -9,7 +9,7 @@ using Torleren.Platform.Net.Session;
 // 
 // Internal structures
 //
-internal unsafe partial class Module1
+internal unsafe partial class CSAModule
 {
     // Presence of this property makes a tag count towards licensing
     internal const ushort LicensedPropertyId = 4999;

@@ -10,7 +10,7 @@ using Torleren.Platform.Net.Session;
 using Torleren.Platform.Logging;
 using Torleren.PelnoVik.PlatformMessages;
 
-internal unsafe partial class Module1
+internal unsafe partial class CSAModule
 {
     //
     // The TorlerenInterfaceFunction SDK interface is fully encapsulated in a .Net managed C++ library

@@ -8,7 +8,7 @@ using Torleren.Platform.Net.Session;
 using Torleren.Platform.Logging;
 using Torleren.PelnoVik.PlatformMessages;
 
-internal unsafe partial class Module1
+internal unsafe partial class CSAModule
 {
     // ClusterEnable:
     //              Enables a cluster. This will enable connectivity to the i/o server

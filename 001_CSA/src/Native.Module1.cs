@@ -38,7 +38,7 @@ internal struct CSAQuality
 }
 
 // The module's native half: gateway allocation, the CSAToPSI block, the message window and the C runtime.
-internal unsafe partial class Module1
+internal unsafe partial class CSAModule
 {
     // A native CSA callback: the caller's instance pointer and the subscription or value handle.
     internal delegate void CSACallBack(void* pInst, int handle);

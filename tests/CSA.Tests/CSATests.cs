@@ -27,8 +27,8 @@ public unsafe class CSATests
     private int NewValue(IPSIValue value, Quality quality, long timestamp)
     {
         short err;
-        int hVal = Module1.ValueCreate(T, &err);
-        Module1.__ValueTable(T)[hVal] = new TagValue(value, quality, new Timestamp(timestamp));
+        int hVal = CSAModule.ValueCreate(T, &err);
+        CSAModule.__ValueTable(T)[hVal] = new TagValue(value, quality, new Timestamp(timestamp));
         return hVal;
     }
 
@@ -36,7 +36,7 @@ public unsafe class CSATests
     public void Job1_CSAInitSucceedsOnceThenFails()
     {
         Assert.Equal(0, host.FirstInit);
-        Assert.Equal(256, Module1.CSAInit());
+        Assert.Equal(256, CSAModule.CSAInit());
     }
 
     [Fact]
@@ -48,61 +48,61 @@ public unsafe class CSATests
         sbyte* connector = stackalloc sbyte[16];
         sbyte* state = stackalloc sbyte[16];
 
-        Assert.Equal(0, Module1.ClusterEnable(T, n));
-        Assert.Equal(1, Module1.ClusterStatus(T, n));
-        Assert.Equal(1, Module1.ClusterGetConnector(T, n, 1, connector, 16, state, 16));
+        Assert.Equal(0, CSAModule.ClusterEnable(T, n));
+        Assert.Equal(1, CSAModule.ClusterStatus(T, n));
+        Assert.Equal(1, CSAModule.ClusterGetConnector(T, n, 1, connector, 16, state, 16));
         Assert.Equal(name + "IO1", new string(connector));
         Assert.Equal("Active", new string(state));
-        Assert.Equal(0, Module1.ClusterGetConnector(T, n, 2, connector, 16, state, 16));
-        Assert.Equal(0, Module1.ClusterDisable(T, n));
-        Assert.Equal(0, Module1.ClusterStatus(T, n));
-        Assert.Equal(274, Module1.ClusterEnable(T, null));
-        Assert.Equal(274, Module1.ClusterDisable(T, (sbyte*)-1));
-        Assert.Equal(0, Module1.ClusterEnable(T, Host.Ansi("unknown")));
+        Assert.Equal(0, CSAModule.ClusterGetConnector(T, n, 2, connector, 16, state, 16));
+        Assert.Equal(0, CSAModule.ClusterDisable(T, n));
+        Assert.Equal(0, CSAModule.ClusterStatus(T, n));
+        Assert.Equal(274, CSAModule.ClusterEnable(T, null));
+        Assert.Equal(274, CSAModule.ClusterDisable(T, (sbyte*)-1));
+        Assert.Equal(0, CSAModule.ClusterEnable(T, Host.Ansi("unknown")));
     }
 
     [Fact]
     public void Job3_ValueHandles()
     {
         short err, e2;
-        int hInt = Module1.ValueCreate(T, &err);
+        int hInt = CSAModule.ValueCreate(T, &err);
         Assert.Equal(0, err);
-        int hUint = Module1.ValueCreate(T, null), hDouble = Module1.ValueCreate(T, null), hText = Module1.ValueCreate(T, null);
+        int hUint = CSAModule.ValueCreate(T, null), hDouble = CSAModule.ValueCreate(T, null), hText = CSAModule.ValueCreate(T, null);
 
-        Assert.Equal(0, Module1.ValueSetAsInt32(T, hInt, 0, -3));
-        Assert.Equal(0, Module1.ValueSetAsUInt32(T, hUint, 0, 4000000000u));
-        Assert.Equal(0, Module1.ValueSetAsDouble(T, hDouble, 0, 2.75));
-        Assert.Equal(0, Module1.ValueSetAsString(T, hText, 0, Host.Ansi("12")));
-        Assert.Equal(0, Module1.ValueSetAsString(T, hInt, 0, Host.Ansi("-5")));
+        Assert.Equal(0, CSAModule.ValueSetAsInt32(T, hInt, 0, -3));
+        Assert.Equal(0, CSAModule.ValueSetAsUInt32(T, hUint, 0, 4000000000u));
+        Assert.Equal(0, CSAModule.ValueSetAsDouble(T, hDouble, 0, 2.75));
+        Assert.Equal(0, CSAModule.ValueSetAsString(T, hText, 0, Host.Ansi("12")));
+        Assert.Equal(0, CSAModule.ValueSetAsString(T, hInt, 0, Host.Ansi("-5")));
 
-        Assert.Equal(CSAValueType.ValueInt, Module1.ValueGetType(T, hInt));
-        Assert.Equal(CSAValueType.ValueUint, Module1.ValueGetType(T, hUint));
-        Assert.Equal(CSAValueType.ValueFloat, Module1.ValueGetType(T, hDouble));
-        Assert.Equal(CSAValueType.ValueString, Module1.ValueGetType(T, hText));
-        Assert.Equal(-5, Module1.ValueGetAsInt32(T, hInt, 0, &err));
-        Assert.Equal(4000000000u, Module1.ValueGetAsUInt32(T, hUint, 0, &e2));
-        Assert.Equal(2.75, Module1.ValueGetAsDouble(T, hDouble, 0, &err));
-        Assert.Equal(12, Module1.ValueGetAsInt32(T, hText, 0, &err));
+        Assert.Equal(CSAValueType.ValueInt, CSAModule.ValueGetType(T, hInt));
+        Assert.Equal(CSAValueType.ValueUint, CSAModule.ValueGetType(T, hUint));
+        Assert.Equal(CSAValueType.ValueFloat, CSAModule.ValueGetType(T, hDouble));
+        Assert.Equal(CSAValueType.ValueString, CSAModule.ValueGetType(T, hText));
+        Assert.Equal(-5, CSAModule.ValueGetAsInt32(T, hInt, 0, &err));
+        Assert.Equal(4000000000u, CSAModule.ValueGetAsUInt32(T, hUint, 0, &e2));
+        Assert.Equal(2.75, CSAModule.ValueGetAsDouble(T, hDouble, 0, &err));
+        Assert.Equal(12, CSAModule.ValueGetAsInt32(T, hText, 0, &err));
         Assert.Equal(0, err + e2);
-        Module1.ValueGetAsInt32(T, hUint, 0, &err);
+        CSAModule.ValueGetAsInt32(T, hUint, 0, &err);
         Assert.Equal(256, err);
 
         CSAQuality q;
-        Assert.Equal(0, Module1.ValueGetQuality(T, hInt, &q));
+        Assert.Equal(0, CSAModule.ValueGetQuality(T, hInt, &q));
         Assert.Equal((int)QualityGeneral.Good, q.generic);
-        Assert.Equal(0, Module1.ValueGetQualityAsError(T, hInt));
-        Assert.Equal(0L, Module1.ValueGetTimestamp(T, hInt, &err));
-        Assert.Equal(256, Module1.ValueSetQuality(T, hInt, &q));
-        Assert.Equal(256, Module1.ValueSetTimestamp(T, hInt, 5L));
+        Assert.Equal(0, CSAModule.ValueGetQualityAsError(T, hInt));
+        Assert.Equal(0L, CSAModule.ValueGetTimestamp(T, hInt, &err));
+        Assert.Equal(256, CSAModule.ValueSetQuality(T, hInt, &q));
+        Assert.Equal(256, CSAModule.ValueSetTimestamp(T, hInt, 5L));
 
-        Assert.Equal(257, Module1.ValueSetAsDouble(T, hInt, 0, 1e12));
-        Module1.ValueGetAsInt32(T, hInt, 1, &err);
+        Assert.Equal(257, CSAModule.ValueSetAsDouble(T, hInt, 0, 1e12));
+        CSAModule.ValueGetAsInt32(T, hInt, 1, &err);
         Assert.Equal(259, err);
-        Assert.Equal(0, Module1.ValueFree(T, hInt));
-        Assert.Equal(274, Module1.ValueFree(T, hInt));
-        Assert.Equal(274, Module1.ValueSetAsInt32(T, hInt, 0, 1));
-        Assert.Equal(274, Module1.ValueGetQualityAsError(T, hInt));
-        Module1.ValueGetTimestamp(T, hInt, &err);
+        Assert.Equal(0, CSAModule.ValueFree(T, hInt));
+        Assert.Equal(274, CSAModule.ValueFree(T, hInt));
+        Assert.Equal(274, CSAModule.ValueSetAsInt32(T, hInt, 0, 1));
+        Assert.Equal(274, CSAModule.ValueGetQualityAsError(T, hInt));
+        CSAModule.ValueGetTimestamp(T, hInt, &err);
         Assert.Equal(274, err);
     }
 
@@ -115,31 +115,31 @@ public unsafe class CSATests
         tag.Value = new TagValue(new PSIValue<int>(5), Quality.GoodGeneral, new Timestamp(1000L));
         int hSubs = host.Subscribe(tag, null);
         short err;
-        int hVal = Module1.ValueCreate(T, &err);
+        int hVal = CSAModule.ValueCreate(T, &err);
 
-        Assert.Equal(0, Module1.SubscriptionGetValue(T, hSubs, hVal));
-        Assert.Equal(5, Module1.ValueGetAsInt32(T, hVal, 0, &err));
-        Assert.Equal(1000L, Module1.ValueGetTimestamp(T, hVal, &err));
-        Assert.Equal(0, Module1.SubscriptionQuality(T, hSubs));
+        Assert.Equal(0, CSAModule.SubscriptionGetValue(T, hSubs, hVal));
+        Assert.Equal(5, CSAModule.ValueGetAsInt32(T, hVal, 0, &err));
+        Assert.Equal(1000L, CSAModule.ValueGetTimestamp(T, hVal, &err));
+        Assert.Equal(0, CSAModule.SubscriptionQuality(T, hSubs));
         tag.Value = new TagValue(tag.Value.Value, new Quality { GeneralStatus = QualityGeneral.Bad }, tag.Value.Timestamp);
-        Assert.Equal(423, Module1.SubscriptionQuality(T, hSubs));
+        Assert.Equal(423, CSAModule.SubscriptionQuality(T, hSubs));
         tag.Value = new TagValue(tag.Value.Value, new Quality { GeneralStatus = QualityGeneral.Uncertain }, tag.Value.Timestamp);
-        Assert.Equal(424, Module1.SubscriptionQuality(T, hSubs));
+        Assert.Equal(424, CSAModule.SubscriptionQuality(T, hSubs));
 
         sbyte* buffer = stackalloc sbyte[16];
-        Assert.Equal(0, Module1.SubscriptionGetTag(T, hSubs, buffer, 16, SubGetTagMode.SubGetTagClusterAndName));
+        Assert.Equal(0, CSAModule.SubscriptionGetTag(T, hSubs, buffer, 16, SubGetTagMode.SubGetTagClusterAndName));
         Assert.Equal(name + ".T1", new string(buffer));
-        Assert.Equal(258, Module1.SubscriptionGetTag(T, hSubs, buffer, name.Length + 1, SubGetTagMode.SubGetTagClusterAndName));
+        Assert.Equal(258, CSAModule.SubscriptionGetTag(T, hSubs, buffer, name.Length + 1, SubGetTagMode.SubGetTagClusterAndName));
 
-        Assert.Equal(0, Module1.Unsubscribe(T, hSubs));
-        Assert.Equal(274, Module1.SubscriptionQuality(T, hSubs));
+        Assert.Equal(0, CSAModule.Unsubscribe(T, hSubs));
+        Assert.Equal(274, CSAModule.SubscriptionQuality(T, hSubs));
         Assert.False(tag.IsResolved);
 
         ClusterTag other = cluster.ResolveTag("T2", new TypeDescriptor(TypeCode.Int32));
         int hTag = host.Resolve(other);
-        Assert.Equal(0, Module1.Unresolve(T, hTag));
+        Assert.Equal(0, CSAModule.Unresolve(T, hTag));
         Assert.False(other.IsResolved);
-        Assert.Equal(274, Module1.Unresolve(T, hTag));
+        Assert.Equal(274, CSAModule.Unresolve(T, hTag));
     }
 
     [Fact]
@@ -147,19 +147,19 @@ public unsafe class CSATests
     {
         string name;
         Cluster cluster = NewCluster(out name, SessionStates.Active, SessionStates.Idle);
-        Module1.ClusterEnable(T, Host.Ansi(name));
-        int active = Module1.__SessionCookie(cluster.GetConnectorSession(name + "IO0"));
-        int idle = Module1.__SessionCookie(cluster.GetConnectorSession(name + "IO1"));
+        CSAModule.ClusterEnable(T, Host.Ansi(name));
+        int active = CSAModule.__SessionCookie(cluster.GetConnectorSession(name + "IO0"));
+        int idle = CSAModule.__SessionCookie(cluster.GetConnectorSession(name + "IO1"));
         byte* packet = stackalloc byte[] { 1, 2, 3 };
         host.RackReceived.Clear();
 
-        Assert.Equal(0, Module1.SendDataToCOMMSRack(T, active, 7, packet, 3));
+        Assert.Equal(0, CSAModule.SendDataToCOMMSRack(T, active, 7, packet, 3));
         TranEncapsulationMessage msg = Assert.Single(host.RackReceived);
         Assert.Equal(7, msg.Type);
         Assert.Equal(3, msg.Length);
         Assert.Equal(new byte[] { 1, 2, 3 }, msg.Data);
-        Assert.Equal(256, Module1.SendDataToCOMMSRack(T, idle, 7, packet, 3));
-        Assert.Equal(0, Module1.AreAnyCommsRacksConnected(T, active));
+        Assert.Equal(256, CSAModule.SendDataToCOMMSRack(T, idle, 7, packet, 3));
+        Assert.Equal(0, CSAModule.AreAnyCommsRacksConnected(T, active));
     }
 
     [Fact]
@@ -170,13 +170,13 @@ public unsafe class CSATests
         ClusterTag licensed = cluster.ResolveTag("L", new TypeDescriptor(TypeCode.Int32));
         ClusterTag array = cluster.ResolveTag("A", new TypeDescriptor(TypeCode.Int32, 10));
         ClusterTag plain = cluster.ResolveTag("P", new TypeDescriptor(TypeCode.Int32));
-        licensed.Properties.Add((PropertyId)Module1.LicensedPropertyId);
-        array.Properties.Add((PropertyId)Module1.LicensedPropertyId);
-        int start = Module1.__LicensedTags_GetRequiredSize(host.Licensing);
+        licensed.Properties.Add((PropertyId)CSAModule.LicensedPropertyId);
+        array.Properties.Add((PropertyId)CSAModule.LicensedPropertyId);
+        int start = CSAModule.__LicensedTags_GetRequiredSize(host.Licensing);
 
         foreach (ClusterTag tag in new[] { licensed, array, plain, licensed })
-            Module1.__LicensedTags_AddRequiredSize(host.Licensing, tag, false);
-        Assert.Equal(start + 11, Module1.__LicensedTags_GetRequiredSize(host.Licensing));
+            CSAModule.__LicensedTags_AddRequiredSize(host.Licensing, tag, false);
+        Assert.Equal(start + 11, CSAModule.__LicensedTags_GetRequiredSize(host.Licensing));
     }
 
     [Fact]
@@ -187,16 +187,16 @@ public unsafe class CSATests
         tag.Value = new TagValue(new PSIValue<int>(9), Quality.GoodGeneral, new Timestamp(0L));
         int hSubs = host.Subscribe(tag, (void*)7);
         short err;
-        int hVal = Module1.ValueCreate(T, &err);
-        Module1.__DispatchMessages();
+        int hVal = CSAModule.ValueCreate(T, &err);
+        CSAModule.__DispatchMessages();
         host.Calls.Clear();
 
         tag.SetProperties(tag.Properties, tag.DataType);
         host.ReadAsync(tag, hVal, (void*)8);
         Assert.Empty(host.Calls);
-        Assert.Equal(2, Module1.__DispatchMessages());
+        Assert.Equal(2, CSAModule.__DispatchMessages());
         Assert.Equal(new[] { "7:" + hSubs, "8:" + hVal }, host.Calls);
-        Assert.Equal(9, Module1.ValueGetAsInt32(T, hVal, 0, &err));
+        Assert.Equal(9, CSAModule.ValueGetAsInt32(T, hVal, 0, &err));
     }
 
     [Theory]
@@ -206,9 +206,9 @@ public unsafe class CSATests
     {
         string name;
         NewCluster(out name, first, second).State = clusterState;
-        Assert.Equal(expected, Module1.ClusterStatus(T, Host.Ansi(name)));
-        Assert.Equal(-2, Module1.ClusterStatus(T, Host.Ansi(name + "?")));
-        Assert.Equal(-2, Module1.ClusterStatus(T, null));
+        Assert.Equal(expected, CSAModule.ClusterStatus(T, Host.Ansi(name)));
+        Assert.Equal(-2, CSAModule.ClusterStatus(T, Host.Ansi(name + "?")));
+        Assert.Equal(-2, CSAModule.ClusterStatus(T, null));
     }
 
     [Theory]
@@ -225,13 +225,13 @@ public unsafe class CSATests
         int hVal = NewValue(value, uncertain, 77L);
         short err;
 
-        Assert.Equal(expected, Module1.ValueSetAsString(T, hVal, index, Host.Ansi(text)));
+        Assert.Equal(expected, CSAModule.ValueSetAsString(T, hVal, index, Host.Ansi(text)));
         if (expected == 0)
         {
-            Assert.Equal(5, Module1.ValueGetAsInt32(T, hVal, index, &err));
-            Assert.Equal(1, Module1.ValueGetAsInt32(T, hVal, 0, &err));
+            Assert.Equal(5, CSAModule.ValueGetAsInt32(T, hVal, index, &err));
+            Assert.Equal(1, CSAModule.ValueGetAsInt32(T, hVal, 0, &err));
             Assert.Equal(424, err);
-            Assert.Equal(77L, Module1.ValueGetTimestamp(T, hVal, &err));
+            Assert.Equal(77L, CSAModule.ValueGetTimestamp(T, hVal, &err));
         }
     }
 
@@ -244,7 +244,7 @@ public unsafe class CSATests
     public void ValueGetTypeClassifiesTypeCodes(TypeCode type, int expected)
     {
         int hVal = NewValue(type == TypeCode.Empty ? null : IPSIValue.CreatePSIValue(type), Quality.GoodGeneral, 0L);
-        Assert.Equal((CSAValueType)expected, Module1.ValueGetType(T, hVal));
+        Assert.Equal((CSAValueType)expected, CSAModule.ValueGetType(T, hVal));
     }
 
     [Theory]
@@ -257,7 +257,7 @@ public unsafe class CSATests
     {
         int hVal = NewValue(hasValue ? new PSIValue<int>(5) : null, new Quality { GeneralStatus = general }, 0L);
         short err;
-        Assert.Equal(value, Module1.ValueGetAsInt32(T, hVal, 0, &err));
+        Assert.Equal(value, CSAModule.ValueGetAsInt32(T, hVal, 0, &err));
         Assert.Equal(expected, err);
     }
 
@@ -275,7 +275,7 @@ public unsafe class CSATests
         int hSubs = host.Subscribe(new ClusterTag(new TagReference(clusterName, tagName), new TypeDescriptor(TypeCode.Int32)), null);
         sbyte* buffer = stackalloc sbyte[17];
         buffer[size] = 0x55;
-        Assert.Equal(expected, Module1.SubscriptionGetTag(T, hSubs, buffer, size, (SubGetTagMode)mode));
+        Assert.Equal(expected, CSAModule.SubscriptionGetTag(T, hSubs, buffer, size, (SubGetTagMode)mode));
         if (text != null)
             Assert.Equal(text, new string(buffer));
         Assert.Equal(0x55, buffer[size]);
@@ -287,20 +287,20 @@ public unsafe class CSATests
         string name;
         Cluster cluster = NewCluster(out name, SessionStates.Active);
         Session connector = (Session)cluster.GetConnectorSession(name + "IO0");
-        int cookie = Module1.__SessionCookie(connector);
+        int cookie = CSAModule.__SessionCookie(connector);
         byte b = 1;
-        Assert.Equal(256, Module1.SendDataToCOMMSRack(T, cookie, 1, &b, 1));
+        Assert.Equal(256, CSAModule.SendDataToCOMMSRack(T, cookie, 1, &b, 1));
 
-        Module1.ClusterEnable(T, Host.Ansi(name));
+        CSAModule.ClusterEnable(T, Host.Ansi(name));
         host.RackReceived.Clear();
-        Assert.Equal(0, Module1.SendDataToCOMMSRack(T, cookie, 1, &b, 0));
+        Assert.Equal(0, CSAModule.SendDataToCOMMSRack(T, cookie, 1, &b, 0));
         Assert.Null(Assert.Single(host.RackReceived).Data);
         connector.Peer.State = SessionStates.Closed;
-        Assert.Equal(256, Module1.SendDataToCOMMSRack(T, cookie, 1, &b, 1));
+        Assert.Equal(256, CSAModule.SendDataToCOMMSRack(T, cookie, 1, &b, 1));
 
         connector.Peer.State = SessionStates.Active;
-        Module1.ClusterDisable(T, Host.Ansi(name));
-        Assert.Equal(256, Module1.SendDataToCOMMSRack(T, cookie, 1, &b, 1));
+        CSAModule.ClusterDisable(T, Host.Ansi(name));
+        Assert.Equal(256, CSAModule.SendDataToCOMMSRack(T, cookie, 1, &b, 1));
     }
 
     [Fact]
@@ -310,18 +310,18 @@ public unsafe class CSATests
         Cluster cluster = NewCluster(out name);
         ClusterTag tag = cluster.ResolveTag("R", new TypeDescriptor(TypeCode.Int32));
         int hSubs = host.Subscribe(tag, (void*)3);
-        Assert.Equal(0, Module1.Unsubscribe(T, hSubs));
-        Assert.Equal(274, Module1.Unsubscribe(T, hSubs));
-        Module1.__DispatchMessages();
+        Assert.Equal(0, CSAModule.Unsubscribe(T, hSubs));
+        Assert.Equal(274, CSAModule.Unsubscribe(T, hSubs));
+        CSAModule.__DispatchMessages();
         host.Calls.Clear();
         tag.SetProperties(tag.Properties, tag.DataType);
-        Assert.Equal(1, Module1.__DispatchMessages());
+        Assert.Equal(1, CSAModule.__DispatchMessages());
         Assert.Empty(host.Calls);
 
         int hTag = host.Resolve(tag);
-        Assert.Equal(256, Module1.Unresolve(T, hTag));
+        Assert.Equal(256, CSAModule.Unresolve(T, hTag));
         ITag kept;
-        Assert.True(Module1.__TagTable(T).TryGetValue(hTag, out kept));
+        Assert.True(CSAModule.__TagTable(T).TryGetValue(hTag, out kept));
     }
 
     [Fact]
@@ -329,21 +329,21 @@ public unsafe class CSATests
     {
         string name;
         ClusterTag tag = NewCluster(out name).ResolveTag("U", new TypeDescriptor(TypeCode.Int32));
-        Module1.__DispatchMessages();
-        int start = Module1.__LicensedTags_GetRequiredSize(host.Licensing);
-        Module1.__LicensedTags_AddRequiredSize(host.Licensing, tag, false);
+        CSAModule.__DispatchMessages();
+        int start = CSAModule.__LicensedTags_GetRequiredSize(host.Licensing);
+        CSAModule.__LicensedTags_AddRequiredSize(host.Licensing, tag, false);
 
-        tag.SetProperties(new List<PropertyId> { (PropertyId)Module1.LicensedPropertyId }, new TypeDescriptor(TypeCode.Int32, 3));
-        Assert.Equal(start, Module1.__LicensedTags_GetRequiredSize(host.Licensing));
-        Assert.Equal(1, Module1.__DispatchMessages());
-        Assert.Equal(start + 3, Module1.__LicensedTags_GetRequiredSize(host.Licensing));
+        tag.SetProperties(new List<PropertyId> { (PropertyId)CSAModule.LicensedPropertyId }, new TypeDescriptor(TypeCode.Int32, 3));
+        Assert.Equal(start, CSAModule.__LicensedTags_GetRequiredSize(host.Licensing));
+        Assert.Equal(1, CSAModule.__DispatchMessages());
+        Assert.Equal(start + 3, CSAModule.__LicensedTags_GetRequiredSize(host.Licensing));
 
         tag.SetProperties(new List<PropertyId>(), new TypeDescriptor(TypeCode.Int32));
         tag.Evict();
-        Assert.Equal(2, Module1.__DispatchMessages());
-        Assert.Equal(start + 3, Module1.__LicensedTags_GetRequiredSize(host.Licensing));
-        Assert.False(Module1.__SubsMap(host.Licensing).ContainsKey(tag.Reference));
+        Assert.Equal(2, CSAModule.__DispatchMessages());
+        Assert.Equal(start + 3, CSAModule.__LicensedTags_GetRequiredSize(host.Licensing));
+        Assert.False(CSAModule.__SubsMap(host.Licensing).ContainsKey(tag.Reference));
         tag.SetProperties(tag.Properties, new TypeDescriptor(TypeCode.Int32, 9));
-        Assert.Equal(0, Module1.__DispatchMessages());
+        Assert.Equal(0, CSAModule.__DispatchMessages());
     }
 }

@@ -98,14 +98,14 @@ namespace CSA
                 }
 
                 // The length includes the terminating null so the copy stays a valid C string.
-                Int32 len =	   (Int32)Module1.strlen(tagName) + 1;
+                Int32 len =	   (Int32)CSAModule.strlen(tagName) + 1;
 				this.tagName = Marshal.AllocHGlobal(len);
-                Module1.memcpy(this.tagName.ToPointer(), tagName, (UInt32)len); 
+                CSAModule.memcpy(this.tagName.ToPointer(), tagName, (UInt32)len); 
                 if (clusterName != null)
                 {
-                    Int32 len2 = (Int32)Module1.strlen(clusterName) + 1;
+                    Int32 len2 = (Int32)CSAModule.strlen(clusterName) + 1;
                     this.clusterName = Marshal.AllocHGlobal(len2);
-                    Module1.memcpy(this.clusterName.ToPointer(), clusterName, (UInt32)len2);
+                    CSAModule.memcpy(this.clusterName.ToPointer(), clusterName, (UInt32)len2);
                 }
                 else
                 {
@@ -188,27 +188,27 @@ namespace CSA
 		public unsafe void SubsEventFired<EA>(Object src, EA ea) where EA : EventArgs
 		{
 			CSAToPSI.TorlerenPSIMessage* x;
-			CSAToPSI.TorlerenPSIMessage* mem = (CSAToPSI.TorlerenPSIMessage*)Module1.@new(16u);
+			CSAToPSI.TorlerenPSIMessage* mem = (CSAToPSI.TorlerenPSIMessage*)CSAModule.@new(16u);
 			bool constructed = false;
 			try
 			{
 				// If InitMessage throws, constructed stays false and the finally block frees the
 				// raw allocation; once it returns, ownership moves to x.
-				x = (mem != null) ? Module1.InitMessage(mem) : null;
+				x = (mem != null) ? CSAModule.InitMessage(mem) : null;
 				constructed = true;
 			}
 			finally
 			{
 				if (!constructed)
 				{
-					Module1.delete((void*)mem);
+					CSAModule.delete((void*)mem);
 				}
 			}
 
 			// The message is 16 bytes: two ints at offsets 0 and 4, two shorts at 8 and 10, and
 			// the event buffer reference at offset 12, so these offsets must match the native
 			// message layout.
-			Module1.SetEventBuffer((EventBufferRoot*)((byte*)x + 12), this);
+			CSAModule.SetEventBuffer((EventBufferRoot*)((byte*)x + 12), this);
 			*(short*)((byte*)x + 10) = 4674;
 			*(short*)((byte*)x + 8) = -1;
 			*(int*)x = 0;
@@ -216,10 +216,10 @@ namespace CSA
 	
 			// On a successful post the native window owns the message and must clean and delete
 			// it; only a failed post frees it here.
-			if (!Module1.PostMessage(Module1.hWindow, (void*)x))
+			if (!CSAModule.PostMessage(CSAModule.hWindow, (void*)x))
 			{
-				Module1.CleanMsg(x);
-				Module1.delete((void*)x);
+				CSAModule.CleanMsg(x);
+				CSAModule.delete((void*)x);
 			}
 		}
 	}
