@@ -10,8 +10,8 @@ namespace Torleren.PelnoVik.TimeSynchronization.Service
     using System.ServiceProcess;
     using System.Threading;
     using Microsoft.Win32;
-    using C = Torleren.PelnoVik.TimeSynchronization.Configuration;
-    using N = Torleren.PelnoVik.TimeSynchronization.Networking;
+    using Torleren.PelnoVik.TimeSynchronization.Configuration;
+    using Torleren.PelnoVik.TimeSynchronization.Networking;
 
     #endregion
 
@@ -75,7 +75,7 @@ namespace Torleren.PelnoVik.TimeSynchronization.Service
 		/// <returns>true when informational events must be logged, false when not</returns>
 		private static bool ShouldLogInformationEvents()
 		{
-			C.ServiceSettings serviceSettings = new C.ServiceSettings();
+			ServiceSettings serviceSettings = new ServiceSettings();
 			serviceSettings.LoadRegistrySettings();
 			return serviceSettings.LogInformationEvents;
 		}
@@ -138,7 +138,7 @@ namespace Torleren.PelnoVik.TimeSynchronization.Service
 
 	#region Data members
 		private TimeSynchronizer		_timeSynchronizer				= null;
-		private N.TimeServer			_timeServer						= null;
+		private TimeServer				_timeServer						= null;
 
 		private object					_commandLock					= new object();
 		private bool					_disposed						= false;
@@ -239,22 +239,22 @@ namespace Torleren.PelnoVik.TimeSynchronization.Service
         /// <param name="args">arguments passed to the service</param>
 		protected override void OnStart(string[] args)
 		{
-            C.ServiceSettings serviceSettings = new C.ServiceSettings();
+            ServiceSettings serviceSettings = new ServiceSettings();
 			try
 			{
                 serviceSettings.LoadRegistrySettings();
-                _timeServer = new N.TimeServer(serviceSettings.ServicePort);
+                _timeServer = new TimeServer(serviceSettings.ServicePort);
                 _timeServer.Start();
                 _timeSynchronizer = new TimeSynchronizer(serviceSettings);
                 _timeSynchronizer.Start();
 				
-				ServiceProgram.WriteLog(C.ConfigProgram.GetLocalizedString("ServiceStarted"), 
+				ServiceProgram.WriteLog(ConfigProgram.GetLocalizedString("ServiceStarted"), 
                     EventLogEntryType.Information, (int)EventLogID.ID_SERVICE_STARTED);
 			}
 			catch (Exception ex)
 			{
                 ServiceProgram.WriteLog(String.Format(CultureInfo.CurrentCulture, 
-                    C.ConfigProgram.GetLocalizedString("ServiceNotStarted"), ex.Message), EventLogEntryType.Warning, (int)EventLogID.ID_SERVICE_NOT_STARTED);
+                    ConfigProgram.GetLocalizedString("ServiceNotStarted"), ex.Message), EventLogEntryType.Warning, (int)EventLogID.ID_SERVICE_NOT_STARTED);
 				throw;
 			}
 		}
@@ -296,22 +296,22 @@ namespace Torleren.PelnoVik.TimeSynchronization.Service
 			string commandDescription = GetCommandDescription(command);
 
 			ServiceProgram.WriteLog(String.Format(CultureInfo.CurrentCulture, "{0} '{1}'...",
-                C.ConfigProgram.GetLocalizedString("ReceivedCommand"), commandDescription),
+                ConfigProgram.GetLocalizedString("ReceivedCommand"), commandDescription),
                 EventLogEntryType.Information, (int)EventLogID.ID_SERVICE_COMMAND_RECEIVED);
 
 			// Only allow one command to be active at any given time.
 			if(Monitor.TryEnter(_commandLock))
 			{
-				switch((C.ServiceCommand)command)
+				switch((ServiceCommand)command)
 				{
-					case C.ServiceCommand.SyncNow:
+					case ServiceCommand.SyncNow:
 						Thread syncNowThread = new Thread(new ThreadStart(RunSyncNowCommand));
 						syncNowThread.Name = "RunSyncNowCommandThread";
 						syncNowThread.Start();
 						WaitForThreadToStop(syncNowThread);
 						break;
 					
-					case C.ServiceCommand.ConfigChanged:
+					case ServiceCommand.ConfigChanged:
 						Thread configChangedThread = new Thread(new ThreadStart(RunConfigChangedCommand));
 						configChangedThread.Name = "RunConfigChangedCommandThread";
 						configChangedThread.Start();
@@ -320,7 +320,7 @@ namespace Torleren.PelnoVik.TimeSynchronization.Service
 					
 					default:
 						ServiceProgram.WriteLog(String.Format(CultureInfo.CurrentCulture, "{0} '{1}'...",
-                            C.ConfigProgram.GetLocalizedString("IgnoringUnknownCommand"), commandDescription),
+                            ConfigProgram.GetLocalizedString("IgnoringUnknownCommand"), commandDescription),
                             EventLogEntryType.Error, (int)EventLogID.ID_SERVICE_COMMAND_UNKNOWN);
 						break;
 				}
@@ -329,8 +329,8 @@ namespace Torleren.PelnoVik.TimeSynchronization.Service
 			else
 			{
                 ServiceProgram.WriteLog(String.Format(CultureInfo.CurrentCulture, "{0} '{1}' {2}.",
-                    C.ConfigProgram.GetLocalizedString("IgnoringCommandMessage1"), commandDescription, 
-                    C.ConfigProgram.GetLocalizedString("IgnoringCommandMessage2")), EventLogEntryType.Warning, (int)EventLogID.ID_SERVICE_COMMAND_IN_PROGRESS);
+                    ConfigProgram.GetLocalizedString("IgnoringCommandMessage1"), commandDescription, 
+                    ConfigProgram.GetLocalizedString("IgnoringCommandMessage2")), EventLogEntryType.Warning, (int)EventLogID.ID_SERVICE_COMMAND_IN_PROGRESS);
 			}
 		}
 
@@ -346,7 +346,7 @@ namespace Torleren.PelnoVik.TimeSynchronization.Service
 		private void StopService()
 		{
 			Dispose(true);
-            ServiceProgram.WriteLog(C.ConfigProgram.GetLocalizedString("ServiceStopped"), EventLogEntryType.Information, (int)EventLogID.ID_SERVICE_STOPPED); 
+            ServiceProgram.WriteLog(ConfigProgram.GetLocalizedString("ServiceStopped"), EventLogEntryType.Information, (int)EventLogID.ID_SERVICE_STOPPED); 
 		}
 		
 	#endregion
@@ -380,8 +380,8 @@ namespace Torleren.PelnoVik.TimeSynchronization.Service
 				if (_timeSynchronizer.ReadServiceConfig(true) == false)
 				{
                     ServiceProgram.WriteLog(String.Format(CultureInfo.CurrentCulture, "{0} '{1}' {2}.",
-                        C.ConfigProgram.GetLocalizedString("IgnoringCommandMessage1"), GetCommandDescription((int)C.ServiceCommand.SyncNow), 
-                        C.ConfigProgram.GetLocalizedString("IgnoringCommandMessage3")), EventLogEntryType.Warning, (int)EventLogID.ID_SERVICE_COMMAND_IN_PROGRESS);
+                        ConfigProgram.GetLocalizedString("IgnoringCommandMessage1"), GetCommandDescription((int)ServiceCommand.SyncNow), 
+                        ConfigProgram.GetLocalizedString("IgnoringCommandMessage3")), EventLogEntryType.Warning, (int)EventLogID.ID_SERVICE_COMMAND_IN_PROGRESS);
 				}
 			}
 		}
@@ -401,8 +401,8 @@ namespace Torleren.PelnoVik.TimeSynchronization.Service
 				if (_timeSynchronizer.ReadServiceConfig(false) == false)
 				{
                     ServiceProgram.WriteLog(String.Format(CultureInfo.CurrentCulture, "{0} '{1}' {2}.",
-                        C.ConfigProgram.GetLocalizedString("IgnoringCommandMessage1"), GetCommandDescription((int)C.ServiceCommand.ConfigChanged), 
-                        C.ConfigProgram.GetLocalizedString("IgnoringCommandMessage3")), EventLogEntryType.Warning, (int)EventLogID.ID_SERVICE_COMMAND_IN_PROGRESS);
+                        ConfigProgram.GetLocalizedString("IgnoringCommandMessage1"), GetCommandDescription((int)ServiceCommand.ConfigChanged), 
+                        ConfigProgram.GetLocalizedString("IgnoringCommandMessage3")), EventLogEntryType.Warning, (int)EventLogID.ID_SERVICE_COMMAND_IN_PROGRESS);
 				}
 			}
 		}
@@ -420,11 +420,11 @@ namespace Torleren.PelnoVik.TimeSynchronization.Service
 		{
 			string commandDescription;
 
-			C.ServiceCommand cmd = (C.ServiceCommand)command;
+			ServiceCommand cmd = (ServiceCommand)command;
 
 			try
 			{
-				commandDescription = Enum.GetName(typeof(C.ServiceCommand), cmd);
+				commandDescription = Enum.GetName(typeof(ServiceCommand), cmd);
 			}
 			catch (ArgumentException)
 			{

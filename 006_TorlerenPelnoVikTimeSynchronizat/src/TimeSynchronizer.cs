@@ -2,8 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using System.Globalization;
-using C = Torleren.PelnoVik.TimeSynchronization.Configuration;
-using N = Torleren.PelnoVik.TimeSynchronization.Networking;
+using Torleren.PelnoVik.TimeSynchronization.Configuration;
+using Torleren.PelnoVik.TimeSynchronization.Networking;
 
 namespace Torleren.PelnoVik.TimeSynchronization.Service
 {
@@ -49,7 +49,7 @@ namespace Torleren.PelnoVik.TimeSynchronization.Service
 		/// <summary>
 		/// List of time clients allocated to the time sync service
 		/// </summary>
-		private List<N.TimeClient>			_timeClients			= new List<N.TimeClient>();
+		private List<TimeClient>			_timeClients			= new List<TimeClient>();
 		
 		/// <summary>
 		/// Lock access to the configuration file.
@@ -66,7 +66,7 @@ namespace Torleren.PelnoVik.TimeSynchronization.Service
 		/// </summary>
 		private Timer						_configCheckTimer;
 		
-		private C.ServiceSettings			_serviceSettings;
+		private ServiceSettings				_serviceSettings;
 
 		private bool						_performingSync		= false;
 		private bool						_stopRequested		= false;
@@ -80,9 +80,9 @@ namespace Torleren.PelnoVik.TimeSynchronization.Service
 		/// Class constructor.
 		/// </summary>
 		/// <param name="serviceSettings">settings to be used by the service</param>
-		public TimeSynchronizer(C.ServiceSettings serviceSettings)
+		public TimeSynchronizer(ServiceSettings serviceSettings)
 		{
-			_serviceSettings = new C.ServiceSettings(serviceSettings);
+			_serviceSettings = new ServiceSettings(serviceSettings);
 		}
 
 		/// <summary>
@@ -113,7 +113,7 @@ namespace Torleren.PelnoVik.TimeSynchronization.Service
 				if (disposing)
 				{
 					// Dispose all the open connections.
-					foreach(N.TimeClient timeClient in _timeClients)
+					foreach(TimeClient timeClient in _timeClients)
 					{
 						timeClient.Disconnect();
 						timeClient.Dispose();
@@ -181,7 +181,7 @@ namespace Torleren.PelnoVik.TimeSynchronization.Service
 				{
 					// Start sync after waiting for 1 second, then wait for pool time, then repeat...
 					timerDueMs = 1000;
-					timerPeriodMs = (int)N.CommonTimeMethods.HoursToMilliseconds(_serviceSettings.PollTime);
+					timerPeriodMs = (int)CommonTimeMethods.HoursToMilliseconds(_serviceSettings.PollTime);
 				}
 
 
@@ -225,7 +225,7 @@ namespace Torleren.PelnoVik.TimeSynchronization.Service
                 {
                     _performingSync = true;
                     locked = true;
-                    C.ServiceSettings newServiceSettings = new C.ServiceSettings();
+                    ServiceSettings newServiceSettings = new ServiceSettings();
 
                     if (TryLoadSettings(ref newServiceSettings) == true)
                     {
@@ -239,8 +239,8 @@ namespace Torleren.PelnoVik.TimeSynchronization.Service
 							{
 								// The settings have been changed.
 								// Retrieve the 'pollTime' and concert to a ms value for the spacing between polls.
-								_serviceSettings = (C.ServiceSettings) newServiceSettings.Clone();
-								int pollTimeMilliseconds = N.CommonTimeMethods.HoursToMilliseconds(_serviceSettings.PollTime);
+								_serviceSettings = (ServiceSettings) newServiceSettings.Clone();
+								int pollTimeMilliseconds = CommonTimeMethods.HoursToMilliseconds(_serviceSettings.PollTime);
 						
 								// The service and timers are enabled, call the 'syncTime_Event' every 'pollTimeMilliseconds'.
 								_syncTimer.Change(pollTimeMilliseconds, pollTimeMilliseconds);
@@ -310,12 +310,12 @@ namespace Torleren.PelnoVik.TimeSynchronization.Service
                     // Ignore this check for Mono
                     bool isTimeSourceLocal = true;
 #if !__MonoCS__
-                    isTimeSourceLocal = N.CommonTimeMethods.IsTimeSourceLocal(timeSourceName);
+                    isTimeSourceLocal = CommonTimeMethods.IsTimeSourceLocal(timeSourceName);
 #endif
 					if (isTimeSourceLocal == false)
 					{
 						// Locate the network stream object to use with this connection.
-                        N.TimeClient timeClient = GetTimeClient(timeSourceName, _serviceSettings.ServicePort);
+                        TimeClient timeClient = GetTimeClient(timeSourceName, _serviceSettings.ServicePort);
 
 						// Ask if thie STOP EVENT has been raised for this thread, before we carry out the sync event.
 						// We check each time a sync event is to be raised.
@@ -325,7 +325,7 @@ namespace Torleren.PelnoVik.TimeSynchronization.Service
 							if (Synchronize(timeClient, ref lastSyncTime) == true)
 							{
                                 ServiceProgram.WriteLog(string.Format(CultureInfo.CurrentCulture, "{0} '{1}'.",	
-                                    C.ConfigProgram.GetLocalizedString("SyncSuccessful"),
+                                    ConfigProgram.GetLocalizedString("SyncSuccessful"),
                                     timeSourceName),
                                     System.Diagnostics.EventLogEntryType.Information, (int)TimeSyncService.EventLogID.ID_SERVICE_SYNC_SUCCESSFUL);
 
@@ -334,10 +334,10 @@ namespace Torleren.PelnoVik.TimeSynchronization.Service
 							else
 							{
                                 ServiceProgram.WriteLog(string.Format(CultureInfo.CurrentCulture, "{0} '{1}'.\n\n{2}: {3}",
-                                    C.ConfigProgram.GetLocalizedString("SyncFailed"),
+                                    ConfigProgram.GetLocalizedString("SyncFailed"),
                                     timeClient.TimeSourceHostName,
-                                    C.ConfigProgram.GetLocalizedString("Error"),
-                                    C.ConfigProgram.GetLocalizedString("SyncFailedMessage1")),
+                                    ConfigProgram.GetLocalizedString("Error"),
+                                    ConfigProgram.GetLocalizedString("SyncFailedMessage1")),
                                     System.Diagnostics.EventLogEntryType.Warning, (int)TimeSyncService.EventLogID.ID_SERVICE_SYNC_FAILED_NO_RESPONSE);
 							}
 						}
@@ -345,10 +345,10 @@ namespace Torleren.PelnoVik.TimeSynchronization.Service
 					else
 					{
                         ServiceProgram.WriteLog(string.Format(CultureInfo.CurrentCulture, "{0} '{1}'.\n\n{2}: {3}",
-                            C.ConfigProgram.GetLocalizedString("SyncFailed"),
+                            ConfigProgram.GetLocalizedString("SyncFailed"),
                             timeSourceName,
-                            C.ConfigProgram.GetLocalizedString("Error"),
-                            C.ConfigProgram.GetLocalizedString("SyncFailedMessage2")),
+                            ConfigProgram.GetLocalizedString("Error"),
+                            ConfigProgram.GetLocalizedString("SyncFailedMessage2")),
                             System.Diagnostics.EventLogEntryType.Warning, (int)TimeSyncService.EventLogID.ID_SERVICE_SYNC_FAILED_LOCALHOST);
 					}
 				}
@@ -373,7 +373,7 @@ namespace Torleren.PelnoVik.TimeSynchronization.Service
         /// <param name="timeClient"></param>
 		/// <param name="lastSyncTime"></param>
 		/// <returns></returns>
-		private bool Synchronize(N.TimeClient timeClient,
+		private bool Synchronize(TimeClient timeClient,
 								ref DateTime lastSyncTime)
 		{
 			bool retVal = false;
@@ -388,11 +388,11 @@ namespace Torleren.PelnoVik.TimeSynchronization.Service
 				// Call the time source with several packets and retrieve the best result in terms of roundtrip delay.
 				for (ushort timeSyncTryCount = 0; timeSyncTryCount < MAX_TIMESYNC_TRIES; timeSyncTryCount++)
 				{
-					N.SystemTime remoteTime = new N.SystemTime();
-					N.LargeInteger localQueryTimeBeforeSend, localQueryTimeAfterReceive, remoteTimeOnReceive;
+					SystemTime remoteTime = new SystemTime();
+					LargeInteger localQueryTimeBeforeSend, localQueryTimeAfterReceive, remoteTimeOnReceive;
 
 					// Get our computer's (local) time.
-					localQueryTimeBeforeSend = N.CommonTimeMethods.SystemTimeToInt64(N.CommonTimeMethods.GetLocalSystemTime());
+					localQueryTimeBeforeSend = CommonTimeMethods.SystemTimeToInt64(CommonTimeMethods.GetLocalSystemTime());
 
 					// Ask the time logger for its time.
 					if (timeClient.GetRemoteTime(ref remoteTime) == false)
@@ -401,10 +401,10 @@ namespace Torleren.PelnoVik.TimeSynchronization.Service
                     }
 
 					// Get our computer's time now after the time source responded .
-					localQueryTimeAfterReceive = N.CommonTimeMethods.SystemTimeToInt64(N.CommonTimeMethods.GetLocalSystemTime());
+					localQueryTimeAfterReceive = CommonTimeMethods.SystemTimeToInt64(CommonTimeMethods.GetLocalSystemTime());
 
 					// Remote time on receive.
-					remoteTimeOnReceive = N.CommonTimeMethods.SystemTimeToInt64(remoteTime);
+					remoteTimeOnReceive = CommonTimeMethods.SystemTimeToInt64(remoteTime);
 
 					// Round trip time difference, in system ticks.
 					Int64 bestShotIntervalTickDiff = (localQueryTimeAfterReceive.QuadPart - localQueryTimeBeforeSend.QuadPart);
@@ -413,7 +413,7 @@ namespace Torleren.PelnoVik.TimeSynchronization.Service
 					if (bestShotIntervalTickDiff < bestShotIntervalMS)
 					{
 						// Prepare to store the new local time.
-						N.LargeInteger correctedLocalTime = new N.LargeInteger();
+						LargeInteger correctedLocalTime = new LargeInteger();
 
 						// Remember this best round-trip time.
 						bestShotIntervalMS = bestShotIntervalTickDiff;
@@ -427,7 +427,7 @@ namespace Torleren.PelnoVik.TimeSynchronization.Service
 
 						// Update the local system clock with the remote time + roundtrip delay which represents the
 						// expected time of the remote computer (time source)'s clock when responding
-						N.CommonTimeMethods.SetLocalSystemTime(N.CommonTimeMethods.Int64ToSystemTime(correctedLocalTime));
+						CommonTimeMethods.SetLocalSystemTime(CommonTimeMethods.Int64ToSystemTime(correctedLocalTime));
 						// Bug MDT TSAPC-00003: refresh date/time cached infomation, eg when asking DateTime.Now
 						//					    https://msdn.microsoft.com/en-us/library/system.globalization.culturetimeinfo.tryclearcachedata(v=vs.110).aspx			
 						CultureInfo.CurrentCulture.ClearCachedData();
@@ -463,7 +463,7 @@ namespace Torleren.PelnoVik.TimeSynchronization.Service
         /// </summary>
         /// <param name="settings">Time sync service settings</param>
         /// <returns>true when successful, false otherwise</returns>
-        private static bool TryLoadSettings(ref C.ServiceSettings settings)
+        private static bool TryLoadSettings(ref ServiceSettings settings)
         {
             bool retVal = false;
             settings.LoadRegistrySettings();
@@ -475,7 +475,7 @@ namespace Torleren.PelnoVik.TimeSynchronization.Service
                     settings.LoadFileSettings(settings.ConfigFilePath);
                     retVal = true;
                 }
-                catch (C.LoadSettingsException ex)
+                catch (LoadSettingsException ex)
                 {
                     ServiceProgram.WriteLog(ex.Message, System.Diagnostics.EventLogEntryType.Error, (int)TimeSyncService.EventLogID.ID_SERVICE_CONFIG_LOAD_FAILED);
                 }
@@ -494,11 +494,11 @@ namespace Torleren.PelnoVik.TimeSynchronization.Service
 		/// <param name="timeSourceName"></param>
 		/// <param name="portNumber"></param>
 		/// <returns></returns>
-		private N.TimeClient GetTimeClient(string timeSourceName, int portNumber)
+		private TimeClient GetTimeClient(string timeSourceName, int portNumber)
 		{
 			// For perfomance and to reduce resource overhead, first see if any 
 			// existing (established) connections exist for the current thread.
-			foreach (N.TimeClient timeClient in _timeClients)
+			foreach (TimeClient timeClient in _timeClients)
 			{
 				if (String.Compare(timeClient.TimeSourceHostName, timeSourceName, StringComparison.OrdinalIgnoreCase) == 0)
 				{
@@ -510,7 +510,7 @@ namespace Torleren.PelnoVik.TimeSynchronization.Service
 			// No connection in the connection list existed for the current thread,
 			// so a new connection needs to created.
 			// Then create a new connection in the list of connections, and then return the new connection.
-			N.TimeClient newTimeClient = new N.TimeClient(timeSourceName, portNumber);
+			TimeClient newTimeClient = new TimeClient(timeSourceName, portNumber);
 			_timeClients.Add(newTimeClient);
 			return newTimeClient;
 		}
@@ -527,12 +527,12 @@ namespace Torleren.PelnoVik.TimeSynchronization.Service
 		/// <param name="sender">not used</param>
 		private void syncTime_Event(Object sender)
 		{
-            ServiceProgram.WriteLog(C.ConfigProgram.GetLocalizedString("PerformingSync"), 
+            ServiceProgram.WriteLog(ConfigProgram.GetLocalizedString("PerformingSync"), 
                 System.Diagnostics.EventLogEntryType.Information, (int)TimeSyncService.EventLogID.ID_SERVICE_SYNC_EVENT_TRIGGERED);
 
             if (ReadServiceConfig(true) == false)
             {
-                ServiceProgram.WriteLog(C.ConfigProgram.GetLocalizedString("SyncNotPerformed"),
+                ServiceProgram.WriteLog(ConfigProgram.GetLocalizedString("SyncNotPerformed"),
                     System.Diagnostics.EventLogEntryType.Information, (int)TimeSyncService.EventLogID.ID_SERVICE_SYNC_EVENT_IGNORED);
             }
 		}
@@ -547,12 +547,12 @@ namespace Torleren.PelnoVik.TimeSynchronization.Service
 		/// <param name="sender">not used</param>
 		private void configCheck_Event(Object sender)
         {
-            ServiceProgram.WriteLog(C.ConfigProgram.GetLocalizedString("ReReadingServiceConfig"),
+            ServiceProgram.WriteLog(ConfigProgram.GetLocalizedString("ReReadingServiceConfig"),
                 System.Diagnostics.EventLogEntryType.Information, (int)TimeSyncService.EventLogID.ID_SERVICE_CONFIG_CHECK_EVENT_TRIGGERED);
 
             if (ReadServiceConfig(false) == false)
             {
-                ServiceProgram.WriteLog(C.ConfigProgram.GetLocalizedString("ConfigNotReRead"),
+                ServiceProgram.WriteLog(ConfigProgram.GetLocalizedString("ConfigNotReRead"),
                     System.Diagnostics.EventLogEntryType.Information, (int)TimeSyncService.EventLogID.ID_SERVICE_CONFIG_CHECK_EVENT_IGNORED);
             }
         }
