@@ -438,7 +438,7 @@ namespace Torleren.PelnoVik.TimeSynchronization.Configuration
         private void RestartServiceSynchronous()
         {
             // stop the service
-            using (FormProgressBox progressBox = new FormProgressBox(StopServiceSyncronous, null, ConfigProgram.GetLocalizedString("StoppingService"), 
+            using (FormProgressBox progressBox = new FormProgressBox(StopServiceSynchronous, null, ConfigProgram.GetLocalizedString("StoppingService"), 
                 ProgressBarStyle.Marquee))
             {
                 progressBox.ShowDialog();
@@ -453,7 +453,7 @@ namespace Torleren.PelnoVik.TimeSynchronization.Configuration
         }
 
 
-        private void StopServiceSyncronous(object sender, DoWorkEventArgs e)
+        private void StopServiceSynchronous(object sender, DoWorkEventArgs e)
         {
             // This blocks in 100 ms steps with no timeout until the service reports Stopped. It
             // runs as the progress box's work.

@@ -158,17 +158,17 @@ namespace Torleren.PelnoVik.TimeSynchronization.Configuration
     private static string GetServiceRegistrySetting(string settingKeyName)
     {
       // Returned unchanged when the key or value is missing or any of the caught errors occurs.
-      string empty = string.Empty;
+      string setting = string.Empty;
       lock (ServiceRegistrySettings._registryAccessLock)
       {
         try
         {
-          using RegistryKey registryKey1 = Registry.LocalMachine.OpenSubKey(ServiceRegistrySettings.RegServiceConfigPath);
-          if (registryKey1 != null)
+          using RegistryKey registryKey = Registry.LocalMachine.OpenSubKey(ServiceRegistrySettings.RegServiceConfigPath);
+          if (registryKey != null)
           {
-            object obj = registryKey1.GetValue(settingKeyName);
-            if (obj != null)
-              empty = obj.ToString();
+            object value = registryKey.GetValue(settingKeyName);
+            if (value != null)
+              setting = value.ToString();
           }
         }
         catch (ArgumentNullException ex)
@@ -187,7 +187,7 @@ namespace Torleren.PelnoVik.TimeSynchronization.Configuration
         {
         }
       }
-      return empty;
+      return setting;
     }
 
     private static void SetServiceRegistrySetting(string settingKeyName, object value, RegistryValueKind kind)

@@ -383,7 +383,7 @@ namespace Torleren.PelnoVik.TimeSynchronization.Service
                 {
                     //do we have a valid connection?
 				bool success;
-				Int64 bestShotIntervalMS = I64_MAX;
+				Int64 bestShotIntervalTicks = I64_MAX;
 
 				// Call the time source with several packets and retrieve the best result in terms of roundtrip delay.
 				for (ushort timeSyncTryCount = 0; timeSyncTryCount < MAX_TIMESYNC_TRIES; timeSyncTryCount++)
@@ -407,23 +407,23 @@ namespace Torleren.PelnoVik.TimeSynchronization.Service
 					remoteTimeOnReceive = CommonTimeMethods.SystemTimeToInt64(remoteTime);
 
 					// Round trip time difference, in system ticks.
-					Int64 bestShotIntervalTickDiff = (localQueryTimeAfterReceive.QuadPart - localQueryTimeBeforeSend.QuadPart);
+					Int64 shotIntervalTicks = (localQueryTimeAfterReceive.QuadPart - localQueryTimeBeforeSend.QuadPart);
 
 					// If this round-trip is better than the best one so far (i.e. it's the shortest so far)
-					if (bestShotIntervalTickDiff < bestShotIntervalMS)
+					if (shotIntervalTicks < bestShotIntervalTicks)
 					{
 						// Prepare to store the new local time.
 						LargeInteger correctedLocalTime = new LargeInteger();
 
 						// Remember this best round-trip time.
-						bestShotIntervalMS = bestShotIntervalTickDiff;
+						bestShotIntervalTicks = shotIntervalTicks;
 
 						// Assume that the perceived time of the remote clock was generated at the instant the local clock received
 						// the reply message from the server after the round trip from the server, which is estimated by the half
 						// the elapsed time to carry the request from the local computer and receive to reply from the remote computer.
 						// Therefore, add half of the round trip delay to the remote clock values, to estimate the remote clock's time
 						// at the instant when the reply arrived at the local computer.
-						correctedLocalTime.QuadPart = (remoteTimeOnReceive.QuadPart + (bestShotIntervalTickDiff / 2));
+						correctedLocalTime.QuadPart = (remoteTimeOnReceive.QuadPart + (shotIntervalTicks / 2));
 
 						// Update the local system clock with the remote time + roundtrip delay which represents the
 						// expected time of the remote computer (time source)'s clock when responding
@@ -436,7 +436,7 @@ namespace Torleren.PelnoVik.TimeSynchronization.Service
 
 					// Firstly, some time source negotiation has occured, regardless whether the time source was precise enough.
 					retVal = true;
-					success = ((bestShotIntervalMS <= (MIN_TIMESYNC_RESPONSE_MS * I64_ONE_MSEC)) || (_stopRequested == true));
+					success = ((bestShotIntervalTicks <= (MIN_TIMESYNC_RESPONSE_MS * I64_ONE_MSEC)) || (_stopRequested == true));
 
 					if (success == true)
 					{
