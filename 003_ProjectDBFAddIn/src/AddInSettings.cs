@@ -52,7 +52,7 @@ namespace ProjectDBFAddIn
                 addInKey.Close();
                 if (doReindex != null)
                 {
-                    if ((int)doReindex == 0 && ((int?)doReindex != null))
+                    if ((int)doReindex == 0 && (doReindex != null))
                     {
                         return SaveSettings.SaveOnly;
                     }

@@ -873,11 +873,11 @@ namespace ProjectDBFAddIn
             // All values are written as DWORDs; RestorePosition reads them back under the same
             // names.
             RegistryUtils.SetDwordValue(rkPositionSubkey, PositionValue, (int)(commandBar.Position));
-            RegistryUtils.SetDwordValue(rkPositionSubkey, Top, (int)commandBar.Top);
-            RegistryUtils.SetDwordValue(rkPositionSubkey, Height, (int)commandBar.Height);
-            RegistryUtils.SetDwordValue(rkPositionSubkey, Left, (int)commandBar.Left);
-            RegistryUtils.SetDwordValue(rkPositionSubkey, Width, (int)commandBar.Width);
-            RegistryUtils.SetDwordValue(rkPositionSubkey, RowIndex, (int)commandBar.RowIndex);
+            RegistryUtils.SetDwordValue(rkPositionSubkey, Top, commandBar.Top);
+            RegistryUtils.SetDwordValue(rkPositionSubkey, Height, commandBar.Height);
+            RegistryUtils.SetDwordValue(rkPositionSubkey, Left, commandBar.Left);
+            RegistryUtils.SetDwordValue(rkPositionSubkey, Width, commandBar.Width);
+            RegistryUtils.SetDwordValue(rkPositionSubkey, RowIndex, commandBar.RowIndex);
         }
 
         private void RestorePosition(ExcelCommandBar commandBar)

@@ -69,7 +69,7 @@ namespace ProjectDBFAddIn
 
             ProjectDBFAddIn.InitDBFSingleton.Init();
 
-            if ( dbaOpen( temporaryPath, ref hFile, (short)0 ) != 0 )
+            if ( dbaOpen( temporaryPath, ref hFile, 0 ) != 0 )
             {
                 string message = string.Format( "Can not open DBF file {0}", temporaryPath );
                 LogMessenger.SourceCodeRefMessage( message );

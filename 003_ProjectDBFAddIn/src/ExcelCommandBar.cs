@@ -34,28 +34,27 @@ namespace ProjectDBFAddIn {
 			set{ commandBar.GetType().InvokeMember("Visible",System.Reflection.BindingFlags.SetProperty,null,commandBar,new object[] {value}, Connect.GetEnglishCulture());}
 		}
 		public Microsoft.Office.Core.MsoBarPosition Position {
-			get{ return (Microsoft.Office.Core.MsoBarPosition)commandBar.Position;}
+			get{ return commandBar.Position;}
 			set{ commandBar.Position = value;}
 		}
 		public int Top {
-			// Office reports geometry as floating-point values; the int cast drops any fraction.
-			get{ return (int)commandBar.Top;}
+			get{ return commandBar.Top;}
 			set{ commandBar.Top = value;}
 		}
 		public int Height {
-			get{ return (int)commandBar.Height;}
+			get{ return commandBar.Height;}
 			set{ commandBar.Height = value;}
 		}
 		public int Left {
-			get{ return (int)commandBar.Left;}
+			get{ return commandBar.Left;}
 			set{ commandBar.Left = value;}
 		}
 		public int Width {
-			get{ return (int)commandBar.Width;}
+			get{ return commandBar.Width;}
 			set{ commandBar.Width = value;}
 		}
 		public int RowIndex {
-			get{ return (int)commandBar.RowIndex;}
+			get{ return commandBar.RowIndex;}
 			set{ commandBar.RowIndex = value;}
 		}
 	}
@@ -77,7 +76,7 @@ namespace ProjectDBFAddIn {
 			get{ return (Microsoft.Office.Interop.Excel.Worksheet)workbook.ActiveSheet; }
 		}
 		public string Name {
-			get{ return (string)workbook.Name; }
+			get{ return workbook.Name; }
 		}
 		public Microsoft.Office.Interop.Excel.Workbook Workbook {
 			get{ return workbook;}
