@@ -185,7 +185,7 @@ namespace Torleren.PelnoVik.TimeSynchronization.Configuration
                     // steps adds its progress / 8. The enclosing sequences need TotalSteps above
                     // zero here.
                     enclosingSteps *= sequences[i + 1].TotalSteps;
-                    result += ((float)sequences[i].Progress / enclosingSteps); // If Duracell runs 40% complete and each bunny move makes 1/100 of final progress bar, then final progress bar += 40/100 = 0.4%.
+                    result += (sequences[i].Progress / enclosingSteps); // If Duracell runs 40% complete and each bunny move makes 1/100 of final progress bar, then final progress bar += 40/100 = 0.4%.
                 }
             }
 
@@ -245,12 +245,8 @@ namespace Torleren.PelnoVik.TimeSynchronization.Configuration
                     // Zero or negative totals and finished sequences count as 100.
                     if (_totalSteps > 0 && _stepsComplete < _totalSteps)
                     {
-                        double r = 100.0 / (double)_totalSteps;
-
-                        double q = r * _stepsComplete;
-
                         // Truncated, not rounded: 2 of 3 steps gives 66.
-                        result = (int)q;
+                        result = (int)(100.0 / _totalSteps * _stepsComplete);
                     }
 
                     return result;

@@ -111,12 +111,12 @@ namespace Torleren.PelnoVik.TimeSynchronization.Configuration
         // DateTime.MinValue.
         string registrySetting = ServiceRegistrySettings.GetServiceRegistrySetting(ServiceRegistrySettings.RegValueLastSyncTime);
         if (registrySetting.Length > 0)
-          dateTime = DateTime.FromBinary(Convert.ToInt64(registrySetting, (IFormatProvider) CultureInfo.InvariantCulture));
+          dateTime = DateTime.FromBinary(Convert.ToInt64(registrySetting, CultureInfo.InvariantCulture));
         return dateTime;
       }
       set
       {
-        ServiceRegistrySettings.SetServiceRegistrySetting(ServiceRegistrySettings.RegValueLastSyncTime, (object) value.ToBinary(), RegistryValueKind.QWord);
+        ServiceRegistrySettings.SetServiceRegistrySetting(ServiceRegistrySettings.RegValueLastSyncTime, value.ToBinary(), RegistryValueKind.QWord);
       }
     }
 
@@ -130,7 +130,7 @@ namespace Torleren.PelnoVik.TimeSynchronization.Configuration
 
     public object Clone()
     {
-      return (object) new ServiceRegistrySettings(this);
+      return new ServiceRegistrySettings(this);
     }
 
     public void Load()
@@ -152,7 +152,7 @@ namespace Torleren.PelnoVik.TimeSynchronization.Configuration
       // The string "1" or "0" is converted by SetValue to a DWord number.
       ServiceRegistrySettings.SetServiceRegistrySetting(ServiceRegistrySettings.RegValueLogInformation, this.LogInformationEvents ? "1" : "0", RegistryValueKind.DWord);
       ServiceRegistrySettings.SetServiceRegistrySetting(ServiceRegistrySettings.RegValueTimeClientEnabled, this.TimeClientEnabled ? "1" : "0", RegistryValueKind.DWord);
-      ServiceRegistrySettings.SetServiceRegistrySetting(ServiceRegistrySettings.RegValueServicePort, (object) this.ServicePort, RegistryValueKind.DWord);
+      ServiceRegistrySettings.SetServiceRegistrySetting(ServiceRegistrySettings.RegValueServicePort, this.ServicePort, RegistryValueKind.DWord);
     }
 
     private static string GetServiceRegistrySetting(string settingKeyName)
@@ -171,19 +171,19 @@ namespace Torleren.PelnoVik.TimeSynchronization.Configuration
               setting = value.ToString();
           }
         }
-        catch (ArgumentNullException ex)
+        catch (ArgumentNullException)
         {
         }
-        catch (ArgumentException ex)
+        catch (ArgumentException)
         {
         }
-        catch (ObjectDisposedException ex)
+        catch (ObjectDisposedException)
         {
         }
-        catch (UnauthorizedAccessException ex)
+        catch (UnauthorizedAccessException)
         {
         }
-        catch (System.IO.IOException ex)
+        catch (System.IO.IOException)
         {
         }
       }
@@ -192,7 +192,7 @@ namespace Torleren.PelnoVik.TimeSynchronization.Configuration
 
     private static void SetServiceRegistrySetting(string settingKeyName, object value, RegistryValueKind kind)
     {
-      Exception e = (Exception) null;
+      Exception e = null;
       lock (ServiceRegistrySettings._registryAccessLock)
       {
         try
@@ -204,11 +204,11 @@ namespace Torleren.PelnoVik.TimeSynchronization.Configuration
         }
         catch (ObjectDisposedException ex)
         {
-          e = (Exception) ex;
+          e = ex;
         }
         catch (System.Security.SecurityException ex)
         {
-          e = (Exception) ex;
+          e = ex;
         }
         // Only disposal and security errors are wrapped; other errors propagate as they are.
         if (e != null)

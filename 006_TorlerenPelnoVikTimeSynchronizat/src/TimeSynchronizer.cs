@@ -181,7 +181,7 @@ namespace Torleren.PelnoVik.TimeSynchronization.Service
 				{
 					// Start sync after waiting for 1 second, then wait for pool time, then repeat...
 					timerDueMs = 1000;
-					timerPeriodMs = (int)CommonTimeMethods.HoursToMilliseconds(_serviceSettings.PollTime);
+					timerPeriodMs = CommonTimeMethods.HoursToMilliseconds(_serviceSettings.PollTime);
 				}
 
 
