@@ -44,12 +44,12 @@ internal unsafe partial class CSAModule
     //
     internal static short Unresolve(CSA.CSAToPSI* t, int hTag)
     {
-        TableInt<ITag> csa = __TagTable(t);
+        TableInt<ITag> tags = __TagTable(t);
         ITag tag = null;
 
         // An unknown handle returns 274 before anything is destroyed, so the tag table is left
         // untouched.
-        if ( !csa.TryGetValue(hTag, out tag) )
+        if ( !tags.TryGetValue(hTag, out tag) )
         {
             Logger.Write(("CSAToPSI::Unresolve() - Invalid Arguments"), TraceEventType.Warning, Category.Critical);
             return 274;
@@ -60,7 +60,7 @@ internal unsafe partial class CSAModule
             // The tag is unresolved before its handle is freed; if Unresolve throws, the handle
             // stays in the table and 256 is returned.
             __OnDestroy( tag );
-            csa.Free(hTag); 
+            tags.Free(hTag); 
             return 0;
         }
         catch ( Exception inner ) 
@@ -273,10 +273,10 @@ internal unsafe partial class CSAModule
     //
     internal static int ValueCreate(CSA.CSAToPSI* t, short* error)
     {
-        TableInt<TagValue> csa = __ValueTable(t);
-        int hTag = csa.Allocate();
+        TableInt<TagValue> values = __ValueTable(t);
+        int hVal = values.Allocate();
         // A negative handle from Allocate means the table could not take another entry.
-        if ( hTag < 0 )
+        if ( hVal < 0 )
         {
             Logger.Write("CSAToPSI::ValueCreate() - Software Error unable to allocate entry in Value Table", TraceEventType.Critical, Category.Critical);
             if ( null != error )
@@ -286,7 +286,7 @@ internal unsafe partial class CSAModule
 
         if ( null != error )
             *error = 0;
-        return hTag;
+        return hVal;
     }
 
     // ValueFree():
@@ -563,11 +563,11 @@ internal unsafe partial class CSAModule
         TableInt<TagValue> tbl;
         TagValue val = new TagValue();
         tbl = __ValueTable(t);
-        bool retVal = tbl.TryGetValue(hVal, out val);
+        bool found = tbl.TryGetValue(hVal, out val);
 
         // The quality is written as two consecutive ints, generic first and specific second, so
         // CSAQuality must be laid out that way.
-        if ( null != pQual && retVal )
+        if ( null != pQual && found )
         {
             *(int*)pQual = val.Quality.Generic;
             *((int*)pQual + 1) = val.Quality.Specific;
@@ -686,9 +686,9 @@ internal unsafe partial class CSAModule
             __NoClientMonitor(t).AcquireReaderLock(5000);
             try
             {
-                Dictionary<int, ISession> csa = __CookiesWithoutClients(t);
-                if (csa.ContainsKey(cookie))
-                    session = csa[cookie];
+                Dictionary<int, ISession> cookies = __CookiesWithoutClients(t);
+                if (cookies.ContainsKey(cookie))
+                    session = cookies[cookie];
             }
             finally
             {
@@ -753,9 +753,9 @@ internal unsafe partial class CSAModule
             __NoClientMonitor(t).AcquireReaderLock(5000);
             try
             {
-                Dictionary<int, ISession> csa = __CookiesWithoutClients(t);
-                if (csa.ContainsKey(cookie))
-                    session = csa[cookie];
+                Dictionary<int, ISession> cookies = __CookiesWithoutClients(t);
+                if (cookies.ContainsKey(cookie))
+                    session = cookies[cookie];
             }
             finally
             {
@@ -819,8 +819,8 @@ internal unsafe partial class CSAModule
         // The quality-derived error is passed to the caller even when a value is present, so a
         // value can be returned together with a non-zero error.
         short nError = __TransformQuality( val ); 
-        IPSIValue tmp = val.Value;
-        if ( null == tmp )
+        IPSIValue value = val.Value;
+        if ( null == value )
         {
             // A missing value with good quality is reported as 256, because there is nothing to
             // read even though the quality claims otherwise.
@@ -840,7 +840,7 @@ internal unsafe partial class CSAModule
         }
         if ( null != error )
             *error = nError;
-        return tmp;
+        return value;
     }
 
     // convert a PSI operation status to a CSA Error

@@ -120,9 +120,9 @@ namespace CSA
 		/// Both branches release the unmanaged strings, so disposal and finalization free them the
 		/// same way.
 		/// </summary>
-		protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool t)
+		protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
 		{
-			if (t)
+			if (disposing)
 			{
 				this.CleanStrings();
 			}
@@ -187,14 +187,14 @@ namespace CSA
 		/// <param name="ea">event arguments</param>
 		public unsafe void SubsEventFired<EA>(Object src, EA ea) where EA : EventArgs
 		{
-			CSAToPSI.TorlerenPSIMessage* x;
+			CSAToPSI.TorlerenPSIMessage* msg;
 			CSAToPSI.TorlerenPSIMessage* mem = (CSAToPSI.TorlerenPSIMessage*)CSAModule.@new(16u);
 			bool constructed = false;
 			try
 			{
 				// If InitMessage throws, constructed stays false and the finally block frees the
-				// raw allocation; once it returns, ownership moves to x.
-				x = (mem != null) ? CSAModule.InitMessage(mem) : null;
+				// raw allocation; once it returns, ownership moves to msg.
+				msg = (mem != null) ? CSAModule.InitMessage(mem) : null;
 				constructed = true;
 			}
 			finally
@@ -208,18 +208,18 @@ namespace CSA
 			// The message is 16 bytes: two ints at offsets 0 and 4, two shorts at 8 and 10, and
 			// the event buffer reference at offset 12, so these offsets must match the native
 			// message layout.
-			CSAModule.SetEventBuffer((EventBufferRoot*)((byte*)x + 12), this);
-			*(short*)((byte*)x + 10) = 4674;
-			*(short*)((byte*)x + 8) = -1;
-			*(int*)x = 0;
-			*(int*)((byte*)x + 4) = 0;
+			CSAModule.SetEventBuffer((EventBufferRoot*)((byte*)msg + 12), this);
+			*(short*)((byte*)msg + 10) = 4674;
+			*(short*)((byte*)msg + 8) = -1;
+			*(int*)msg = 0;
+			*(int*)((byte*)msg + 4) = 0;
 	
 			// On a successful post the native window owns the message and must clean and delete
 			// it; only a failed post frees it here.
-			if (!CSAModule.PostMessage(CSAModule.hWindow, (void*)x))
+			if (!CSAModule.PostMessage(CSAModule.hWindow, (void*)msg))
 			{
-				CSAModule.CleanMsg(x);
-				CSAModule.delete((void*)x);
+				CSAModule.CleanMsg(msg);
+				CSAModule.delete((void*)msg);
 			}
 		}
 	}
