@@ -729,7 +729,7 @@ namespace Torleren.PelnoVik.TimeSynchronization.Configuration
             // Without a valid ini the folder is always "".
             if (ConfigProgram.ValidIniSpecified)
             {
-                StringBuilder buffer = new StringBuilder(260);
+                StringBuilder buffer = new StringBuilder(DiskAid.MAX_PATH);
 
                 /*
                     * Adding a try catch so that this will work on platforms that

@@ -35,7 +35,7 @@ namespace Torleren.PelnoVik.TimeSynchronization.Service
         /// <summary>
         /// 64-bit integer maximum value.
         /// </summary>
-        private const Int64 I64_MAX = 9223372036854775807L;
+        private const Int64 I64_MAX = Int64.MaxValue;
 
         /// <summary>
         /// Configuration check period in milliseconds.
