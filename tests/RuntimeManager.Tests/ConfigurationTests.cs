@@ -8,7 +8,7 @@ using Xunit;
 namespace Torleren.PelnoVik.RuntimeManager.Tests
 {
     /// <summary>
-    /// Issue 2: the product INI through TorlerenConfiguration, and the rules the start-up rests on.
+    /// The product INI through TorlerenConfiguration, and the rules the start-up rests on.
     /// </summary>
     public class ConfigurationTests : IDisposable
     {

@@ -13,7 +13,7 @@ using Manager = Torleren.PelnoVik.RuntimeManager.RuntimeManager;
 namespace Torleren.PelnoVik.RuntimeManager.Tests
 {
     /// <summary>
-    /// The jobs of issue 3, each through the manager as its Main starts it, with the stand-in
+    /// The manager's jobs, each through the manager as its Main starts it, with the stand-in
     /// processes.
     /// </summary>
     public class JobTests
