@@ -156,9 +156,7 @@ namespace ProjectDBFAddIn
         /// </returns>
         public bool SaveAs(string newName)
         {
-            bool ret = false ;
-
-            ret = this.PerformSave(newName) ;
+            bool ret = this.PerformSave(newName) ;
             if (ret) {
                 // The saved copy becomes the current file. Its name becomes the sheet name, cut to
                 // 31 characters, which is Excel's limit for sheet names.
@@ -232,10 +230,6 @@ namespace ProjectDBFAddIn
                     for (int indexOfRow = 2 ;
                          indexOfRow <= numberOfRows ;
                          indexOfRow += portionLength) {
-
-                        ExcelRange workingRange =
-                            new ExcelRange(
-                                currentRegion.Cells[indexOfRow, 1]) ;
 
                         string portionStart =
                             new ExcelRange(

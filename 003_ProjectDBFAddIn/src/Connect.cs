@@ -553,7 +553,6 @@ namespace ProjectDBFAddIn
             try
             {
                 // open a file dialog
-                string filePath = null;
                 OpenFileDialog OpenFileDlg = new OpenFileDialog();
                 OpenFileDlg.Filter = Resources.AddInResources.dbfFilesFilter + "|*.dbf";
                 OpenFileDlg.DefaultExt = "dbf";
@@ -561,8 +560,7 @@ namespace ProjectDBFAddIn
                 // read the file path
                 if (OpenFileDlg.ShowDialog() == DialogResult.OK)
                 {
-                    filePath = OpenFileDlg.FileName;
-                    OpenDBFTable(filePath, null);
+                    OpenDBFTable(OpenFileDlg.FileName, null);
                 }
             }
             catch (Exception e)
@@ -1028,15 +1026,13 @@ namespace ProjectDBFAddIn
             // Calls Add through late binding with the en-US culture passed as the call's culture,
             // so Excel does not get the thread's current locale; the class comment on
             // englishCulture gives the reason.
-            object Wb = workbooks.GetType().InvokeMember(
+            return new ExcelWorkbook((Workbook)workbooks.GetType().InvokeMember(
                 "Add",
                 System.Reflection.BindingFlags.InvokeMethod,
                 null,
                 workbooks,
                 null,
-                Connect.GetEnglishCulture());
-
-            return new ExcelWorkbook((Workbook)Wb);
+                Connect.GetEnglishCulture()));
         }
     }
 }

@@ -65,8 +65,7 @@ namespace ProjectDBFAddIn
                                     FileInfo fileInfo = new FileInfo(uri.LocalPath);
                                     if (fileInfo.Exists)
                                     {
-                                        string result = fileInfo.DirectoryName;
-                                        return result;
+                                        return fileInfo.DirectoryName;
                                     }
                                 }
                             }

@@ -106,11 +106,9 @@ namespace ProjectDBFAddIn
                 return null;
             }
             //если нет такого ключа - ничего не поделаешь: ничего и возвращаем
-            object value;
             try
             {
-                value = key.GetValue(name);
-                return value;
+                return key.GetValue(name);
             }
             catch (System.Security.SecurityException)
             {
