@@ -68,7 +68,7 @@ internal partial class ConnectorModule
             datasource.AddTagResolver((ITagDefinitionResolver)ioDevice, (short)1);
             // Registration comes last so the datasource is handed over with its modes, checker and
             // resolver already attached.
-            RegisterDatasource2((ConnectorWrapper*)toConnect, ioDevice.GetName(), (short)ioDevice.GetPriority(), datasource);
+            RegisterDatasource((ConnectorWrapper*)toConnect, ioDevice.GetName(), (short)ioDevice.GetPriority(), datasource);
         }
         catch (ServiceInitialisationException e)
         {

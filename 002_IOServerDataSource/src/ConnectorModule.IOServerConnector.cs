@@ -352,7 +352,7 @@ internal partial class ConnectorModule
         }
     }
 
-    internal static unsafe void RegisterDatasource2(ConnectorWrapper* toConnect, string name, short priority, IDatasource datasource)
+    internal static unsafe void RegisterDatasource(ConnectorWrapper* toConnect, string name, short priority, IDatasource datasource)
     {
         GetConnector((ConnectorHandleSlot*)((byte*)toConnect + ConnectorOffset)).RegisterDatasource(name, priority, datasource);
     }
@@ -401,7 +401,7 @@ internal partial class ConnectorModule
         return copy;
     }
 
-    internal static unsafe void UpdateStaticTags2(ConnectorWrapper* toConnect, IDatasource datasource, System.Collections.Generic.IList<string> tagNames)
+    internal static unsafe void UpdateStaticTags(ConnectorWrapper* toConnect, IDatasource datasource, System.Collections.Generic.IList<string> tagNames)
     {
         GetConnector((ConnectorHandleSlot*)((byte*)toConnect + ConnectorOffset)).UpdateStaticTags(datasource, tagNames);
     }
@@ -468,10 +468,10 @@ internal partial class ConnectorModule
                     string storePath = string.Format("{0}\\{1}\\{2}.{3}\\{4}", pathParts);
                     datasource.TagValueStorer = (ITagValueStorer)new BinaryTagValueStorer(storePath);
                 }
-                RegisterDatasource2((ConnectorWrapper*)toConnect, ioDevice.GetName(), (short)ioDevice.GetPriority(), datasource);
+                RegisterDatasource((ConnectorWrapper*)toConnect, ioDevice.GetName(), (short)ioDevice.GetPriority(), datasource);
                 // Static tags are pushed after registration, since the connector must already know
                 // the datasource.
-                UpdateStaticTags2((ConnectorWrapper*)toConnect, datasource, ioDevice.GetStaticTagNames());
+                UpdateStaticTags((ConnectorWrapper*)toConnect, datasource, ioDevice.GetStaticTagNames());
             }
         }
         catch (ServiceInitialisationException e)
