@@ -66,7 +66,7 @@ namespace Torleren.PelnoVik.IOServerDataSource
     /// </summary>
     unsafe public void Subscribe(ISubscriptionAccessor subscription, IOTag tag)
     {
-      long handle = Interlocked.Increment(ref nextSubscriptionHandler);
+      long handle = Interlocked.Increment(ref nextSubscriptionHandle);
       m_subscriptionsAssociationsLockObject.AcquireWriterLock(DEFAULT_LOCK_TIMEOUT);
       try
       {

@@ -17,8 +17,8 @@ namespace Torleren.PelnoVik.IOServerDataSource
   /// </summary>
   public partial class IODeviceInterop : ITagExistsChecker, ITagDefinitionResolver, IDisposable
   {
-    long nextOperationHandler;
-    long nextSubscriptionHandler;
+    long nextOperationHandle;
+    long nextSubscriptionHandle;
     ReaderWriterLock m_writeWorkItemsAssociationsLockObject;
     ReaderWriterLock m_readWorkItemsAssociationsLockObject;
     ReaderWriterLock m_subscriptionsAssociationsLockObject;
@@ -621,11 +621,11 @@ namespace Torleren.PelnoVik.IOServerDataSource
     {
       // Interlocked gives each concurrent caller a distinct handle. The first handle is 1, since
       // the field starts at 0.
-      long returnValue = Interlocked.Increment(ref nextOperationHandler);
+      long returnValue = Interlocked.Increment(ref nextOperationHandle);
       // After the counter wraps round, -1 is skipped and the next value, 0, is used instead.
       if (returnValue == -1)
       {
-          returnValue = Interlocked.Increment(ref nextOperationHandler);
+          returnValue = Interlocked.Increment(ref nextOperationHandle);
       }
 
       return returnValue;
