@@ -9,7 +9,6 @@ using System.Resources;
 using System.Windows.Forms;
 using System.Data;
 using System.Data.Common;
-using System.Data.OleDb;
 
 namespace ProjectDBFAddIn
 {
@@ -325,32 +324,32 @@ namespace ProjectDBFAddIn
             DBFReader reader = new DBFReader(masterDBFPath);
             // The SELECT column order must match MasterDBFColumn: Name is ordinal 0, Title 1, Path
             // 2. Reordering either the query or the enum makes the reader fetch the wrong column.
-            DbDataReader oleDbReader = reader.CommandExecute("SELECT NAME, TITLE, PATH FROM master.dbf");
-            if (oleDbReader != null)
+            DbDataReader dataReader = reader.CommandExecute("SELECT NAME, TITLE, PATH FROM master.dbf");
+            if (dataReader != null)
             {
                 projects.Clear();
-                while (oleDbReader.Read())
+                while (dataReader.Read())
                 {
                     SCADAProject newProject = new SCADAProject();
                     // TITLE is preferred as the display name and NAME is the fallback; a row with
                     // neither keeps a null name and is skipped below.
-                    if (!oleDbReader.IsDBNull((int)MasterDBFColumn.Title))
+                    if (!dataReader.IsDBNull((int)MasterDBFColumn.Title))
                     {
-                        newProject.name = oleDbReader.GetString((int)MasterDBFColumn.Title);
+                        newProject.name = dataReader.GetString((int)MasterDBFColumn.Title);
                     }
-                    else if (!oleDbReader.IsDBNull((int)MasterDBFColumn.Name))
+                    else if (!dataReader.IsDBNull((int)MasterDBFColumn.Name))
                     {
-                        newProject.name = oleDbReader.GetString((int)MasterDBFColumn.Name);
+                        newProject.name = dataReader.GetString((int)MasterDBFColumn.Name);
                     }
-                    if (!oleDbReader.IsDBNull((int)MasterDBFColumn.Path))
-                        newProject.path = oleDbReader.GetString((int)MasterDBFColumn.Path);
+                    if (!dataReader.IsDBNull((int)MasterDBFColumn.Path))
+                        newProject.path = dataReader.GetString((int)MasterDBFColumn.Path);
                     // Rows are kept only when they have a name, a path and an existing directory.
                     // A duplicate name makes Dictionary.Add throw, which ends the loop and leaves
                     // the reader open and undisposed.
                     if (newProject.name != null && newProject.path != null && Directory.Exists(newProject.path))
                         projects.Add(newProject.name, newProject);
                 }
-                oleDbReader.Close();
+                dataReader.Close();
             }
             reader.Dispose();
         }
