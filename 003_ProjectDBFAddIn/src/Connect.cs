@@ -76,25 +76,25 @@ namespace ProjectDBFAddIn
             bool saveAsReady = false;
 
             // determine if actve workbook has DBF in association
-            AddInWorkbook otherWb = WbManager.GetWorkbook(Wb);
+            AddInWorkbook addInWb = WbManager.GetWorkbook(Wb);
             // A null result means the active workbook is not tracked, so both save buttons are
             // disabled and the tooltip is cleared.
-            if (otherWb != null)
+            if (addInWb != null)
             {
                 // save as button is always enabled for DBF-associated workbooks
                 saveAsReady = true;
 
                 // save button should be tuned
-                if (!otherWb.ReadOnly)
+                if (!addInWb.ReadOnly)
                 {
                     // Only writable tracked workbooks get an enabled save button; read-only ones
                     // show the name tagged as read-only and may still use Save As.
-                    dbfSaveButton.TooltipText = otherWb.FullName;
+                    dbfSaveButton.TooltipText = addInWb.FullName;
                     enabled = true;
                 }
                 else
                 {
-                    dbfSaveButton.TooltipText = otherWb.FullName + " [" + Resources.AddInResources.readOnly + "]";
+                    dbfSaveButton.TooltipText = addInWb.FullName + " [" + Resources.AddInResources.readOnly + "]";
                 }
             }
             else
