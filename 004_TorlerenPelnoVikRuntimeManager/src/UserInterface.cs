@@ -77,7 +77,7 @@ namespace Torleren.PelnoVik.RuntimeManager
 
 		System.ComponentModel.IContainer components = null;
 		readonly string productLogo = "CRMSplash.bmp";
-		System.Windows.Forms.TableLayoutPanel tableLayoutPanel2;
+		System.Windows.Forms.TableLayoutPanel buttonLayoutPanel;
 		System.Windows.Forms.Button btnAll;
 		System.Windows.Forms.Button btnClose;
 		System.Windows.Forms.Button btnHelp;
@@ -93,7 +93,7 @@ namespace Torleren.PelnoVik.RuntimeManager
 		System.Windows.Forms.ToolStripMenuItem restartToolStripMenuItem;
 		System.Windows.Forms.ToolStripMenuItem cancelToolStripMenuItem;
 		System.Windows.Forms.ToolTip toolTipRunningFor;
-		System.Windows.Forms.Label label1;
+		System.Windows.Forms.Label buildLabel;
 		System.Windows.Forms.ColumnHeader colHeaderProcessID;
 		System.Windows.Forms.ContextMenuStrip contextMenuOnNotifyIconRightClick;
 		System.Windows.Forms.ToolStripMenuItem showToolStripMenuItem;
@@ -149,9 +149,9 @@ namespace Torleren.PelnoVik.RuntimeManager
 
       var buildType = InterOpUtil.GetBuildType();
 
-      label1.ForeColor = (buildType == InterOpUtil.BuildType.Release) ? Color.MidnightBlue : Color.OrangeRed;
-      label1.Text = InterOpUtil.GetBuildLabel();
-      label1.Visible = true;
+      buildLabel.ForeColor = (buildType == InterOpUtil.BuildType.Release) ? Color.MidnightBlue : Color.OrangeRed;
+      buildLabel.Text = InterOpUtil.GetBuildLabel();
+      buildLabel.Visible = true;
 
 		}
 
@@ -179,7 +179,7 @@ namespace Torleren.PelnoVik.RuntimeManager
 			this.stopToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
 			this.restartToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
 			this.cancelToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
-			this.tableLayoutPanel2 = new System.Windows.Forms.TableLayoutPanel();
+			this.buttonLayoutPanel = new System.Windows.Forms.TableLayoutPanel();
 			this.btnClose = new System.Windows.Forms.Button();
 			this.btnHelp = new System.Windows.Forms.Button();
 			this.btnAll = new System.Windows.Forms.Button();
@@ -187,7 +187,7 @@ namespace Torleren.PelnoVik.RuntimeManager
 			this.contextMenuOnNotifyIconRightClick = new System.Windows.Forms.ContextMenuStrip(this.components);
 			this.showToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
 			this.toolTipRunningFor = new System.Windows.Forms.ToolTip(this.components);
-			this.label1 = new System.Windows.Forms.Label();
+			this.buildLabel = new System.Windows.Forms.Label();
 			this.kernelToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
 			this.listView = new BufferedListView();
 			this.colHeaderCPU = new System.Windows.Forms.ColumnHeader();
@@ -197,7 +197,7 @@ namespace Torleren.PelnoVik.RuntimeManager
 			this.colHeaderStatus = new System.Windows.Forms.ColumnHeader();
 			this.colHeaderMsg = new System.Windows.Forms.ColumnHeader();
 			((System.ComponentModel.ISupportInitialize)(this.pictureBox)).BeginInit();
-			this.tableLayoutPanel2.SuspendLayout();
+			this.buttonLayoutPanel.SuspendLayout();
 			this.contextMenuOnNotifyIconRightClick.SuspendLayout();
 			this.SuspendLayout();
 			// 
@@ -246,25 +246,25 @@ namespace Torleren.PelnoVik.RuntimeManager
 			this.cancelToolStripMenuItem.Text = Resources.UIResources.strToolStripMenuItemCancel;
 			this.cancelToolStripMenuItem.Click += new System.EventHandler(this.cancelToolStripMenuItem_Click);
 			// 
-			// tableLayoutPanel2
+			// buttonLayoutPanel
 			// 
-			this.tableLayoutPanel2.ColumnCount = 5;
-			this.tableLayoutPanel2.ColumnStyles.Add(new System.Windows.Forms.ColumnStyle(System.Windows.Forms.SizeType.Percent, 5F));
-			this.tableLayoutPanel2.ColumnStyles.Add(new System.Windows.Forms.ColumnStyle(System.Windows.Forms.SizeType.Percent, 30F));
-			this.tableLayoutPanel2.ColumnStyles.Add(new System.Windows.Forms.ColumnStyle(System.Windows.Forms.SizeType.Percent, 30F));
-			this.tableLayoutPanel2.ColumnStyles.Add(new System.Windows.Forms.ColumnStyle(System.Windows.Forms.SizeType.Percent, 30F));
-			this.tableLayoutPanel2.ColumnStyles.Add(new System.Windows.Forms.ColumnStyle(System.Windows.Forms.SizeType.Percent, 5F));
-			this.tableLayoutPanel2.Controls.Add(this.btnClose, 2, 0);
-			this.tableLayoutPanel2.Controls.Add(this.btnHelp, 3, 0);
-			this.tableLayoutPanel2.Controls.Add(this.btnAll, 1, 0);
-			this.tableLayoutPanel2.Dock = System.Windows.Forms.DockStyle.Bottom;
-			this.tableLayoutPanel2.Location = new System.Drawing.Point(0, 464);
-			this.tableLayoutPanel2.Margin = new System.Windows.Forms.Padding(0);
-			this.tableLayoutPanel2.Name = "tableLayoutPanel2";
-			this.tableLayoutPanel2.RowCount = 1;
-			this.tableLayoutPanel2.RowStyles.Add(new System.Windows.Forms.RowStyle());
-			this.tableLayoutPanel2.Size = new System.Drawing.Size(414, 38);
-			this.tableLayoutPanel2.TabIndex = 9;
+			this.buttonLayoutPanel.ColumnCount = 5;
+			this.buttonLayoutPanel.ColumnStyles.Add(new System.Windows.Forms.ColumnStyle(System.Windows.Forms.SizeType.Percent, 5F));
+			this.buttonLayoutPanel.ColumnStyles.Add(new System.Windows.Forms.ColumnStyle(System.Windows.Forms.SizeType.Percent, 30F));
+			this.buttonLayoutPanel.ColumnStyles.Add(new System.Windows.Forms.ColumnStyle(System.Windows.Forms.SizeType.Percent, 30F));
+			this.buttonLayoutPanel.ColumnStyles.Add(new System.Windows.Forms.ColumnStyle(System.Windows.Forms.SizeType.Percent, 30F));
+			this.buttonLayoutPanel.ColumnStyles.Add(new System.Windows.Forms.ColumnStyle(System.Windows.Forms.SizeType.Percent, 5F));
+			this.buttonLayoutPanel.Controls.Add(this.btnClose, 2, 0);
+			this.buttonLayoutPanel.Controls.Add(this.btnHelp, 3, 0);
+			this.buttonLayoutPanel.Controls.Add(this.btnAll, 1, 0);
+			this.buttonLayoutPanel.Dock = System.Windows.Forms.DockStyle.Bottom;
+			this.buttonLayoutPanel.Location = new System.Drawing.Point(0, 464);
+			this.buttonLayoutPanel.Margin = new System.Windows.Forms.Padding(0);
+			this.buttonLayoutPanel.Name = "buttonLayoutPanel";
+			this.buttonLayoutPanel.RowCount = 1;
+			this.buttonLayoutPanel.RowStyles.Add(new System.Windows.Forms.RowStyle());
+			this.buttonLayoutPanel.Size = new System.Drawing.Size(414, 38);
+			this.buttonLayoutPanel.TabIndex = 9;
 			// 
 			// btnClose
 			// 
@@ -328,17 +328,17 @@ namespace Torleren.PelnoVik.RuntimeManager
 			this.toolTipRunningFor.InitialDelay = 1000;
 			this.toolTipRunningFor.ReshowDelay = 500;
 			// 
-			// label1
+			// buildLabel
 			// 
-			this.label1.BackColor = System.Drawing.Color.White;
-			this.label1.Font = new System.Drawing.Font("Arial", 15.75F, System.Drawing.FontStyle.Bold, System.Drawing.GraphicsUnit.Point, ((byte)(0)));
-			this.label1.ForeColor = System.Drawing.Color.OrangeRed;
-			this.label1.Location = new System.Drawing.Point(12, 80);
-			this.label1.Name = "label1";
-			this.label1.Size = new System.Drawing.Size(390, 31);
-			this.label1.TabIndex = 10;
-			this.label1.Text = "ERROR: Version string not set";
-			this.label1.TextAlign = System.Drawing.ContentAlignment.MiddleRight;
+			this.buildLabel.BackColor = System.Drawing.Color.White;
+			this.buildLabel.Font = new System.Drawing.Font("Arial", 15.75F, System.Drawing.FontStyle.Bold, System.Drawing.GraphicsUnit.Point, ((byte)(0)));
+			this.buildLabel.ForeColor = System.Drawing.Color.OrangeRed;
+			this.buildLabel.Location = new System.Drawing.Point(12, 80);
+			this.buildLabel.Name = "buildLabel";
+			this.buildLabel.Size = new System.Drawing.Size(390, 31);
+			this.buildLabel.TabIndex = 10;
+			this.buildLabel.Text = "ERROR: Version string not set";
+			this.buildLabel.TextAlign = System.Drawing.ContentAlignment.MiddleRight;
 			// 
 			// kernelToolStripMenuItem
 			// 
@@ -410,10 +410,10 @@ namespace Torleren.PelnoVik.RuntimeManager
 			this.AutoScaleDimensions = new System.Drawing.SizeF(6F, 13F);
 			this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
 			this.ClientSize = new System.Drawing.Size(414, 502);
-			this.Controls.Add(this.label1);
+			this.Controls.Add(this.buildLabel);
 			this.Controls.Add(this.listView);
 			this.Controls.Add(this.pictureBox);
-			this.Controls.Add(this.tableLayoutPanel2);
+			this.Controls.Add(this.buttonLayoutPanel);
 			this.DoubleBuffered = true;
 			this.FormBorderStyle = System.Windows.Forms.FormBorderStyle.SizableToolWindow;
 			this.Icon = Resources.UIResources.Icon;
@@ -429,8 +429,8 @@ namespace Torleren.PelnoVik.RuntimeManager
 			this.FormClosing += new System.Windows.Forms.FormClosingEventHandler(this.userInterface_FormClosing);
 			this.Load += new System.EventHandler(this.userInterface_Load);
 			((System.ComponentModel.ISupportInitialize)(this.pictureBox)).EndInit();
-			this.tableLayoutPanel2.ResumeLayout(false);
-			this.tableLayoutPanel2.PerformLayout();
+			this.buttonLayoutPanel.ResumeLayout(false);
+			this.buttonLayoutPanel.PerformLayout();
 			this.contextMenuOnNotifyIconRightClick.ResumeLayout(false);
 			this.ResumeLayout(false);
 		}
