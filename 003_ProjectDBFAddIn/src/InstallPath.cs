@@ -47,10 +47,10 @@ namespace ProjectDBFAddIn
             {
                 using (RegistryKey subkey = RegistryUtils.RegistrySubkeyOpen(key, subkeyName, false))
                 {
-                    string test = RegistryUtils.GetStringValue(subkey, "");
-                    // The match is a substring test, so any class whose description merely
+                    string description = RegistryUtils.GetStringValue(subkey, "");
+                    // The match is a substring description, so any class whose description merely
                     // includes the add-in name also qualifies.
-                    if (test != null && test.Contains(addInName))
+                    if (description != null && description.Contains(addInName))
                     {
                         using (RegistryKey pathKey = RegistryUtils.RegistrySubkeyOpen(subkey, "InprocServer32", false))
                         {
