@@ -181,10 +181,10 @@ internal unsafe partial class CSAModule
             // list indexer and throws, which is not caught here.
             if (hConnector < connectors.Count)
             {
-                ISession session = ic.GetConnectorSession(connectors[(int)hConnector]);
+                ISession session = ic.GetConnectorSession(connectors[hConnector]);
                 if (session != null)
                 {
-                    __strncpyToPU4(connectors[(int)hConnector], sConnectorName, nameStrSize);
+                    __strncpyToPU4(connectors[hConnector], sConnectorName, nameStrSize);
                     __strncpyToPU4(session.State.ToString(), sConnectorState, stateStrSize);
                 
                     return 1;

@@ -596,7 +596,7 @@ internal unsafe partial class CSAModule
             return 274;
         }
         // The transformed quality is returned as the error; 0 means good quality.
-        return (short)__TransformQuality(val);
+        return __TransformQuality(val);
     }
 
     // Post Condition:
@@ -929,7 +929,7 @@ internal unsafe partial class CSAModule
   
         // If the buffer cannot be added, its handle is freed before the memory is deleted, so
         // neither the handle nor the memory leaks.
-        if ( !__TryAddAsyncBuffer( __asyncHandles, (void*)pResult ) )
+        if ( !__TryAddAsyncBuffer( __asyncHandles, pResult ) )
         {
             __CSAToPSI_AsyncBuffer_CLEAN(pResult);
             delete(pResult);

@@ -64,11 +64,11 @@ internal partial class ConnectorModule
             IODatasource datasource = new IODatasource(ioDevice, ioDevice.GetName());
             datasource.MemoryMode = ioDevice.GetMemoryMode();
             datasource.PersistMode = ioDevice.GetPersistMode();
-            datasource.AddTagExistsChecker((ITagExistsChecker)ioDevice, (short)1);
-            datasource.AddTagResolver((ITagDefinitionResolver)ioDevice, (short)1);
+            datasource.AddTagExistsChecker(ioDevice, 1);
+            datasource.AddTagResolver(ioDevice, 1);
             // Registration comes last so the datasource is handed over with its modes, checker and
             // resolver already attached.
-            RegisterDatasource((ConnectorWrapper*)toConnect, ioDevice.GetName(), (short)ioDevice.GetPriority(), datasource);
+            RegisterDatasource((ConnectorWrapper*)toConnect, ioDevice.GetName(), ioDevice.GetPriority(), datasource);
         }
         catch (ServiceInitialisationException e)
         {

@@ -32,7 +32,7 @@ internal partial class ConnectorModule
         }
         catch (Exception e)
         {
-            Logger.Write((object)e, TraceEventType.Critical, ConnectorLogCategory);
+            Logger.Write(e, TraceEventType.Critical, ConnectorLogCategory);
             return false;
         }
     }
@@ -95,7 +95,7 @@ internal partial class ConnectorModule
         }
         catch (Exception ex)
         {
-            Logger.Write((object)ex, TraceEventType.Critical, ConnectorLogCategory);
+            Logger.Write(ex, TraceEventType.Critical, ConnectorLogCategory);
         }
     }
 }

@@ -50,7 +50,7 @@ internal partial class ConnectorModule
     /// <summary>
     /// Only sessions in this state are treated as connected for sends and status checks.
     /// </summary>
-    private const SessionStates ConnectedSessionState = (SessionStates)5;
+    private const SessionStates ConnectedSessionState = SessionStates.Active;
     private const Category ConnectorLogCategory = (Category)2;
     private const Category IOServerLogCategory = (Category)19;
 
@@ -264,7 +264,7 @@ internal partial class ConnectorModule
                 }
                 // Length is narrowed to short; values above 32767 would wrap.
                 message.Length = (short)length;
-                if (session.Send((IMessage)message))
+                if (session.Send(message))
                 {
                     sent = true;
                 }
@@ -272,7 +272,7 @@ internal partial class ConnectorModule
         }
         catch (Exception e)
         {
-            Logger.Write((object)e, TraceEventType.Critical, ConnectorLogCategory);
+            Logger.Write(e, TraceEventType.Critical, ConnectorLogCategory);
             sent = false;
         }
         return sent;
@@ -305,7 +305,7 @@ internal partial class ConnectorModule
         }
         catch (Exception e)
         {
-            Logger.Write((object)e, TraceEventType.Critical, ConnectorLogCategory);
+            Logger.Write(e, TraceEventType.Critical, ConnectorLogCategory);
             connected = false;
         }
         return connected;
@@ -319,7 +319,7 @@ internal partial class ConnectorModule
     {
         try
         {
-            TranEncapsulationMessage message = (object)e.Message as TranEncapsulationMessage;
+            TranEncapsulationMessage message = e.Message as TranEncapsulationMessage;
             if (message != null)
             {
                 int cookie = GetSessionCookie(toConnect, sender);
@@ -327,8 +327,8 @@ internal partial class ConnectorModule
                 void* data = null;
                 if (message.Length > 0)
                 {
-                    buffer = Marshal.AllocHGlobal((int)message.Length);
-                    Marshal.Copy(message.Data, 0, buffer, (int)message.Length);
+                    buffer = Marshal.AllocHGlobal(message.Length);
+                    Marshal.Copy(message.Data, 0, buffer, message.Length);
                     data = buffer.ToPointer();
                 }
                 try
@@ -348,7 +348,7 @@ internal partial class ConnectorModule
         }
         catch (Exception ex)
         {
-            Logger.Write((object)ex, TraceEventType.Critical, ConnectorLogCategory);
+            Logger.Write(ex, TraceEventType.Critical, ConnectorLogCategory);
         }
     }
 
@@ -452,8 +452,8 @@ internal partial class ConnectorModule
                 IODatasource datasource = new IODatasource(ioDevice, ioDevice.GetName());
                 datasource.MemoryMode = ioDevice.GetMemoryMode();
                 datasource.PersistMode = ioDevice.GetPersistMode();
-                datasource.AddTagExistsChecker((ITagExistsChecker)ioDevice, (short)1);
-                datasource.AddTagResolver((ITagDefinitionResolver)ioDevice, (short)1);
+                datasource.AddTagExistsChecker(ioDevice, 1);
+                datasource.AddTagResolver(ioDevice, 1);
                 // Only persisted devices get a store, at Root\Folder\File.Ext\DeviceName, for
                 // example C:\Data\IO\store.bin\Dev1.
                 if (datasource.PersistMode)
@@ -466,9 +466,9 @@ internal partial class ConnectorModule
                     pathParts[3] = new string(GetWideCString(GetStoreExtension(server)));
                     pathParts[4] = ioDevice.GetName();
                     string storePath = string.Format("{0}\\{1}\\{2}.{3}\\{4}", pathParts);
-                    datasource.TagValueStorer = (ITagValueStorer)new BinaryTagValueStorer(storePath);
+                    datasource.TagValueStorer = new BinaryTagValueStorer(storePath);
                 }
-                RegisterDatasource((ConnectorWrapper*)toConnect, ioDevice.GetName(), (short)ioDevice.GetPriority(), datasource);
+                RegisterDatasource((ConnectorWrapper*)toConnect, ioDevice.GetName(), ioDevice.GetPriority(), datasource);
                 // Static tags are pushed after registration, since the connector must already know
                 // the datasource.
                 UpdateStaticTags((ConnectorWrapper*)toConnect, datasource, ioDevice.GetStaticTagNames());
@@ -478,7 +478,7 @@ internal partial class ConnectorModule
         {
             // Unlike the alarm path, this logs the failure and resets iRC before looking for a
             // socket error code.
-            Logger.Write((object)e, TraceEventType.Critical, IOServerLogCategory);
+            Logger.Write(e, TraceEventType.Critical, IOServerLogCategory);
             iRC = ConnectorNotStarted;
             Exception inner = e.InnerException;
             if (inner != null)
@@ -496,7 +496,7 @@ internal partial class ConnectorModule
         }
         catch (Exception e)
         {
-            Logger.Write((object)e, TraceEventType.Critical, IOServerLogCategory);
+            Logger.Write(e, TraceEventType.Critical, IOServerLogCategory);
             iRC = ConnectorNotStarted;
         }
         return iRC;

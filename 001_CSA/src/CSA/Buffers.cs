@@ -201,7 +201,7 @@ namespace CSA
 			{
 				if (!constructed)
 				{
-					CSAModule.delete((void*)mem);
+					CSAModule.delete(mem);
 				}
 			}
 
@@ -216,10 +216,10 @@ namespace CSA
 	
 			// On a successful post the native window owns the message and must clean and delete
 			// it; only a failed post frees it here.
-			if (!CSAModule.PostMessage(CSAModule.hWindow, (void*)msg))
+			if (!CSAModule.PostMessage(CSAModule.hWindow, msg))
 			{
 				CSAModule.CleanMsg(msg);
-				CSAModule.delete((void*)msg);
+				CSAModule.delete(msg);
 			}
 		}
 	}

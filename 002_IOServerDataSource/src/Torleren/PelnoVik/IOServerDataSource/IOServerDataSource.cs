@@ -159,7 +159,7 @@ namespace Torleren.PelnoVik.IOServerDataSource
 			linkedDevice.OnDeviceStatusChanged += new EventHandler<StatusChangedEventArgs>(LinkedDevice_OnDeviceStatusChanged);
 
 			// Seeds tag status from the device's current online state and priority.
-			updateTagStatus(new StatusChangedEventArgs(linkedDevice.IsOnline(), (short)linkedDevice.GetPriority()));
+			updateTagStatus(new StatusChangedEventArgs(linkedDevice.IsOnline(), linkedDevice.GetPriority()));
 			Invoker = ioServerInvoker;
 		}
 
