@@ -48,7 +48,7 @@ namespace ProjectDBFAddIn
                 using (RegistryKey subkey = RegistryUtils.RegistrySubkeyOpen(key, subkeyName, false))
                 {
                     string description = RegistryUtils.GetStringValue(subkey, "");
-                    // The match is a substring description, so any class whose description merely
+                    // The match is a substring test, so any class whose description merely
                     // includes the add-in name also qualifies.
                     if (description != null && description.Contains(addInName))
                     {
