@@ -28,8 +28,7 @@ internal unsafe partial class CSAModule
         {
             try 
             {
-                string szName = null;
-                szName = __pu4tolpu2(sClusterName);
+                string szName = __pu4tolpu2(sClusterName);
 
                 // An unknown cluster name is not an error: nothing is enabled and 0 is still
                 // returned.
@@ -70,8 +69,7 @@ internal unsafe partial class CSAModule
         {
             try 
             {
-                string szName = null;
-                szName = __pu4tolpu2(sClusterName);
+                string szName = __pu4tolpu2(sClusterName);
 
                 // An unknown cluster name is not an error: nothing is disabled and 0 is still
                 // returned.

@@ -706,8 +706,7 @@ internal unsafe partial class CSAModule
                 if (length > 0)
                 {
                     msg.Data = new byte[length];
-                    IntPtr p = new IntPtr(data);
-                    Marshal.Copy(p, msg.Data, 0, length);
+                    Marshal.Copy(new IntPtr(data), msg.Data, 0, length);
                 }
                 else
                     msg.Data = null;
