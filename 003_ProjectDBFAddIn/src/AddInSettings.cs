@@ -21,9 +21,9 @@ namespace ProjectDBFAddIn
             RegistryKey addInKey = RegistryUtils.RegistrySubkeyOpen(Registry.CurrentUser, Connect.GetAddInRegistryKey(), false);
             if (addInKey != null)
             {
-                int? translateOurselvesFlag = RegistryUtils.GetDwordValue(addInKey, "AnsiToOem");
+                int? ansiToOemFlag = RegistryUtils.GetDwordValue(addInKey, "AnsiToOem");
                 addInKey.Close();
-                if (translateOurselvesFlag != null && ((int)translateOurselvesFlag > 0))
+                if (ansiToOemFlag != null && ((int)ansiToOemFlag > 0))
                 {
                     translateAnsiToOemIsNeeded = true;
                 }
