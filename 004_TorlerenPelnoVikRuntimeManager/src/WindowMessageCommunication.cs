@@ -128,8 +128,7 @@ namespace Torleren.PelnoVik.RuntimeManager
 
                 if (processObj != null)
                 {
-                    IntPtr processId = m.LParam;
-                    addChannel(id, processId);
+                    addChannel(id, m.LParam);
                     OnMessageReceived(new MessageReceivedEventArgs(
                         new CommunicationMessage(processObj,
                         id, CommunicationMessageTypeEnum.Starting, 0, string.Empty)));
@@ -150,8 +149,7 @@ namespace Torleren.PelnoVik.RuntimeManager
                 // opened here for any known process that has none yet.
                 if (!channels.ContainsKey(id) && processObj != null)
                 {
-                    IntPtr processId = m.LParam;
-                    addChannel(id, processId);                    
+                    addChannel(id, m.LParam);                    
                 }
 
                 if (channels.ContainsKey(id))
@@ -194,8 +192,7 @@ namespace Torleren.PelnoVik.RuntimeManager
 
                 if (!channels.ContainsKey(id) && processObj != null)
                 {
-                    IntPtr processId = m.LParam;
-                    addChannel(id, processId);
+                    addChannel(id, m.LParam);
                 }
 
                 if (channels.ContainsKey(id))
@@ -417,15 +414,15 @@ namespace Torleren.PelnoVik.RuntimeManager
         bool ICommunication.SendMessage(CommunicationMessage comMsg)
         {
             bool sent = false;
-            IntPtr msgProcessId = IntPtr.Zero;
+            IntPtr targetWindow = IntPtr.Zero;
             int pID = comMsg.ProcessID;
             if (pID == 0)
             {
-                msgProcessId = InterOpUtil.HWND_BROADCAST;
+                targetWindow = InterOpUtil.HWND_BROADCAST;
             }
             else if (channels.ContainsKey(pID))
             {
-                msgProcessId = (IntPtr)channels[pID];
+                targetWindow = (IntPtr)channels[pID];
             }
             else
             {
@@ -464,7 +461,7 @@ namespace Torleren.PelnoVik.RuntimeManager
             {                
                 // PostMessage queues without waiting, so true means only that the message was
                 // posted, not handled.
-                sent = InterOpUtil.PostMessage(msgProcessId, msg, wParam, IntPtr.Zero); 
+                sent = InterOpUtil.PostMessage(targetWindow, msg, wParam, IntPtr.Zero); 
             }
 
             return sent;
