@@ -404,16 +404,16 @@ namespace ProjectDBFAddIn
 
         private static string RetrieveValue(string keyName)
 	   {
-		 string path = null;
+		 string value = null;
 		 // The add-in key is opened with write access even for reads. A null key means nothing is
 		 // read, and null is returned.
 		 RegistryKey regKey = RegistryUtils.RegistrySubkeyOpen(Registry.CurrentUser, Connect.GetAddInRegistryKey(), true);
 		 if ( regKey != null )
 		 {
-			path = RegistryUtils.GetStringValue(regKey, keyName);
+			value = RegistryUtils.GetStringValue(regKey, keyName);
 			regKey.Close();
 		 }
-		 return path;
+		 return value;
 	   }
 
         private static void SaveValue(string keyName, string value)
