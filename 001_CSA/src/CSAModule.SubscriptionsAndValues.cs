@@ -51,7 +51,7 @@ internal unsafe partial class CSAModule
         // untouched.
         if ( !tags.TryGetValue(hTag, out tag) )
         {
-            Logger.Write(("CSAToPSI::Unresolve() - Invalid Arguments"), TraceEventType.Warning, Category.Critical);
+            Logger.Write("CSAToPSI::Unresolve() - Invalid Arguments", TraceEventType.Warning, Category.Critical);
             return 274;
         }
 
@@ -65,7 +65,7 @@ internal unsafe partial class CSAModule
         }
         catch ( Exception inner ) 
         {
-            Logger.Write((inner), TraceEventType.Critical, Category.Critical);
+            Logger.Write(inner, TraceEventType.Critical, Category.Critical);
             return 256;
         }
     }
@@ -84,7 +84,7 @@ internal unsafe partial class CSAModule
 
         if ( !__SubsTable(t).TryGetValue(hTagSub, out subs) )
         {
-            Logger.Write(("CSAToPSI::Unsubscribe() - Invalid Arguments"), TraceEventType.Warning, Category.Critical);
+            Logger.Write("CSAToPSI::Unsubscribe() - Invalid Arguments", TraceEventType.Warning, Category.Critical);
             return 274;
         }
 
@@ -106,7 +106,7 @@ internal unsafe partial class CSAModule
         }
         catch ( Exception inner ) 
         {
-            Logger.Write((inner), TraceEventType.Critical, Category.Critical);
+            Logger.Write(inner, TraceEventType.Critical, Category.Critical);
             return 256;
         }
     }
@@ -128,7 +128,7 @@ internal unsafe partial class CSAModule
 
         if ( !__SubsTable(t).TryGetValue(hTagSub, out subs) )
         {
-            Logger.Write(("CSAToPSI::SubscriptionGetValue() - Invalid Arguments"), TraceEventType.Warning, Category.Critical);
+            Logger.Write("CSAToPSI::SubscriptionGetValue() - Invalid Arguments", TraceEventType.Warning, Category.Critical);
             return 274;
         }
         
@@ -154,7 +154,7 @@ internal unsafe partial class CSAModule
         }
         else
         {
-            Logger.Write(("CSAToPSI::SubscriptionGetValue() - Invalid Arguments"), TraceEventType.Warning, Category.Critical);
+            Logger.Write("CSAToPSI::SubscriptionGetValue() - Invalid Arguments", TraceEventType.Warning, Category.Critical);
             return 274;
         }
     }
@@ -178,7 +178,7 @@ internal unsafe partial class CSAModule
 
         if ( !__SubsTable(t).TryGetValue(hTagSub, out subs) )
         {
-            Logger.Write(("CSAToPSI::SubscriptionQuality() - Invalid Arguments"), TraceEventType.Warning, Category.Critical);
+            Logger.Write("CSAToPSI::SubscriptionQuality() - Invalid Arguments", TraceEventType.Warning, Category.Critical);
             return 274;
         }
         
@@ -260,7 +260,7 @@ internal unsafe partial class CSAModule
             return 0;
         }
         
-        Logger.Write(("CSAToPSI::SubscriptionGetTag() - Invalid Arguments"), TraceEventType.Warning, Category.Critical);
+        Logger.Write("CSAToPSI::SubscriptionGetTag() - Invalid Arguments", TraceEventType.Warning, Category.Critical);
         return 274;
     }
 
@@ -304,7 +304,7 @@ internal unsafe partial class CSAModule
             return 0;
         }
         
-        Logger.Write(("CSAToPSI::ValueFree() - Invalid Argument"), TraceEventType.Warning, Category.Critical);
+        Logger.Write("CSAToPSI::ValueFree() - Invalid Argument", TraceEventType.Warning, Category.Critical);
         return 274;
     }
 
@@ -356,7 +356,7 @@ internal unsafe partial class CSAModule
             return ret;
         }
 
-        Logger.Write(("CSAToPSI::ValueGetType() - Invalid Argument or invalid type"), TraceEventType.Warning, Category.Critical);
+        Logger.Write("CSAToPSI::ValueGetType() - Invalid Argument or invalid type", TraceEventType.Warning, Category.Critical);
         return CSAValueType.ValueNone;
  
     }
@@ -383,7 +383,7 @@ internal unsafe partial class CSAModule
             return ValueSetAs<string>(t, hVal, index, szBuffer);
         }
 
-        Logger.Write(("CSAToPSI::ValueSetAsString() - Invalid Argument"), TraceEventType.Warning, Category.Critical);
+        Logger.Write("CSAToPSI::ValueSetAsString() - Invalid Argument", TraceEventType.Warning, Category.Critical);
         return 274;
     }
 
@@ -574,7 +574,7 @@ internal unsafe partial class CSAModule
             return 0;
         }
 
-        Logger.Write(("CSAToPSI::ValueGetQuality() - Invalid Argument"), TraceEventType.Warning, Category.Critical);
+        Logger.Write("CSAToPSI::ValueGetQuality() - Invalid Argument", TraceEventType.Warning, Category.Critical);
         return 274;
     }
 
@@ -592,7 +592,7 @@ internal unsafe partial class CSAModule
         tbl = __ValueTable(t);
         if ( !tbl.TryGetValue(hVal, out val))
         {
-            Logger.Write(("CSAToPSI::ValueGetQualityAsError() - Invalid Argument"), TraceEventType.Warning, Category.Critical);
+            Logger.Write("CSAToPSI::ValueGetQualityAsError() - Invalid Argument", TraceEventType.Warning, Category.Critical);
             return 274;
         }
         // The transformed quality is returned as the error; 0 means good quality.
@@ -636,7 +636,7 @@ internal unsafe partial class CSAModule
         // from a real zero timestamp.
         if ( !tbl.TryGetValue(hVal, out val) )
         {
-            Logger.Write(("CSAToPSI::ValueGetTimestamp() - Invalid Argument"), TraceEventType.Warning, Category.Critical);
+            Logger.Write("CSAToPSI::ValueGetTimestamp() - Invalid Argument", TraceEventType.Warning, Category.Critical);
             if (null != error)
                 *error = 274;
             return 0;
@@ -809,7 +809,7 @@ internal unsafe partial class CSAModule
         TagValue val = new TagValue();
         if ( !tbl.TryGetValue(hVal, out val) )
         {
-            Logger.Write(("CSAToPSI::ValueGetAs<T>() - Invalid Argument"), TraceEventType.Warning, Category.Critical);
+            Logger.Write("CSAToPSI::ValueGetAs<T>() - Invalid Argument", TraceEventType.Warning, Category.Critical);
             if ( null != error )
                 *error = 274;
             return null;
@@ -825,7 +825,7 @@ internal unsafe partial class CSAModule
             // read even though the quality claims otherwise.
             if ( 0 == nError )
             {
-                Logger.Write(("CSAToPSI::ValueGetAs<T>() - Illegal operation no internal value but quality good"), TraceEventType.Warning, Category.Critical);
+                Logger.Write("CSAToPSI::ValueGetAs<T>() - Illegal operation no internal value but quality good", TraceEventType.Warning, Category.Critical);
                 if ( null != error )
                     *error = 256;
                 return null;
