@@ -662,13 +662,13 @@ namespace ProjectDBFAddIn
         {
             ExcelRange fullWorksheet =
                 new ExcelRange(worksheet.Cells);
-            ExcelRange partialRuns =
+            ExcelRange portionRange =
                 fullWorksheet.Range(
                     worksheet.Cells[rangeStart, 1],
                     worksheet.Cells[rangeFinished, rangeWidth]);
             // The whole portion is written in one call; the range size must match the filled part
             // of the array.
-            partialRuns.Value = fields ;
+            portionRange.Value = fields ;
         }
 
         /// <summary>
