@@ -20,19 +20,19 @@ namespace ProjectDBFAddIn
         {
             // Type.Missing fills the optional Id, Parameter and Before arguments so Excel uses
             // their defaults, while the fifth position carries Temporary.
-            object[] missingParam = { Office.MsoControlType.msoControlDropdown, Type.Missing, Type.Missing, Type.Missing, temporary };
+            object[] parameters = { Office.MsoControlType.msoControlDropdown, Type.Missing, Type.Missing, Type.Missing, temporary };
 
             return new ExcelCommandBarComboBox((Office.CommandBarComboBox)this.controls.GetType().InvokeMember("Add",
-                System.Reflection.BindingFlags.InvokeMethod, null, this.controls, missingParam, Connect.GetEnglishCulture()));
+                System.Reflection.BindingFlags.InvokeMethod, null, this.controls, parameters, Connect.GetEnglishCulture()));
         }
 
         public ExcelCommandBarButton AddButton(bool temporary)
         {
             //missing тут из-за того, как выглядит метод COM класса: его сигнатура содержит не обязательные параметры, помеченные по-особенному. (обязательны для них быть не должны)
-            object[] missingParam = { Office.MsoControlType.msoControlButton, Type.Missing, Type.Missing, Type.Missing, temporary };
+            object[] parameters = { Office.MsoControlType.msoControlButton, Type.Missing, Type.Missing, Type.Missing, temporary };
 
             return new ExcelCommandBarButton((Office.CommandBarButton)this.controls.GetType().InvokeMember("Add",
-                System.Reflection.BindingFlags.InvokeMethod, null, this.controls, missingParam, Connect.GetEnglishCulture()));
+                System.Reflection.BindingFlags.InvokeMethod, null, this.controls, parameters, Connect.GetEnglishCulture()));
         }
     }
 }
