@@ -332,10 +332,10 @@ namespace ProjectDBFAddIn
                     // The dialog result is not checked; a cancel leaves FileName empty, which the
                     // check below handles.
                     OpenFileDlg.ShowDialog();
-                    string choosedPath = OpenFileDlg.FileName;
+                    string chosenPath = OpenFileDlg.FileName;
 
                     // parse the result of dialog box work
-                    if (string.IsNullOrEmpty(choosedPath))
+                    if (string.IsNullOrEmpty(chosenPath))
                     {
                         // no path was chosen - get back selected value
                         pathToMasterDbf.TooltipText = selectedPath;
@@ -343,9 +343,9 @@ namespace ProjectDBFAddIn
                     else
                     {
                         // new path was chosen - store it and reinit project combobox
-                        if (storedPath != choosedPath)
+                        if (storedPath != chosenPath)
                         {
-                            LastSelectedSettings.SavePathToMasterDBF(choosedPath);
+                            LastSelectedSettings.SavePathToMasterDBF(chosenPath);
 
                             // disable project combo
                             EnableProjectCombo(false);
