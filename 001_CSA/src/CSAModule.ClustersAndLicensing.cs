@@ -297,10 +297,10 @@ internal unsafe partial class CSAModule
             return;
 
         TagReference iRef = tag.Reference;
-        CSA.EventBuffer buffer = null;
+        CSA.EventBuffer tmp = null;
         // A tag is counted when mustCount is set or when it is not yet in the subscription map; an
         // already tracked tag is otherwise skipped.
-        bool exists = __SubsMap(__inst).TryGetValue(iRef, out buffer);
+        bool exists = __SubsMap(__inst).TryGetValue(iRef, out tmp);
         if (mustCount || !exists)
         {
             int prevCount = 0;
