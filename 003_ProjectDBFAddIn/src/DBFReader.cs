@@ -93,7 +93,7 @@ namespace ProjectDBFAddIn
                 dataReader = result.CreateDataReader();
             } catch (Exception exp) {
                 // Any other exception is only logged. The method then returns dataReader, which is
-                // still null unless ExecuteReader succeeded.
+                // still null unless the query succeeded.
                 string message = string.Format(
                     "The unknown exception occured: {0}",
                     exp.Message) ;
