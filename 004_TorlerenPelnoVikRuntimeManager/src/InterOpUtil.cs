@@ -79,16 +79,16 @@ namespace Torleren.PelnoVik.RuntimeManager
         {
             string value = null;
 
-            uint ptr = OpenFileMapping(FileMapAccessFlag.FILE_MAP_READ, false, objectName);
-            if (ptr != 0)
+            uint mapping = OpenFileMapping(FileMapAccessFlag.FILE_MAP_READ, false, objectName);
+            if (mapping != 0)
             {
                 // Size 0 maps the whole object, and reading stops at the first null byte.
-                IntPtr str = MapViewOfFile(ptr, FileMapAccessFlag.FILE_MAP_READ, 0, 0, 0);
-                value = Marshal.PtrToStringAnsi(str);
+                IntPtr view = MapViewOfFile(mapping, FileMapAccessFlag.FILE_MAP_READ, 0, 0, 0);
+                value = Marshal.PtrToStringAnsi(view);
                 // The string has already been copied out by PtrToStringAnsi, so it is still good
                 // after the view is unmapped.
-                UnmapViewOfFile(str);
-                CloseHandle(ptr);
+                UnmapViewOfFile(view);
+                CloseHandle(mapping);
             }
 
             return value;
@@ -128,9 +128,9 @@ namespace Torleren.PelnoVik.RuntimeManager
                 string[] version = Application.ProductVersion.Split('.');
                 // The buffer starts holding the default label and has room for 256 characters for
                 // the native call to write into.
-                StringBuilder tmp = new StringBuilder(buildLabel, 256);
-                DllGetVersionLabel(int.Parse(version[0]), int.Parse(version[1]), int.Parse(version[3]), false, tmp);
-                buildLabel = tmp.ToString();
+                StringBuilder label = new StringBuilder(buildLabel, 256);
+                DllGetVersionLabel(int.Parse(version[0]), int.Parse(version[1]), int.Parse(version[3]), false, label);
+                buildLabel = label.ToString();
 
                 // Ensure the customer does not see a build label of 6.20.0.0
                 string[] tempLabel = buildLabel.Split('.');

@@ -286,7 +286,7 @@ namespace Torleren.PelnoVik.RuntimeManager
         public static bool IsTorlerenRunning()
         {
             // Any failure while scanning, such as a process exiting mid-loop, yields false.
-            bool handled = false;
+            bool isRunning = false;
 
             try
             {
@@ -305,7 +305,7 @@ namespace Torleren.PelnoVik.RuntimeManager
 						processKeys = name.Split(',');
                         // Assignment in the condition: the result is kept and the loop stops at
                         // the first valid component.
-                        if (handled = TorlerenComponent.IsValidComponentString(processKeys[0]))
+                        if (isRunning = TorlerenComponent.IsValidComponentString(processKeys[0]))
                         {
                             break;
                         }
@@ -316,7 +316,7 @@ namespace Torleren.PelnoVik.RuntimeManager
             {
             }
 
-            return handled;
+            return isRunning;
         }
 
         private void loadConfiguration(string[] args)

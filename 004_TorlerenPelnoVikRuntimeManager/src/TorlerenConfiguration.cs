@@ -258,18 +258,18 @@ namespace Torleren.PelnoVik.RuntimeManager
             DiskAid.ValidateTorlerenIniFile();
 
             // 260 characters matches the classic Windows MAX_PATH.
-            StringBuilder buf = new StringBuilder(260);
-            DiskAid.GetTorlerenIniFilePath(buf, buf.Capacity);
-            StringBuilder loc = new StringBuilder(260);
-            if (DiskAid.GetConfigFolder(loc, loc.Capacity) > 0)
+            StringBuilder iniFilePath = new StringBuilder(260);
+            DiskAid.GetTorlerenIniFilePath(iniFilePath, iniFilePath.Capacity);
+            StringBuilder configFolder = new StringBuilder(260);
+            if (DiskAid.GetConfigFolder(configFolder, configFolder.Capacity) > 0)
             {
                 // Points the .NET app config at the config folder, e.g. RuntimeManager.exe.config
                 // there; this must happen before any configuration section is read.
                 string configFile = Path.GetFileName(Application.ExecutablePath) + "." + "config";
-                string fullPath = Path.Combine(loc.ToString(), configFile);
+                string fullPath = Path.Combine(configFolder.ToString(), configFile);
                 AppDomain.CurrentDomain.SetData("APP_CONFIG_FILE", fullPath);
             }
-            systemConfig = new SystemConfigurationWrapper(buf.ToString(), string.Empty);
+            systemConfig = new SystemConfigurationWrapper(iniFilePath.ToString(), string.Empty);
             // If initialisation fails, all earlier values, including the cached process list, stay
             // unchanged.
             if (systemConfig.Initialise())
@@ -425,14 +425,14 @@ namespace Torleren.PelnoVik.RuntimeManager
                     String processString = InterOpUtil.GetTorlerenProcessString(process.Id);
                     if (processString != null)
                     {
-                        String[] classes = processString.Split(new char[] { ',' });
-                        if (classes.Length > 0)
+                        String[] componentStrings = processString.Split(new char[] { ',' });
+                        if (componentStrings.Length > 0)
                         {
                             // The lowest set affinity bit gives the CPU; e.g. mask 0x4 gives CPU
                             // 2.
                             int iCpu = processorAffinityToCpu(process.ProcessorAffinity);
                             // The first component name decides the process type.
-                            TorlerenProcessType torlerenProcessType = (TorlerenComponent.GetComponentType(classes[0]) == TorlerenComponentEnum.Connector) ? TorlerenProcessType.Connector : TorlerenProcessType.Torleren32;
+                            TorlerenProcessType torlerenProcessType = (TorlerenComponent.GetComponentType(componentStrings[0]) == TorlerenComponentEnum.Connector) ? TorlerenProcessType.Connector : TorlerenProcessType.Torleren32;
                             // Groups entries by process ID so the same process is not listed
                             // twice.
                             TorlerenProcessDetails detail = findTorlerenProcess(process.Id, list);
@@ -441,7 +441,7 @@ namespace Torleren.PelnoVik.RuntimeManager
                                 detail = new TorlerenProcessDetails(iCpu, process.Id, torlerenProcessType);
                                 list.Add(detail);
                             }
-                            foreach (String component in classes)
+                            foreach (String component in componentStrings)
                             {
                                 detail.Components.Add(new TorlerenComponent(component));
                             }

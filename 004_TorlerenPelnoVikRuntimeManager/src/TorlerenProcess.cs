@@ -435,9 +435,9 @@ namespace Torleren.PelnoVik.RuntimeManager
 
 			try
 			{
-				CommunicationMessage m1 = new CommunicationMessage(this.Identity, this.ProcessID, CommunicationMessageTypeEnum.Stop, (int)stopType, string.Empty);
+				CommunicationMessage message = new CommunicationMessage(this.Identity, this.ProcessID, CommunicationMessageTypeEnum.Stop, (int)stopType, string.Empty);
 
-				RuntimeManager.Instance.Communication.SendMessage(m1);
+				RuntimeManager.Instance.Communication.SendMessage(message);
 			}
 			catch (Exception)
 			{
@@ -465,13 +465,13 @@ namespace Torleren.PelnoVik.RuntimeManager
 		{
 			try
 			{
-				CommunicationMessage m1 = new CommunicationMessage(this.Identity, this.ProcessID, CommunicationMessageTypeEnum.Kernel, 1, string.Empty);
+				CommunicationMessage message = new CommunicationMessage(this.Identity, this.ProcessID, CommunicationMessageTypeEnum.Kernel, 1, string.Empty);
 
 				// Lets the target process bring its window to the foreground. Windows otherwise
 				// blocks focus changes from a background process.
 				InterOpUtil.AllowSetForegroundWindow(this.ProcessID);
 
-				RuntimeManager.Instance.Communication.SendMessage(m1);
+				RuntimeManager.Instance.Communication.SendMessage(message);
 			}
 			catch (Exception)
 			{

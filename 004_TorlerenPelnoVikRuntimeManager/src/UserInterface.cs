@@ -49,14 +49,14 @@ namespace Torleren.PelnoVik.RuntimeManager
 			{
 				int result = 0;
 
-				int r1 = String.Compare(x.SubItems[0].Text, y.SubItems[0].Text);
-				if (r1 == 0)
+				int cpuOrder = String.Compare(x.SubItems[0].Text, y.SubItems[0].Text);
+				if (cpuOrder == 0)
 				{
 					result = String.Compare(x.SubItems[1].Text, y.SubItems[1].Text);
 				}
 				else
 				{
-					result = r1;
+					result = cpuOrder;
 				}
 				return result;
 			}
