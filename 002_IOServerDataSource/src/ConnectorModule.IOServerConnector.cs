@@ -394,7 +394,7 @@ internal partial class ConnectorModule
         {
             void* data = Marshal.AllocHGlobal((int)dataSize).ToPointer();
             *(void**)((byte*)copy + CommandDataOffset) = data;
-            // Copies from the source's buffer; the pointer memcpy'd at 461 was replaced on the
+            // Copies from the source's buffer; the pointer memcpy'd above was replaced on the
             // line above.
             memcpy(data, *(void**)((byte*)pIOCommand + CommandDataOffset), dataSize);
         }
