@@ -152,7 +152,7 @@ namespace Microsoft.Office.Interop.Excel
             wb.FileFormat = (file[0] & 7) == 4 ? XlFileFormat.xlDBF4 : XlFileFormat.xlDBF3;
             Worksheet sheet = wb.Worksheets[0];
             string name = Path.GetFileNameWithoutExtension(Filename);
-            sheet.Name = name.Substring(0, Math.Min(name.Length, 31));
+            sheet.Name = name.Substring(0, Math.Min(name.Length, Worksheet.MaxNameLength));
             List<int> widths = new List<int>();
             for (int field = 32; file[field] != 0x0D; field += 32)
             {
@@ -266,7 +266,7 @@ namespace Microsoft.Office.Interop.Excel
 
     public class Worksheet
     {
-        private const int maxNameLength = 31;
+        internal const int MaxNameLength = 31;
         internal const int MaxRows = 1048576;
         internal const int MaxColumns = 16384;
 
@@ -288,7 +288,7 @@ namespace Microsoft.Office.Interop.Excel
             get { return name; }
             set
             {
-                if (string.IsNullOrEmpty(value) || value.Length > maxNameLength)
+                if (string.IsNullOrEmpty(value) || value.Length > MaxNameLength)
                 {
                     throw new ArgumentException("A sheet name has 1 to 31 characters");
                 }
