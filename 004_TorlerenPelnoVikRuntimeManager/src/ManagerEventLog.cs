@@ -25,7 +25,7 @@ namespace Torleren.PelnoVik.RuntimeManager
 				if (textListener == null)
 				{
                     // Write the log file to the log folder
-                    StringBuilder buffer = new StringBuilder(260);
+                    StringBuilder buffer = new StringBuilder(DiskAid.MAX_PATH);
                     // Fills the buffer with the log folder, up to 260 characters; logFileName adds
                     // the backslash that comes before the file name.
                     DiskAid.GetTorlerenLogFolder(buffer, buffer.Capacity);

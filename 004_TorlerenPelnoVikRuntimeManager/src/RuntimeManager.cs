@@ -377,7 +377,7 @@ namespace Torleren.PelnoVik.RuntimeManager
             CrmGui.InitializeListView();
             // Process id 0 broadcasts the status request so already running processes can report
             // back and reopen their channels.
-            Communication.SendMessage(new CommunicationMessage(null, 0, CommunicationMessageTypeEnum.Status, 0, string.Empty));
+            Communication.SendMessage(new CommunicationMessage(null, CommunicationMessage.BroadCastID, CommunicationMessageTypeEnum.Status, 0, string.Empty));
         }
 
         private static void crmStartupNextInstance(object sender, Microsoft.VisualBasic.ApplicationServices.StartupNextInstanceEventArgs e)

@@ -257,10 +257,9 @@ namespace Torleren.PelnoVik.RuntimeManager
             // Validation runs after any path override so the chosen file is the one checked.
             DiskAid.ValidateTorlerenIniFile();
 
-            // 260 characters matches the classic Windows MAX_PATH.
-            StringBuilder iniFilePath = new StringBuilder(260);
+            StringBuilder iniFilePath = new StringBuilder(DiskAid.MAX_PATH);
             DiskAid.GetTorlerenIniFilePath(iniFilePath, iniFilePath.Capacity);
-            StringBuilder configFolder = new StringBuilder(260);
+            StringBuilder configFolder = new StringBuilder(DiskAid.MAX_PATH);
             if (DiskAid.GetConfigFolder(configFolder, configFolder.Capacity) > 0)
             {
                 // Points the .NET app config at the config folder, e.g. RuntimeManager.exe.config

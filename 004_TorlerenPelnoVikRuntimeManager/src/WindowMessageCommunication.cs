@@ -416,7 +416,7 @@ namespace Torleren.PelnoVik.RuntimeManager
             bool sent = false;
             IntPtr targetWindow = IntPtr.Zero;
             int pID = comMsg.ProcessID;
-            if (pID == 0)
+            if (pID == CommunicationMessage.BroadCastID)
             {
                 targetWindow = InterOpUtil.HWND_BROADCAST;
             }
