@@ -136,7 +136,7 @@ namespace Torleren.PelnoVik.RuntimeManager
             }
             set
             {
-                this.MainForm = value as Form;
+                this.MainForm = value;
             }
         }
 
