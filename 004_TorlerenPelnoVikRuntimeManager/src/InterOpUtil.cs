@@ -133,14 +133,14 @@ namespace Torleren.PelnoVik.RuntimeManager
                 buildLabel = label.ToString();
 
                 // Ensure the customer does not see a build label of 6.20.0.0
-                string[] tempLabel = buildLabel.Split('.');
-                int buildNumber;
+                string[] labelParts = buildLabel.Split('.');
+                int number;
                 // A label of exactly three numbers, such as 7.10.0, gets the "Special Build: "
                 // prefix, and the check below then keeps it from getting "Version ".
-                if (tempLabel.Length == 3 && 
-                    int.TryParse(tempLabel[0], out buildNumber) && 
-                    int.TryParse(tempLabel[1], out buildNumber) &&
-                    int.TryParse(tempLabel[2], out buildNumber))
+                if (labelParts.Length == 3 && 
+                    int.TryParse(labelParts[0], out number) && 
+                    int.TryParse(labelParts[1], out number) &&
+                    int.TryParse(labelParts[2], out number))
                 {
                     buildLabel = "Special Build: " + buildLabel;
                 }
