@@ -103,12 +103,24 @@ namespace Torleren.PelnoVik.RuntimeManager.Tests
 
         public T Ui<T>(Func<T> function)
         {
-            return (T)Form.Invoke(function);
+            return (T)Invoke(function);
         }
 
         public void Ui(Action action)
         {
-            Form.Invoke(action);
+            Invoke(action);
+        }
+
+        /// <summary>Control.Invoke within the wait's time limit: a UI thread that no longer pumps fails the test.</summary>
+        object Invoke(Delegate method)
+        {
+            if (!Form.InvokeRequired)
+            {
+                return Form.Invoke(method);
+            }
+            IAsyncResult result = Form.BeginInvoke(method);
+            Until(() => result.IsCompleted, "the manager's UI thread");
+            return Form.EndInvoke(result);
         }
 
         /// <summary>Runs one of the window's event handlers as a click does, without waiting for it.</summary>

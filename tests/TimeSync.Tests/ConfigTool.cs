@@ -71,12 +71,24 @@ namespace TimeSync.Tests
 
         public T Ui<T>(Func<T> function)
         {
-            return (T)Window.Invoke(function);
+            return (T)Invoke(function);
         }
 
         public void Ui(Action action)
         {
-            Window.Invoke(action);
+            Invoke(action);
+        }
+
+        /// <summary>
+        /// Control.Invoke within the wait's time limit: a UI thread that no longer runs the tool's loop
+        /// fails the case instead of blocking it.
+        /// </summary>
+        private object Invoke(Delegate method)
+        {
+            Form window = Window;
+            IAsyncResult result = window.BeginInvoke(method);
+            TimeSyncFixture.WaitFor(() => result.IsCompleted, "the tool's UI thread");
+            return window.EndInvoke(result);
         }
 
         public Control Find(string name)
