@@ -82,7 +82,7 @@ namespace TimeSync.Tests
                 tool.Set("cbLogInformationEvents", false);
                 tool.Click("btnApply");
                 TimeSyncFixture.WaitFor(() => File.Exists(Path.Combine(folder, "TimeSyncConfig.xml")), "the file in the INI's folder");
-                TimeSyncFixture.WaitFor(() => ConfigTool.SavedSettings().ConfigFilePath == Path.Combine(folder, "TimeSyncConfig.xml"), "its path");
+                ConfigTool.WaitForSaved(settings => settings.ConfigFilePath == Path.Combine(folder, "TimeSyncConfig.xml"), "its path");
             }
         }
 
