@@ -17,12 +17,15 @@ namespace Torleren.PelnoVik.TimeSynchronization.Configuration
         private static readonly bool _standIn = Environment.OSVersion.Platform == PlatformID.Unix;
 
         /// <summary>
-        /// The service is installed when the manager holds its key.
+        /// The service is installed when the manager holds its key. The key is read by one thread at a
+        /// time, as the manager's stand-in reads it: the status timer and a progress box's work both ask,
+        /// and Mono's registry loses the values of a key that two threads of a process have open at once.
         /// </summary>
         public bool ServiceIsInstalled
         {
             get
             {
+                lock (Registry.LocalMachine)
                 using (RegistryKey key = Registry.LocalMachine.OpenSubKey(ServiceRegistrySettings.RegServicePath))
                 {
                     return key != null;
@@ -57,6 +60,7 @@ namespace Torleren.PelnoVik.TimeSynchronization.Configuration
             get
             {
                 // The manager keeps it in the Start value of the service's key.
+                lock (Registry.LocalMachine)
                 using (RegistryKey key = Registry.LocalMachine.OpenSubKey(ServiceRegistrySettings.RegServicePath))
                 {
                     return (ServiceStartupType)(int)key.GetValue("Start");

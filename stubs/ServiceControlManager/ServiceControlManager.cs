@@ -163,10 +163,13 @@ namespace ServiceControl
         }
 
         /// <summary>
-        /// A value of the service's key. The key is closed at once, so that other processes see changes.
+        /// A value of the service's key. The key is closed at once, so that other processes see changes,
+        /// and read by one thread at a time: Mono's registry loses the values of a key that two threads of
+        /// a process have open at once.
         /// </summary>
         private static object GetValue(string name, string valueName, object defaultValue)
         {
+            lock (Registry.LocalMachine)
             using (RegistryKey key = Registry.LocalMachine.OpenSubKey(ServicesPath + name))
             {
                 return key == null ? defaultValue : key.GetValue(valueName, defaultValue);

@@ -178,6 +178,25 @@ namespace TimeSync.Tests
         }
 
         [Fact]
+        public void TheStatusTimerReadsTheStartupTypeWhileAProgressBoxPollsTheStatus()
+        {
+            Type proxyType = typeof(ProgressWorker).Assembly.GetType("Torleren.PelnoVik.TimeSynchronization.Configuration.ServiceProxy");
+            object proxy = Activator.CreateInstance(proxyType, true);
+            Thread progressBoxWork = new Thread(() =>
+            {
+                for (int i = 0; i < 10000; i++)
+                {
+                    proxyType.GetProperty("StatusType").GetValue(proxy);
+                }
+            });
+            progressBoxWork.Start();
+            while (progressBoxWork.IsAlive)
+            {
+                Assert.Equal(ServiceStartupType.Manual, proxyType.GetProperty("StartupType").GetValue(proxy));
+            }
+        }
+
+        [Fact]
         public void AProgressBoxShowsNestedProgressAndItsCancelButtonAndReportsACancel()
         {
             _fixture.Configure(false);
