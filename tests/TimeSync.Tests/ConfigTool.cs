@@ -24,6 +24,8 @@ namespace TimeSync.Tests
         /// </summary>
         private static readonly BlockingCollection<Action> _uiThreadWork = StartUiThread();
         private readonly ManualResetEventSlim _ended = new ManualResetEventSlim();
+        /// <summary>The windows of earlier tools, left open by a case that failed.</summary>
+        private readonly Form[] _earlierForms = Forms();
         private Exception _error;
         private Form _window;
 
@@ -63,8 +65,8 @@ namespace TimeSync.Tests
         {
             get
             {
-                // Loaded when its Load has shown the service status.
-                TimeSyncFixture.WaitFor(() => (_window = Forms().FirstOrDefault(form => form.Name == "FormConfig" && form.Controls.Find("lblServiceStatus", true)[0].Text.Length > 0)) != null, "the window");
+                // This tool's, loaded when its Load has shown the service status.
+                WaitForTool(() => (_window = Forms().FirstOrDefault(form => form.Name == "FormConfig" && !_earlierForms.Contains(form) && form.Controls.Find("lblServiceStatus", true)[0].Text.Length > 0)) != null, "the window");
                 return _window;
             }
         }
@@ -87,7 +89,7 @@ namespace TimeSync.Tests
         {
             Form window = Window;
             IAsyncResult result = window.BeginInvoke(method);
-            TimeSyncFixture.WaitFor(() => result.IsCompleted, "the tool's UI thread");
+            WaitForTool(() => result.IsCompleted, "the tool's UI thread");
             return window.EndInvoke(result);
         }
 
@@ -134,14 +136,32 @@ namespace TimeSync.Tests
         {
             WaitForUsable();
             Button button = (Button)Find(name);
-            Window.BeginInvoke(new Action(button.PerformClick));
+            Post(button.PerformClick);
         }
 
         public void ClickHelp()
         {
             WaitForUsable();
             MethodInfo handler = Window.GetType().GetMethod("helpLink_LinkClicked", BindingFlags.NonPublic | BindingFlags.Instance);
-            Window.BeginInvoke(new Action(() => handler.Invoke(Window, new object[] { null, null })));
+            Post(() => handler.Invoke(Window, new object[] { null, null }));
+        }
+
+        /// <summary>
+        /// Runs an action on the tool's UI thread without waiting for it; what it throws is the tool's error.
+        /// </summary>
+        private void Post(Action action)
+        {
+            Window.BeginInvoke(new Action(() =>
+            {
+                try
+                {
+                    action();
+                }
+                catch (Exception ex)
+                {
+                    _error = ex;
+                }
+            }));
         }
 
         public void Add(string timeSource)
@@ -170,7 +190,7 @@ namespace TimeSync.Tests
         public string Answer(DialogResult answer, string input = null)
         {
             Form dialog = null;
-            TimeSyncFixture.WaitFor(() => (dialog = Forms().FirstOrDefault(form => form.Visible && form.Name != "FormConfig" && form.Name != "FormProgressBox")) != null, "a dialog");
+            WaitForTool(() => (dialog = Forms().FirstOrDefault(form => form.Visible && form.Name != "FormConfig" && form.Name != "FormProgressBox")) != null, "a dialog");
             FieldInfo text = dialog.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance);
             string shown = dialog.Text + ": " + (text == null ? "" : text.GetValue(dialog));
             dialog.BeginInvoke(new Action(() =>
@@ -181,13 +201,25 @@ namespace TimeSync.Tests
                 }
                 dialog.DialogResult = answer;
             }));
-            TimeSyncFixture.WaitFor(() => !Forms().Contains(dialog), "the dialog to close");
+            WaitForTool(() => !Forms().Contains(dialog), "the dialog to close");
             return shown;
         }
 
         public void WaitFor(string name, object value)
         {
-            TimeSyncFixture.WaitFor(() => Value(name).Equals(value), name + " " + value);
+            WaitForTool(() => Value(name).Equals(value), name + " " + value);
+        }
+
+        /// <summary>
+        /// A wait on the tool, which fails at once with what the tool threw.
+        /// </summary>
+        private void WaitForTool(Func<bool> condition, string what)
+        {
+            TimeSyncFixture.WaitFor(() =>
+            {
+                Assert.True(_error == null, "The tool threw " + _error);
+                return condition();
+            }, what);
         }
 
         /// <summary>
@@ -196,12 +228,12 @@ namespace TimeSync.Tests
         /// </summary>
         private void WaitForUsable()
         {
-            TimeSyncFixture.WaitFor(() => Ui(() => Window.Enabled), "the window to be enabled");
+            WaitForTool(() => Ui(() => Window.Enabled), "the window to be enabled");
         }
 
         public void WaitForEnd()
         {
-            TimeSyncFixture.WaitFor(() => _ended.IsSet, "the tool to end");
+            WaitForTool(() => _ended.IsSet, "the tool to end");
         }
 
         public static ServiceSettings SavedSettings()

@@ -345,8 +345,12 @@ namespace TimeSync.Tests
             TimeSyncFixture.WaitFor(() => _fixture.ClockBehindSource().Duration() < TimeSpan.FromSeconds(1), "the service to sync");
         }
 
+        /// <summary>
+        /// Read as the tool reads it, one thread at a time.
+        /// </summary>
         private static ServiceStartupType StartupType()
         {
+            lock (Registry.LocalMachine)
             using (RegistryKey key = Registry.LocalMachine.OpenSubKey(ServiceRegistrySettings.RegServicePath))
             {
                 return (ServiceStartupType)(int)key.GetValue("Start");
