@@ -201,7 +201,9 @@ namespace TimeSync.Tests
                 }
                 dialog.DialogResult = answer;
             }));
-            WaitForTool(() => !Forms().Contains(dialog), "the dialog to close");
+            // Closed when its ShowDialog has destroyed it: Mono hides a dialog after it has left OpenForms,
+            // and runs the calls posted to the tool's UI thread meanwhile, before the code that showed it goes on.
+            WaitForTool(() => !Forms().Contains(dialog) && !dialog.IsHandleCreated, "the dialog to close");
             return shown;
         }
 
