@@ -219,7 +219,8 @@ namespace Torleren.PelnoVik.RuntimeManager.Tests
                 int pid = process.ProcessID;
                 Session.Command(pid, "hang");
                 Session.Until(() => session.State(0) == InstanceStateEnum.Hanging, "Hanging");
-                Assert.True(Session.Logged(string.Format(UIResources.strBalloonTipHanging, "Display")));
+                // The state is the monitor's; the balloon follows on the UI thread.
+                Session.Until(() => Session.Logged(string.Format(UIResources.strBalloonTipHanging, "Display")), "the balloon for the hang");
                 Assert.Equal(new[] { UIResources.strToolStripMenuItemRestart }, session.Menu(0));
                 session.Click("restartToolStripMenuItem_Click");
                 Session.Until(() => session.State(0) == InstanceStateEnum.Running && process.ProcessID != pid, "the restart");
