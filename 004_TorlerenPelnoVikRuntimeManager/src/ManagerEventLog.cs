@@ -148,8 +148,19 @@ namespace Torleren.PelnoVik.RuntimeManager
             }
 		}
 
+		/// <summary>
+		/// A call from another thread, such as the start run's, shows the box on the window's thread:
+		/// Mono's ShowDialog disables and enables every open form from the thread that shows the
+		/// box, and from another thread that raced the window's own painting and froze the manager.
+		/// </summary>
 		public void ShowError(string message)
 		{
+			Form window = RuntimeManager.Instance.CrmGui;
+			if (window != null && window.IsHandleCreated && window.InvokeRequired)
+			{
+				window.Invoke(new Action<string>(ShowError), message);
+				return;
+			}
 			MessageBox.Show(message, 
 				UIResources.strTitleText, 
 				MessageBoxButtons.OK, 

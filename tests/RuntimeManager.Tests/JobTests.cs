@@ -295,6 +295,8 @@ namespace Torleren.PelnoVik.RuntimeManager.Tests
             {
                 Session.Until(() => Session.MessageBoxes().Contains(text), "the message " + text);
                 Assert.True(Session.Logged(text));
+                // The start run's box is the window's too: one shown from the start thread froze the manager.
+                Assert.True(message != "strTorlerenNotFound" || session.Ui(() => Session.Boxes().All(box => box.IsHandleCreated && !box.InvokeRequired)));
                 Session.CloseMessageBoxes();
                 if (message == "strTorlerenNotFound")
                 {

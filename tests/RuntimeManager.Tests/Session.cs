@@ -208,18 +208,18 @@ namespace Torleren.PelnoVik.RuntimeManager.Tests
         /// <summary>The texts of the message boxes shown now.</summary>
         public static string[] MessageBoxes()
         {
-            return boxes().Select(f => (string)f.GetType().GetField("msgbox_text", Private).GetValue(f)).ToArray();
+            return Boxes().Select(f => (string)f.GetType().GetField("msgbox_text", Private).GetValue(f)).ToArray();
         }
 
         public static void CloseMessageBoxes()
         {
-            foreach (Form box in boxes())
+            foreach (Form box in Boxes())
             {
                 box.BeginInvoke(new Action(box.Close));
             }
         }
 
-        static Form[] boxes()
+        public static Form[] Boxes()
         {
             lock (Application.OpenForms)
             {
